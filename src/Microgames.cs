@@ -1,16 +1,5 @@
 namespace EntertainmentPack;
 
-/// <summary>Microgame kinds.</summary>
-public enum MicrogameKind : byte
-{
-    /// <summary>
-    /// Values are cast to byte and shared with authored games by number, so existing members must
-    /// keep their order.
-    /// </summary>
-    Taipei, Pinball, StartMenu, Paint, Chips, JezzBall, FreeCell, Golf, Blackjack,
-    SkiFree, PipeDream, Rodent, Minesweeper, Tetris, Tut, TetraVex,
-}
-
 public static class Microgames
 {
     /// <summary>Kinds that are dealt; authored microgames are appended.</summary>

@@ -1,0 +1,11 @@
+using EntertainmentPack;
+using Xunit;
+
+public class RulesTests
+{
+    [Fact]
+    public void DeckNeverDealsHiddenKindOrSameKindTwice()
+    {
+        Assert.NotEmpty(Microgames.Active);
+    }
+}

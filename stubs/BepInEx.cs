@@ -2,11 +2,11 @@
 // chain loader that creates a plug-in's GameObject from its [BepInPlugin].
 namespace BepInEx
 {
-    public abstract class BaseUnityPlugin : UnityEngine.Object { }
+    public abstract partial class BaseUnityPlugin : UnityEngine.Object { }
 }
 namespace BepInEx.Bootstrap
 {
-    public static class Chainloader
+    public static partial class Chainloader
     {
         public static System.Collections.Generic.Dictionary<string, BaseUnityPlugin> PluginInfos { get; } = new();
     }

@@ -1,5 +1,5 @@
 // Stand-in for TextMeshPro (TMPro), which can't be had here: the input field the mod checks for.
 namespace TMPro
 {
-    public class TMP_InputField : UnityEngine.Behaviour { }
+    public partial class TMP_InputField : UnityEngine.Behaviour { }
 }

@@ -14,7 +14,7 @@ namespace UnityEngine
 {
     [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 
-    public class Object
+    public partial class Object
     {
         static int nextId;
         int id = ++nextId;
@@ -47,7 +47,7 @@ namespace UnityEngine
         internal Object CloneShallow() { var c = (Object)MemberwiseClone(); c.id = ++nextId; return c; }
     }
 
-    public class GameObject : Object
+    public partial class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
         internal bool activeSelfValue = true, keep;
@@ -97,19 +97,19 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
+    public sealed partial class RequireComponent : Attribute
     {
         public Type m_Type0, m_Type1, m_Type2;
         public RequireComponent(Type type) { m_Type0 = type; }
         public RequireComponent(Type type, Type type2) { m_Type0 = type; m_Type1 = type2; }
         public RequireComponent(Type type, Type type2, Type type3) { m_Type0 = type; m_Type1 = type2; m_Type2 = type3; }
     }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
+    [AttributeUsage(AttributeTargets.Class)] public sealed partial class DisallowMultipleComponent : Attribute { }
+    [AttributeUsage(AttributeTargets.Field)] public sealed partial class SerializeField : Attribute { }
+    [AttributeUsage(AttributeTargets.Field)] public sealed partial class HideInInspector : Attribute { }
+    [AttributeUsage(AttributeTargets.Field)] public sealed partial class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
 
-    public class Component : Object
+    public partial class Component : Object
     {
         internal GameObject gameObjectValue;
         public GameObject gameObject => gameObjectValue;
@@ -125,7 +125,7 @@ namespace UnityEngine
         public bool CompareTag(string value) => gameObject.tag == value;
     }
 
-    public class Behaviour : Component
+    public partial class Behaviour : Component
     {
         bool enabledValue = true;
         public bool enabled
@@ -141,7 +141,7 @@ namespace UnityEngine
         public bool isActiveAndEnabled => enabledValue && gameObject.activeInHierarchy;
     }
 
-    public class MonoBehaviour : Behaviour
+    public partial class MonoBehaviour : Behaviour
     {
         internal bool started;
         internal readonly List<IEnumerator> routines = new List<IEnumerator>();
@@ -151,15 +151,15 @@ namespace UnityEngine
         public static void print(object message) => Debug.Log(message);
     }
 
-    public sealed class Coroutine { internal readonly IEnumerator routine; internal Coroutine(IEnumerator routine) { this.routine = routine; } }
+    public sealed partial class Coroutine { internal readonly IEnumerator routine; internal Coroutine(IEnumerator routine) { this.routine = routine; } }
 
-    public class ScriptableObject : Object
+    public partial class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
         public static ScriptableObject CreateInstance(Type type) { var o = (ScriptableObject)Activator.CreateInstance(type, true); Engine.Call(o, "Awake"); Engine.Call(o, "OnEnable"); return o; }
     }
 
-    public class Transform : Component, IEnumerable
+    public partial class Transform : Component, IEnumerable
     {
         Transform parentValue;
         internal readonly List<Transform> children = new List<Transform>();
@@ -219,7 +219,7 @@ namespace UnityEngine
     }
 
     /// <summary>The engine loop: what the game's runtime does each frame.</summary>
-    public static class Engine
+    public static partial class Engine
     {
         internal static readonly List<GameObject> objects = new List<GameObject>();
         internal static readonly List<Object> pendingDestroy = new List<Object>();
@@ -378,7 +378,7 @@ namespace UnityEngine
         }
     }
 
-    public static class Time
+    public static partial class Time
     {
         internal static float deltaTimeValue = 1f / 60f;
         internal static bool inFixed;
@@ -393,7 +393,7 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
     }
 
-    public static class Application
+    public static partial class Application
     {
         public static bool isFocused { get; set; } = true;
         public static bool isPlaying => true;
@@ -401,7 +401,7 @@ namespace UnityEngine
         public static string version => "1.0";
     }
 
-    public static class Random
+    public static partial class Random
     {
         static System.Random rng = new System.Random(1);
         public static void InitState(int seed) => rng = new System.Random(seed);

@@ -21,7 +21,7 @@ namespace UnityEngine
 
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
 
-    public sealed class Event
+    public sealed partial class Event
     {
         public static Event current { get; set; } = new Event { type = EventType.Layout };
         public EventType type { get; set; }
@@ -38,7 +38,7 @@ namespace UnityEngine
         internal static Vector2 GuiMouse() => new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
     }
 
-    public static class Input
+    public static partial class Input
     {
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
         static Vector3 lastMouse;
@@ -76,20 +76,20 @@ namespace UnityEngine
         };
     }
 
-    public static class Screen
+    public static partial class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
     }
 
     public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
-    public static class Cursor
+    public static partial class Cursor
     {
         public static bool visible { get; set; } = true;
         public static CursorLockMode lockState { get; set; }
     }
 
-    public static class Debug
+    public static partial class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);

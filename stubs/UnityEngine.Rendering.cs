@@ -6,7 +6,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public class Camera : Behaviour
+    public partial class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
@@ -35,7 +35,7 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
+    public partial struct Scene
     {
         public int handle { get; internal set; }
         public string name { get; internal set; }
@@ -43,7 +43,7 @@ namespace UnityEngine.SceneManagement
     }
     public enum LoadSceneMode { Single = 0, Additive = 1 }
 
-    public static class SceneManager
+    public static partial class SceneManager
     {
         static Scene active = new Scene { handle = 1, name = "title" };
         public static event Action<Scene, LoadSceneMode> sceneLoaded;

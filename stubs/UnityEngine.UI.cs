@@ -2,11 +2,11 @@
 // here: the input field and the selected object the mod checks before it takes keys.
 namespace UnityEngine.UI
 {
-    public class InputField : Behaviour { }
+    public partial class InputField : Behaviour { }
 }
 namespace UnityEngine.EventSystems
 {
-    public class EventSystem : Behaviour
+    public partial class EventSystem : Behaviour
     {
         public static EventSystem current { get; set; }
         public GameObject currentSelectedGameObject { get; set; }

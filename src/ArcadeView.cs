@@ -603,7 +603,7 @@ namespace EntertainmentPack
             // the menu is open.
             offerPage = Mathf.Clamp(offerPage, 0, pages - 1);
             int shown = Mathf.Min(6, choices - offerPage * 6);
-            bool navigation = pages > 1 || actor.MenuPage != WatchPage.Home;
+            bool navigation = pages > 1 || actor.MenuPage != ActionPage.Main;
             float height = ActionRules.ChoiceHeight(shown, 2, 42, 52, navigation), top = ActionRules.ChoiceTop(height), bottom = top + height;
             Bevel(new Rect(145, top, 670, height), Gray);
             Fill(new Rect(151, top + 6, 658, 28), Navy);
@@ -625,7 +625,7 @@ namespace EntertainmentPack
                 if (Button(new Rect(280, bottom - 40, 110, 30), pointer, "NEXT >", offerPage < pages - 1)) offerPage++;
                 GameText(new Rect(400, bottom - 40, 100, 30), (offerPage + 1) + " / " + pages);
             }
-            if (actor.MenuPage != WatchPage.Home && Button(new Rect(590, bottom - 40, 210, 30), pointer, "BACK"))
+            if (actor.MenuPage != ActionPage.Main && Button(new Rect(590, bottom - 40, 210, 30), pointer, "BACK"))
                 ArcadeNetwork.Send(actor, -11);
         }
 
@@ -1064,7 +1064,7 @@ namespace EntertainmentPack
             DiskArt.Draw(table, "pinball_table");
             DiskArt.Draw(new Rect(530f, 139f, 204f, 181f), "pinball_display");
             Fill(new Rect(541f, 330f, 184f, 47f), Color.black);
-            Label(new Rect(541f, 330f, 184f, 47f), board.Outcome == PinballOutcome.Running ? "TIME YOUR FLIP" : "");
+            Label(new Rect(541f, 330f, 184f, 47f), board.Outcome == 0 ? "TIME YOUR FLIP" : "");
             // A Y past 1 means the ball has left the table, so it is not drawn.
             if (board.Y <= 1f) DiskArt.Draw(new Rect(table.x + board.X * table.width - 6f,
                                                       table.y + board.Y * table.height - 6f, 12f, 12f), "pinball_ball");
@@ -1366,7 +1366,7 @@ namespace EntertainmentPack
                 // the 670-wide port.
                 Rect rect = new Rect(port.x + position.Item1 * .8375f, port.y + position.Item2 * .8375f, element.w * .8375f, element.h * .8375f);
                 // Mask bit i marks element i as filled; a long allows up to 64 elements.
-                bool filled = (round.Mask & 1L << i) != 0;
+                bool filled = (round.Mask & 1UL << i) != 0;
                 Color previous = GUI.color;
                 if (filled) GUI.color = new Color(1f, 1f, 1f, .35f);
                 AuthorElementDraw(rect, element, .8375f);
@@ -1490,7 +1490,7 @@ namespace EntertainmentPack
                     GUIStyle heading = new GUIStyle(body) { fontSize = 24, fontStyle = FontStyle.Bold };
                     heading.normal.textColor = headingColor;
                     Label(new Rect(20, y, pageWidth, 40), page.Heading, heading); y += 52;
-                    if (page.Template == WebTemplate.Portal) { Fill(new Rect(20, y, pageWidth, 3), headingColor); y += 17; }
+                    if (page.Template == WebTemplate.Directory) { Fill(new Rect(20, y, pageWidth, 3), headingColor); y += 17; }
                     foreach (string paragraph in page.Paragraphs)
                     { float textHeight = MenuFont.Height(paragraph, pageWidth, 14); Label(new Rect(20, y, pageWidth, textHeight + 2), paragraph, body); y += textHeight + 16; }
                     if (page.Action == WebAction.EShop)

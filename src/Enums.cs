@@ -73,6 +73,16 @@ public enum EncounterStep
 /// Explicit byte values; rarities are distinguished by number, so new entries should take new
 /// numbers.
 /// </summary>
+/// <summary>
+/// Bank sync operations of a finance message: 201 tells the owner's client to save, 202 says the save was
+/// committed (203 is a failed save).
+/// </summary>
+public enum FinanceResponse : byte
+{
+    SaveOffshore = 201,
+    OffshoreCommitted = 202,
+}
+
 public enum MarketRarity : byte
 {
     White = 0,

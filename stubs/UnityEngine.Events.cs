@@ -1,7 +1,6 @@
-// Stand-in for the Unity engine's events (UnityEngine.Events: UnityEventBase, UnityEvent, UnityEvent<T0>,
-// UnityAction), which can't be had here. Persistent listeners (set in the editor in the game; here by the
-// host with AddPersistentListener) name a target object and a method; Invoke calls them, then the listeners
-// added at run time.
+// Stand-in for the Unity engine's events (UnityEngine.Events: UnityEventBase, UnityEvent, UnityEvent<T0>), which
+// can't be had here. Persistent listeners (set in the editor in the game; here by the host with
+// AddPersistentListener) name a target object and a method; Invoke calls them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,9 +8,6 @@ using System.Reflection;
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
-
     public abstract partial class UnityEventBase
     {
         readonly List<(Object target, string method)> persistent = new List<(Object, string)>();
@@ -35,15 +31,11 @@ namespace UnityEngine.Events
 
     public partial class UnityEvent : UnityEventBase
     {
-        UnityAction calls;
-        public void AddListener(UnityAction call) => calls += call;
-        public void Invoke() { InvokePersistent(); calls?.Invoke(); }
+        public void Invoke() => InvokePersistent();
     }
 
     public partial class UnityEvent<T0> : UnityEventBase
     {
-        UnityAction<T0> calls;
-        public void AddListener(UnityAction<T0> call) => calls += call;
-        public void Invoke(T0 arg0) { InvokePersistent(arg0); calls?.Invoke(arg0); }
+        public void Invoke(T0 arg0) => InvokePersistent(arg0);
     }
 }

@@ -65,15 +65,13 @@ namespace UnityEngine
     {
         readonly Dictionary<string, float> floats = new Dictionary<string, float>();
         readonly HashSet<string> keywords = new HashSet<string>();
-        public Shader shader { get; set; }
+        readonly Shader shader;
         public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; }
         public Material(Material source) { shader = source.shader; name = source.name; floats = new Dictionary<string, float>(source.floats); keywords = new HashSet<string>(source.keywords); }
         public bool HasProperty(string property) => floats.ContainsKey(property);
         public void SetFloat(string property, float value) => floats[property] = value;
-        public float GetFloat(string property) => floats.TryGetValue(property, out var v) ? v : 0f;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed partial class MaterialPropertyBlock

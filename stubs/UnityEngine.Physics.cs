@@ -32,7 +32,6 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public partial class Collider : Component

@@ -42,8 +42,8 @@ namespace UnityEngine
             t?.SetPositionAndRotation(position, rotation);
             return clone;
         }
-        public static T[] FindObjectsOfType<T>() where T : Object => Engine.Live<T>().ToArray();
-        public static T FindObjectOfType<T>() where T : Object => Engine.Live<T>().FirstOrDefault();
+        public static T[] FindObjectsOfType<T>() where T : Object => Engine.Live<T>().Where(o => !(o is Component c) || c.gameObject.activeInHierarchy).ToArray();
+        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         internal Object CloneShallow() { var c = (Object)MemberwiseClone(); c.id = ++nextId; return c; }
     }
 
@@ -308,9 +308,9 @@ namespace UnityEngine
             if (o is GameObject go)
             {
                 foreach (var child in go.transform.children.ToList()) DestroyNow(child.gameObject);
-                foreach (var c in go.components.ToList().AsEnumerable().Reverse()) DestroyNow(c);
+                foreach (var c in go.components.ToList().AsEnumerable().Reverse()) if (!(c is Transform)) DestroyNow(c);
                 go.transform.parent?.children.Remove(go.transform);
-                go.destroyed = true; objects.Remove(go);
+                go.destroyed = go.transform.destroyed = true; objects.Remove(go);
                 return;
             }
             if (o is Transform t && !t.gameObject.destroyed) { DestroyNow(t.gameObject); return; }

@@ -31,6 +31,13 @@ namespace On
 
 namespace On.RoR2
 {
+    public static class AllPlayersTrigger
+    {
+        public delegate void orig_FixedUpdate(R.AllPlayersTrigger self);
+        public delegate void hook_FixedUpdate(orig_FixedUpdate orig, R.AllPlayersTrigger self);
+        internal static readonly HookChain<hook_FixedUpdate, orig_FixedUpdate> fixedUpdate = new();
+        public static event hook_FixedUpdate FixedUpdate { add => fixedUpdate.Add(value); remove => fixedUpdate.Remove(value); }
+    }
     public static class BossGroup
     {
         public delegate void orig_DropRewards(R.BossGroup self);
@@ -135,6 +142,20 @@ namespace On.RoR2
         public delegate int hook_GetItemCountPermanent_ItemIndex(orig_GetItemCountPermanent_ItemIndex orig, R.Inventory self, R.ItemIndex itemIndex);
         internal static readonly HookChain<hook_GetItemCountPermanent_ItemIndex, orig_GetItemCountPermanent_ItemIndex> getItemCountPermanent = new();
         public static event hook_GetItemCountPermanent_ItemIndex GetItemCountPermanent_ItemIndex { add => getItemCountPermanent.Add(value); remove => getItemCountPermanent.Remove(value); }
+    }
+    public static class MultiBodyTrigger
+    {
+        public delegate void orig_FixedUpdate(R.MultiBodyTrigger self);
+        public delegate void hook_FixedUpdate(orig_FixedUpdate orig, R.MultiBodyTrigger self);
+        internal static readonly HookChain<hook_FixedUpdate, orig_FixedUpdate> fixedUpdate = new();
+        public static event hook_FixedUpdate FixedUpdate { add => fixedUpdate.Add(value); remove => fixedUpdate.Remove(value); }
+    }
+    public static class OnTriggerEvent
+    {
+        public delegate void orig_OnTriggerEnter(R.OnTriggerEvent self, Collider collider);
+        public delegate void hook_OnTriggerEnter(orig_OnTriggerEnter orig, R.OnTriggerEvent self, Collider collider);
+        internal static readonly HookChain<hook_OnTriggerEnter, orig_OnTriggerEnter> onTriggerEnter = new();
+        public static event hook_OnTriggerEnter OnTriggerEnter { add => onTriggerEnter.Add(value); remove => onTriggerEnter.Remove(value); }
     }
     public static class OptionChestBehavior
     {

@@ -10,7 +10,10 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using RoR2.ContentManagement;
+using MonoMod.RuntimeDetour;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.Events;
 using UnityEngine.Networking;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
@@ -32,6 +35,8 @@ namespace RoR2
         public ItemTier tier { get => deprecatedTier; set => deprecatedTier = value; }
         public bool canRemove = true, hidden;
         public ItemTag[] tags = Array.Empty<ItemTag>();
+        public Sprite pickupIconSprite;
+        public AssetReferenceT<Sprite> pickupIconSpriteReference;
         public bool ContainsTag(ItemTag tag) => Array.IndexOf(tags, tag) >= 0;
     }
     public partial class BuffDef : ScriptableObject
@@ -411,7 +416,8 @@ namespace RoR2
             cycleStart = Time.fixedTime; isCycling = true;
         }
         void FixedUpdate() { if (isCycling && Time.fixedTime - cycleStart >= maxSpinDuration) EjectPickupServer(currentEntry); }
-        void EjectPickupServer(UniquePickup pickup) { isCycling = false; Drops.Drop(this, pickup); }
+        static readonly System.Reflection.MethodInfo eject = typeof(RouletteChestController).GetMethod(nameof(EjectPickupServer), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        void EjectPickupServer(UniquePickup pickup) => Hook.Invoke<Action<RouletteChestController, UniquePickup>>(eject, (self, p) => { self.isCycling = false; Drops.Drop(self, p); })(this, pickup);
     }
 
     /// <summary>A shop terminal: its item is rolled when it is made; a purchase drops it.</summary>
@@ -576,11 +582,12 @@ namespace RoR2
             var targets = new List<CharacterBody>(); GetSiphonTargets(targets);
             foreach (var master in targets.Select(b => b.master).Where(m => m)) { var take = Math.Min(master.money, goldDrainPerSecond); master.money -= take; goldSiphoned += take; }
         }
-        void GetSiphonTargets(List<CharacterBody> dest)
+        static readonly System.Reflection.MethodInfo siphonTargets = typeof(GoldSiphonNearbyBodyController).GetMethod(nameof(GetSiphonTargets), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        void GetSiphonTargets(List<CharacterBody> dest) => Hook.Invoke<Action<GoldSiphonNearbyBodyController, List<CharacterBody>>>(siphonTargets, (self, d) =>
         {
             foreach (var b in CharacterBody.readOnlyInstancesList)
-                if (b.healthComponent.alive && b.teamComponent.teamIndex == siphonTeamIndex && (b.corePosition - transform.position).sqrMagnitude <= radius * radius) dest.Add(b);
-        }
+                if (b.healthComponent.alive && b.teamComponent.teamIndex == self.siphonTeamIndex && (b.corePosition - self.transform.position).sqrMagnitude <= self.radius * self.radius) d.Add(b);
+        })(this, dest);
     }
 
     /// <summary>A scripted fight: BeginEncounter summons its masters here, once.</summary>
@@ -597,9 +604,91 @@ namespace RoR2
         }
     }
 
+    /// <summary>A zone that starts (onTriggerStart) once every living player's body is in it: the colliders that
+    /// stay in its volume are queued and counted each fixed step.</summary>
+    public partial class AllPlayersTrigger : MonoBehaviour
+    {
+        public UnityEvent onTriggerStart = new UnityEvent();
+        readonly Queue<Collider> collisionQueueServer = new Queue<Collider>();
+        bool triggerActiveServer;
+        /// <summary>The physics engine's message while a collider is in the volume.</summary>
+        public void OnTriggerStay(Collider other) { if (NetworkServer.active) collisionQueueServer.Enqueue(other); }
+        void FixedUpdate() => On.RoR2.AllPlayersTrigger.fixedUpdate.Run(self => self.Count())(this);
+        void Count()
+        {
+            if (!NetworkServer.active) return;
+            var inside = Triggers.Bodies(collisionQueueServer);
+            var players = Triggers.LivingPlayers();
+            bool all = players.Count > 0 && players.All(inside.Contains);
+            if (all && !triggerActiveServer) onTriggerStart.Invoke();
+            triggerActiveServer = all;
+        }
+    }
+
+    /// <summary>A zone that records the player bodies entering it: the first fires onFirstQualifyingBodyEnter, each
+    /// fires onAnyQualifyingBodyEnter, and once all living players have entered, onAllQualifyingBodiesEnter.</summary>
+    public partial class MultiBodyTrigger : MonoBehaviour
+    {
+        public UnityEvent onFirstQualifyingBodyEnter = new UnityEvent(), onAllQualifyingBodiesEnter = new UnityEvent();
+        public UnityEvent<CharacterBody> onAnyQualifyingBodyEnter = new UnityEvent<CharacterBody>();
+        readonly Queue<Collider> collisionsQueue = new Queue<Collider>();
+        readonly List<CharacterBody> encounteredBodies = new List<CharacterBody>();
+        bool allCandidatesPreviouslyTriggering;
+        /// <summary>The physics engine's message when a collider enters the volume.</summary>
+        public void OnTriggerEnter(Collider other) { if (NetworkServer.active) collisionsQueue.Enqueue(other); }
+        void FixedUpdate() => On.RoR2.MultiBodyTrigger.fixedUpdate.Run(self => self.Count())(this);
+        void Count()
+        {
+            if (!NetworkServer.active) return;
+            foreach (var body in Triggers.Bodies(collisionsQueue).Where(b => b.isPlayerControlled && !encounteredBodies.Contains(b)))
+            {
+                encounteredBodies.Add(body);
+                if (encounteredBodies.Count == 1) onFirstQualifyingBodyEnter.Invoke();
+                onAnyQualifyingBodyEnter.Invoke(body);
+            }
+            var players = Triggers.LivingPlayers();
+            bool all = players.Count > 0 && players.All(encounteredBodies.Contains);
+            if (all && !allCandidatesPreviouslyTriggering) onAllQualifyingBodiesEnter.Invoke();
+            allCandidatesPreviouslyTriggering = all;
+        }
+    }
+
+    static class Triggers
+    {
+        internal static HashSet<CharacterBody> Bodies(Queue<Collider> queue)
+        {
+            var bodies = new HashSet<CharacterBody>();
+            while (queue.Count > 0) { var c = queue.Dequeue(); var b = c ? c.GetComponentInParent<CharacterBody>() : null; if (b && b.healthComponent.alive) bodies.Add(b); }
+            return bodies;
+        }
+        internal static List<CharacterBody> LivingPlayers() => PlayerCharacterMasterController.instances.Select(p => p.master ? p.master.GetBody() : null).Where(b => b && b.healthComponent.alive).ToList();
+    }
+
+    /// <summary>A volume whose onTriggerEnter fires for each collider entering it.</summary>
+    public partial class OnTriggerEvent : MonoBehaviour
+    {
+        public UnityEvent<Collider> onTriggerEnter = new UnityEvent<Collider>();
+        /// <summary>The physics engine's message when a collider enters the volume.</summary>
+        public void OnTriggerEnter(Collider collider) => On.RoR2.OnTriggerEvent.onTriggerEnter.Run((self, c) => self.onTriggerEnter.Invoke(c))(this, collider);
+    }
+
+    /// <summary>The Prime Meridian's event trigger: the first player body entering starts the event, the scripted
+    /// combat encounter on its object.</summary>
+    public partial class MeridianEventTriggerInteraction : NetworkBehaviour
+    {
+        bool isTriggered;
+        void OnTriggerEnter(Collider other)
+        {
+            var body = other ? other.GetComponentInParent<CharacterBody>() : null;
+            if (isTriggered || !NetworkServer.active || !body || !body.isPlayerControlled) return;
+            isTriggered = true;
+            if (GetComponent<ScriptedCombatEncounter>() is ScriptedCombatEncounter encounter && encounter) encounter.BeginEncounter();
+        }
+    }
+
     public partial class SkillLocator : MonoBehaviour
     {
-        [Serializable] public partial struct PassiveSkill { public bool enabled; public string skillNameToken, skillDescriptionToken; }
+        [Serializable] public partial struct PassiveSkill { public bool enabled; public string skillNameToken, skillDescriptionToken; public Sprite icon; }
         public GenericSkill primary, secondary, utility, special;
         public PassiveSkill passiveSkill;
     }

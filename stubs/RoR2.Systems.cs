@@ -101,6 +101,7 @@ namespace RoR2.Skills
         public int baseMaxStock = 1, requiredStock = 1, stockToConsume = 1;
         public float baseRechargeInterval = 1f;
         public bool isCombatSkill = true;
+        public Sprite icon;
     }
     public partial class SkillFamily : ScriptableObject
     {

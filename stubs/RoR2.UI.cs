@@ -15,7 +15,9 @@ namespace RoR2.UI
         public LocalUser localUser { get; set; }
         public bool isCombinedEventSystem { get; set; }
         public int cursorOpenerCount { get; internal set; }
-        public bool isCursorVisible => cursorOpenerCount > 0;
+        static readonly System.Reflection.MethodInfo cursorVisible = typeof(MPEventSystem).GetProperty(nameof(isCursorVisible)).GetGetMethod();
+        public bool isCursorVisible => MonoMod.RuntimeDetour.Hook.Invoke<System.Func<MPEventSystem, bool>>(cursorVisible, self => self.cursorOpenerCount > 0)(this);
+        public static MPEventSystem FindByPlayer(Rewired.Player player) => list.FirstOrDefault(e => e.localUser != null && e.localUser.inputPlayer == player);
         void OnEnable() => list.Add(this);
         void OnDisable() => list.Remove(this);
         void LateUpdate() => On.RoR2.UI.MPEventSystem.lateUpdate.Run(self => { Cursor.visible = self.isCursorVisible; Cursor.lockState = self.isCursorVisible ? CursorLockMode.None : CursorLockMode.Locked; })(this);

@@ -4,6 +4,7 @@
 // zero dies (the death events fire, an Extra Life brings its master back), Heal adds health, stats follow the
 // base values and a few items. Methods the mod hooks run their On.* hook chain around their plain body.
 using System.Collections.Generic;
+using MonoMod.RuntimeDetour;
 using System.Collections.ObjectModel;
 using System.Linq;
 using UnityEngine;
@@ -128,6 +129,7 @@ namespace RoR2
         static readonly List<CharacterBody> instances = new List<CharacterBody>();
         public static ReadOnlyCollection<CharacterBody> readOnlyInstancesList => instances.AsReadOnly();
         public string baseNameToken = "", subtitleNameToken = "";
+        public Texture portraitIcon;
         public GameObject preferredPodPrefab;
         public bool hideCrosshair, isChampion;
         public BodyIndex bodyIndex = BodyIndex.None;
@@ -209,7 +211,14 @@ namespace RoR2
     public partial class CharacterNetworkTransform : MonoBehaviour { }
     public partial class InteractionDriver : MonoBehaviour { }
     public partial class ModelLocator : MonoBehaviour { public Transform modelTransform; }
-    public partial class CharacterModel : MonoBehaviour { }
+    /// <summary>A body's model: its renderers with their default materials.</summary>
+    public partial class CharacterModel : MonoBehaviour
+    {
+        [System.Serializable] public partial struct RendererInfo { public Renderer renderer; public Material defaultMaterial; }
+        public RendererInfo[] baseRendererInfos = new RendererInfo[0];
+    }
+    /// <summary>Turns a model's animator toward the aim, within its pitch and yaw ranges (degrees).</summary>
+    public partial class AimAnimator : MonoBehaviour { public float pitchRangeMin = -70f, pitchRangeMax = 70f, yawRangeMin = -90f, yawRangeMax = 90f; }
 
     /// <summary>A character's controller: its team, money, inventory and body; it outlives its bodies.</summary>
     [RequireComponent(typeof(Inventory))]
@@ -254,8 +263,9 @@ namespace RoR2
                 if (inventory.GetItemCountEffective(life) > 0) { inventory.RemoveItemPermanent(life.itemIndex, 1); Respawn(deathFootPosition, dead.transform.rotation, true); return; }
         }
         void FixedUpdate() => TryPageRegen();
+        static readonly System.Reflection.MethodInfo pageRegen = typeof(CharacterMaster).GetMethod(nameof(TryPageRegen), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
         /// <summary>The game's per-step page regeneration; the stand-in game has no pages, so nothing regenerates.</summary>
-        void TryPageRegen() { }
+        void TryPageRegen() => Hook.Invoke<System.Action<CharacterMaster>>(pageRegen, self => { })(this);
     }
 
     /// <summary>Summons a master from a prefab: on the summoner's team unless overridden, with its body spawned.</summary>
@@ -295,6 +305,7 @@ namespace RoR2
         public UserProfile userProfile { get; set; } = new UserProfile();
         public NetworkUser currentNetworkUser { get; internal set; }
         public RoR2.UI.MPEventSystem eventSystem { get; set; }
+        public Rewired.Player inputPlayer { get; set; } = new Rewired.Player();
         public CharacterBody cachedBody => currentNetworkUser ? currentNetworkUser.GetCurrentBody() : null;
         /// <summary>The open pause screen, if any.</summary>
         public RoR2.UI.PauseScreenController pauseScreenController => Object.FindObjectOfType<RoR2.UI.PauseScreenController>();
@@ -556,7 +567,7 @@ namespace RoR2
         public static string GetBestBodyName(GameObject bodyObject)
         {
             var body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
-            return body ? body.baseNameToken : "???";
+            return body ? Language.GetString(body.baseNameToken) : "???";
         }
     }
 

@@ -110,8 +110,6 @@ namespace RoR2
         internal static GameObject[] bodyPrefabs = Array.Empty<GameObject>();
         /// <summary>The index of a body prefab (or of an instance of one).</summary>
         public static BodyIndex FindBodyIndex(GameObject bodyObject) => bodyObject && bodyObject.GetComponent<CharacterBody>() is CharacterBody b && b ? b.bodyIndex : BodyIndex.None;
-        public static GameObject GetBodyPrefab(BodyIndex bodyIndex) => bodyIndex >= 0 && (int)bodyIndex < bodyPrefabs.Length ? bodyPrefabs[(int)bodyIndex] : null;
-        public static GameObject FindBodyPrefab(string bodyName) => bodyPrefabs.FirstOrDefault(p => p.name == bodyName);
     }
     public static partial class SurvivorCatalog
     {
@@ -292,7 +290,6 @@ namespace RoR2
     {
         public CharacterMaster currentParticipantMaster { get; private set; }
         public void SetParticipantMaster(CharacterMaster master) => currentParticipantMaster = master;
-        public void ClearParticipant() => currentParticipantMaster = null;
     }
 
     /// <summary>A choice of pickups: interacting opens the prompt for the interactor's master; SubmitChoice creates
@@ -563,7 +560,7 @@ namespace RoR2
         public float maxDistanceFilter = float.PositiveInfinity;
         public IEnumerable<HurtBox> GetResults() => On.RoR2.BullseyeSearch.getResults.Run(self => self.Candidates())(this);
         IEnumerable<HurtBox> Candidates() => Object.FindObjectsOfType<HurtBox>()
-            .Where(b => b.isActiveAndEnabled && b.isBullseye && b.healthComponent && b.healthComponent.alive && b.healthComponent.body != viewer && (!viewer || TeamManager.IsTeamEnemy(viewer.teamComponent.teamIndex, b.healthComponent.body.teamComponent.teamIndex)))
+            .Where(b => b.isActiveAndEnabled && b.healthComponent && b.healthComponent.alive && b.healthComponent.body != viewer && (!viewer || TeamManager.IsTeamEnemy(viewer.teamComponent.teamIndex, b.healthComponent.body.teamComponent.teamIndex)))
             .Select(b => (box: b, distance: (b.transform.position - searchOrigin).magnitude)).Where(x => x.distance <= maxDistanceFilter).OrderBy(x => x.distance).Select(x => x.box).ToList();
     }
 
@@ -698,7 +695,6 @@ namespace RoR2
     {
         [SerializeField] Skills.SkillFamily _skillFamily;
         public string skillName = "";
-        public Skills.SkillFamily skillFamily => _skillFamily;
         public Skills.SkillDef skillDef => _skillFamily && _skillFamily.variants.Length > 0 ? _skillFamily.variants[0].skillDef : null;
     }
 

@@ -41,22 +41,20 @@ namespace RoR2
         public GameObject attacker, inflictor;
         public float damage, procCoefficient = 1f;
         public bool crit, rejected;
-        public Vector3 position, force;
+        public Vector3 position;
         public DamageTypeCombo damageType;
-        public ProcChainMask procChainMask;
     }
 
     public partial class DamageReport
     {
         public readonly DamageInfo damageInfo;
         public readonly HealthComponent victim;
-        public readonly float damageDealt, combinedHealthBeforeDamage;
         public readonly GameObject attacker;
         public readonly CharacterBody attackerBody, victimBody;
         public readonly CharacterMaster attackerMaster, victimMaster;
-        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
+        public DamageReport(DamageInfo damageInfo, HealthComponent victim)
         {
-            this.damageInfo = damageInfo; this.victim = victim; this.damageDealt = damageDealt; this.combinedHealthBeforeDamage = combinedHealthBeforeDamage;
+            this.damageInfo = damageInfo; this.victim = victim;
             attacker = damageInfo.attacker; attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
             attackerMaster = attackerBody ? attackerBody.master : null;
             victimBody = victim ? victim.body : null; victimMaster = victimBody ? victimBody.master : null;
@@ -65,7 +63,6 @@ namespace RoR2
 
     public partial class HurtBox : MonoBehaviour
     {
-        public bool isBullseye = true;
         public HealthComponent healthComponent => GetComponentInParent<HealthComponent>();
     }
 
@@ -85,10 +82,10 @@ namespace RoR2
         void ApplyDamage(DamageInfo damageInfo)
         {
             if (!alive || godMode || damageInfo.rejected) return;
-            float before = combinedHealth, left = damageInfo.damage * (damageInfo.crit ? 2f : 1f), dealt = left;
-            float Take(ref float pool) { var t = Mathf.Min(pool, left); pool -= t; left -= t; return t; }
+            float left = damageInfo.damage * (damageInfo.crit ? 2f : 1f);
+            void Take(ref float pool) { var t = Mathf.Min(pool, left); pool -= t; left -= t; }
             Take(ref barrier); Take(ref shield); Take(ref health);
-            var report = new DamageReport(damageInfo, this, dealt, before);
+            var report = new DamageReport(damageInfo, this);
             var ai = report.victimMaster ? report.victimMaster.GetComponent<CharacterAI.BaseAI>() : null;
             if (ai) ai.OnBodyDamaged(report);
             if (health <= 0f) Die(report);
@@ -178,7 +175,6 @@ namespace RoR2
         public int GetBuffCount(BuffDef buffDef) => buffDef && buffs.TryGetValue(buffDef.buffIndex, out var n) ? n : 0;
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
         public void AddBuff(BuffDef buffDef) { if (buffDef && (buffDef.canStack || !HasBuff(buffDef))) { buffs[buffDef.buffIndex] = GetBuffCount(buffDef) + 1; RecalculateStats(); } }
-        public void RemoveBuff(BuffDef buffDef) { if (HasBuff(buffDef)) { buffs[buffDef.buffIndex]--; RecalculateStats(); } }
 
         public void RecalculateStats() => On.RoR2.CharacterBody.recalculateStats.Run(self => self.ComputeStats())(this);
         void ComputeStats()
@@ -234,7 +230,6 @@ namespace RoR2
         bool lostBodyToDeath;
         public Inventory inventory => GetComponent<Inventory>();
         public CharacterBody GetBody() => body ? body : null;
-        public GameObject GetBodyObject() => body ? body.gameObject : null;
 
         /// <summary>Instantiates the body prefab here as this master's body (a player's body under its client's
         /// authority), with full health.</summary>

@@ -6,7 +6,6 @@
 // NetworkServer.ConnectLoopbackClient adds a remote player's client.
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -18,7 +17,6 @@ namespace UnityEngine.Networking
         public NetworkInstanceId(uint value) { Value = value; }
         public uint Value { get; }
         public static NetworkInstanceId Invalid => new NetworkInstanceId(uint.MaxValue);
-        public bool IsEmpty() => Value == 0;
         public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.Value == b.Value;
         public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.Value != b.Value;
         public bool Equals(NetworkInstanceId other) => Value == other.Value;
@@ -52,7 +50,6 @@ namespace UnityEngine.Networking
         public void Write(string value) => w.Write(value ?? "");
         public void Write(Vector3 value) { w.Write(value.x); w.Write(value.y); w.Write(value.z); }
         public void Write(NetworkInstanceId value) => w.Write(value.Value);
-        public void Write(MessageBase message) => message.Serialize(this);
     }
 
     /// <summary>Reads back what a NetworkWriter wrote, in the same order.</summary>
@@ -88,7 +85,6 @@ namespace UnityEngine.Networking
         internal NetworkConnection peer;
         internal Dictionary<short, NetworkMessageDelegate> peerHandlers;
         public int connectionId { get; } = nextId++;
-        public bool isReady { get; set; } = true;
         public bool isConnected => peer != null;
         public virtual bool Send(short msgType, MessageBase msg)
         {
@@ -117,7 +113,6 @@ namespace UnityEngine.Networking
         public void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlers[msgType] = handler;
         public void UnregisterHandler(short msgType) => handlers.Remove(msgType);
         public bool Send(short msgType, MessageBase msg) => isConnected && connection.Send(msgType, msg);
-        public void Disconnect() => connection?.Disconnect();
     }
 
     public static partial class NetworkServer
@@ -127,7 +122,6 @@ namespace UnityEngine.Networking
         /// <summary>The server's end of the host's own local client, if a host runs.</summary>
         internal static NetworkConnection hostConnection;
         public static bool active { get; private set; }
-        public static ReadOnlyCollection<NetworkConnection> connections => connectionList.AsReadOnly();
         public static bool Listen(int serverPort) => active = true;
         public static void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlers[msgType] = handler;
         public static void UnregisterHandler(short msgType) => handlers.Remove(msgType);
@@ -168,7 +162,6 @@ namespace UnityEngine.Networking
         /// <summary>The server-side connection of the client that has authority over this object (null: the server).</summary>
         public NetworkConnection clientAuthorityOwner { get; internal set; }
         public NetworkConnection connectionToClient => clientAuthorityOwner;
-        public bool isServer => NetworkServer.active;
         public bool hasAuthority => clientAuthorityOwner == null ? NetworkServer.active : clientAuthorityOwner == NetworkServer.hostConnection;
         void Awake() => netId = new NetworkInstanceId(++nextId);
     }
@@ -178,7 +171,6 @@ namespace UnityEngine.Networking
     {
         NetworkIdentity identity => GetComponent<NetworkIdentity>();
         public NetworkInstanceId netId => identity.netId;
-        public bool isServer => identity.isServer;
         public bool hasAuthority => identity.hasAuthority;
         public NetworkConnection connectionToClient => identity.connectionToClient;
         public uint syncVarDirtyBits { get; private set; }
@@ -200,6 +192,5 @@ namespace UnityEngine.Networking
             NetworkServer.hostConnection = client.serverSideConnection;
             return client;
         }
-        public void StopHost() { NetworkServer.Shutdown(); client = null; }
     }
 }

@@ -9,6 +9,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using RoR2.ContentManagement;
 using MonoMod.RuntimeDetour;
 using UnityEngine;
@@ -413,7 +414,7 @@ namespace RoR2
             cycleStart = Time.fixedTime; isCycling = true;
         }
         void FixedUpdate() { if (isCycling && Time.fixedTime - cycleStart >= maxSpinDuration) EjectPickupServer(currentEntry); }
-        static readonly System.Reflection.MethodInfo eject = typeof(RouletteChestController).GetMethod(nameof(EjectPickupServer), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        static readonly MethodInfo eject = typeof(RouletteChestController).GetMethod(nameof(EjectPickupServer), BindingFlags.Instance | BindingFlags.NonPublic);
         void EjectPickupServer(UniquePickup pickup) => Hook.Invoke<Action<RouletteChestController, UniquePickup>>(eject, (self, p) => { self.isCycling = false; Drops.Drop(self, p); })(this, pickup);
     }
 
@@ -579,7 +580,7 @@ namespace RoR2
             var targets = new List<CharacterBody>(); GetSiphonTargets(targets);
             foreach (var master in targets.Select(b => b.master).Where(m => m)) { var take = Math.Min(master.money, goldDrainPerSecond); master.money -= take; goldSiphoned += take; }
         }
-        static readonly System.Reflection.MethodInfo siphonTargets = typeof(GoldSiphonNearbyBodyController).GetMethod(nameof(GetSiphonTargets), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        static readonly MethodInfo siphonTargets = typeof(GoldSiphonNearbyBodyController).GetMethod(nameof(GetSiphonTargets), BindingFlags.Instance | BindingFlags.NonPublic);
         void GetSiphonTargets(List<CharacterBody> dest) => Hook.Invoke<Action<GoldSiphonNearbyBodyController, List<CharacterBody>>>(siphonTargets, (self, d) =>
         {
             foreach (var b in CharacterBody.readOnlyInstancesList)

@@ -6,6 +6,7 @@
 using System.Collections.Generic;
 using MonoMod.RuntimeDetour;
 using System.Collections.ObjectModel;
+using System.Reflection;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -258,7 +259,7 @@ namespace RoR2
                 if (inventory.GetItemCountEffective(life) > 0) { inventory.RemoveItemPermanent(life.itemIndex, 1); Respawn(deathFootPosition, dead.transform.rotation, true); return; }
         }
         void FixedUpdate() => TryPageRegen();
-        static readonly System.Reflection.MethodInfo pageRegen = typeof(CharacterMaster).GetMethod(nameof(TryPageRegen), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        static readonly MethodInfo pageRegen = typeof(CharacterMaster).GetMethod(nameof(TryPageRegen), BindingFlags.Instance | BindingFlags.NonPublic);
         /// <summary>The game's per-step page regeneration; the stand-in game has no pages, so nothing regenerates.</summary>
         void TryPageRegen() => Hook.Invoke<System.Action<CharacterMaster>>(pageRegen, self => { })(this);
     }
@@ -292,7 +293,7 @@ namespace RoR2
         void OnDisable() => list.Remove(this);
     }
 
-    public partial class UserProfile { public string fileName = "", name = ""; }
+    public partial class UserProfile { public string fileName = ""; }
 
     /// <summary>A player at this machine (the host's own player).</summary>
     public partial class LocalUser

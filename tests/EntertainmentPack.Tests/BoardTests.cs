@@ -55,10 +55,8 @@ public class BoardTests
     [Fact]
     public void Tetris()
     {
-        const int seed = 11;
-        (BlockBoard B, FallingBlock F) Make() => (new BlockBoard(seed), new FallingBlock());
         // ArcadeActor's tiles: 0/1 shift, 2/3 rotate, 4 soft drop, 5 hard drop.
-        int Tile((BlockBoard B, FallingBlock F) g, int tile)
+        static int Tile((BlockBoard B, FallingBlock F) g, int tile)
         {
             switch (tile)
             {
@@ -69,18 +67,30 @@ public class BoardTests
             return 0;
         }
         int[] codes = { 0, 1, 2, 3, 5 };
-        var ends = Play(Make, (g, i) => Tile(g, codes[i]), codes.Length, 12, g => (g.F.Column, g.F.Rotation));
-        Assert.True(Wins(ends) > 0 && Losses(ends) > 0);
-        Assert.All(ends, e => Assert.Equal(5, codes[e.Path[^1]]));
-        // Gravity and soft drops land the unmoved piece where a hard drop does, with the same result.
-        int dropped = Tile(Make(), 5);
-        var fall = Make(); int ticks = 0, fell = 0;
-        Assert.Equal(0, fall.F.Step(fall.B, 1.2f, false, 1f) + fall.F.Row);
-        while (fell == 0 && ticks++ < 400) fell = fall.F.Step(fall.B, 0.02f, false, 1f);
-        var soft = Make(); int softened = 0;
-        for (int i = 0; softened == 0 && i < 30; i++) softened = Tile(soft, 4);
-        Assert.Equal((dropped, dropped, fall.F.Row), (fell, softened, soft.F.Row));
-        Assert.True(fall.F.Row > 10 && ticks * 0.02f + 1.2f < 7f);
+        // Seeds 0-9 deal all seven shapes.
+        for (int seed = 0; seed < 10; seed++)
+        {
+            (BlockBoard B, FallingBlock F) Make() => (new BlockBoard(seed), new FallingBlock());
+            (BlockBoard B, FallingBlock F) Replay(IEnumerable<int> tiles) { var g = Make(); foreach (var t in tiles) Tile(g, t); return g; }
+            var ends = Play(Make, (g, i) => Tile(g, codes[i]), codes.Length, 12, g => (g.F.Column, g.F.Rotation));
+            Assert.True(Wins(ends) > 0 && Losses(ends) > 0);
+            // Soft drops land every placement on the row and result of its hard drop.
+            foreach (var (path, result) in ends)
+            {
+                var moves = path.SkipLast(1).Select(i => codes[i]).ToArray();
+                var hard = Replay(moves); Tile(hard, 5);
+                var soft = Replay(moves); int softened = 0;
+                for (int i = 0; softened == 0 && i < 30; i++) softened = Tile(soft, 4);
+                Assert.Equal((result, hard.F.Row), (softened, soft.F.Row));
+            }
+            // Gravity waits 1.2 s, then lands the unmoved piece as a hard drop does, within the 7 s game.
+            var drop = Make(); int dropped = Tile(drop, 5);
+            var fall = Make(); int ticks = 0, fell = fall.F.Step(fall.B, 1.2f, false, 1f) + fall.F.Row;
+            Assert.Equal(0, fell);
+            while (fell == 0 && ticks++ < 400) fell = fall.F.Step(fall.B, 0.02f, false, 1f);
+            Assert.Equal((dropped, drop.F.Row), (fell, fall.F.Row));
+            Assert.True(ticks * 0.02f + 1.2f < 7f);
+        }
     }
 
     [Fact]
@@ -143,6 +153,7 @@ public class BoardTests
             object State(RodentBoard b) => (b.X, b.Y, b.BoxX, b.BoxY);
             var reached = new List<int[]>();
             var ends = Play(() => new RodentBoard(seed), (b, d) => b.Move(d), 5, 10, State, reached);
+            Assert.All(reached, p => { var b = Replay(p); Assert.True(b.BoxX is >= 0 and < 6 && b.BoxY is >= 0 and < 5); });
             // Some push trap the cat within ten moves; no move ever loses by itself.
             Assert.True(Wins(ends) > 0); Assert.Equal(0, Losses(ends));
             // A box pushed onto the edge never leaves it, so the game can only run out of time.
@@ -171,7 +182,11 @@ public class BoardTests
             var won = new ChipsBoard(seed); foreach (var d in ends[0].Path) won.Move(d);
             Assert.True(won.HasKey && won.DoorOpen);
             // Without the key the door stays shut: no route wins, and the clock decides the loss.
-            Assert.Empty(Play(() => new ChipsBoard(seed), (b, d) => b.Move(d), 4, 40, b => b.HasKey ? null : (b.X, b.Y)));
+            // The key is picked up on a single cell, wherever the route comes from.
+            var pickups = new HashSet<(int, int)>();
+            object Keyless(ChipsBoard b) { if (!b.HasKey) return (b.X, b.Y); pickups.Add((b.X, b.Y)); return null; }
+            Assert.Empty(Play(() => new ChipsBoard(seed), (b, d) => b.Move(d), 4, 40, Keyless));
+            Assert.Single(pickups);
         }
     }
 
@@ -202,14 +217,15 @@ public class BoardTests
     [Fact]
     public void Pinball()
     {
-        // Flippers are pressed once at each 20 ms tick of the 9 s game while Step runs the ball.
+        // A flipper is pressed once, at the given 20 ms tick of the 9 s game, while Step runs the
+        // ball; the result is signed by the outcome and sized by the tick that decided it.
         int Run(int seed, int mask, int press, float speed)
         {
             var p = new PinballBoard(seed);
             for (int tick = 1; tick <= 450; tick++)
             {
-                if (tick == press && p.Flippers(mask) is var f && f != 0) return f;
-                if (p.Step(0.02f, speed) is var r && r != 0) return r;
+                if (tick == press && p.Flippers(mask) != 0) return tick;
+                if (p.Step(0.02f, speed) is var r && r != 0) return r * tick;
             }
             return 0;
         }
@@ -217,18 +233,15 @@ public class BoardTests
         for (int seed = 0; seed < 6; seed++)
         {
             float speed = seed % 2 == 0 ? 1f : 2f, contact = 1.2f + 3.1f / speed;
-            Assert.Equal(-1, Run(seed, 1, 0, speed));
-            foreach (int mask in new[] { 1, 2 })
-            {
-                var hits = Enumerable.Range(1, 450).Where(t => Run(seed, mask, t, speed) > 0).ToList();
-                Assert.All(Enumerable.Range(1, 450).Except(hits), t => Assert.Equal(-1, Run(seed, mask, t, speed)));
-                if (hits.Count == 0) continue;
-                needed.Add(mask);
-                // One flipper wins, only within 0.3 s either side of contact.
-                Assert.Equal(hits.Count - 1, hits[^1] - hits[0]);
-                Assert.InRange((hits[0] - 1) * 0.02f - contact, -0.33f, -0.27f);
-                Assert.InRange((hits[^1] - 1) * 0.02f - contact, 0.27f, 0.33f);
-            }
+            // Unanswered, the ball drains 0.3 s after contact.
+            Assert.InRange(-Run(seed, 1, 0, speed) * 0.02f - contact, 0.28f, 0.34f);
+            var wins = new[] { 1, 2 }.Select(mask => (mask, hits: Enumerable.Range(1, 450).Where(t => Run(seed, mask, t, speed) > 0).ToList())).Where(m => m.hits.Count > 0).ToList();
+            // One flipper wins, pressed within 0.3 s either side of contact; other presses drain.
+            var (win, hits) = Assert.Single(wins); needed.Add(win);
+            Assert.Equal(hits.Count - 1, hits[^1] - hits[0]);
+            Assert.InRange((hits[0] - 1) * 0.02f - contact, -0.33f, -0.27f);
+            Assert.InRange((hits[^1] - 1) * 0.02f - contact, 0.27f, 0.33f);
+            Assert.All(Enumerable.Range(1, 450).Except(hits), t => Assert.True(Run(seed, win, t, speed) < 0));
         }
         Assert.Equal(new[] { 1, 2 }, needed.OrderBy(m => m));
     }

@@ -143,7 +143,7 @@ static class WorldInteraction
     internal static MonoBehaviour Aimed(ArcadeActor actor, Ray ray)
     {
         MonoBehaviour best = null; float bestDistance = Reach;
-        foreach (RaycastHit hit in Physics.SphereCastAll(ray, 0.5f, Reach))
+        foreach (RaycastHit hit in Physics.SphereCastAll(ray, 0.5f, Reach, -1, QueryTriggerInteraction.Ignore))
         {
             if (!hit.collider || hit.distance >= bestDistance) continue;
             MonoBehaviour o = hit.collider.GetComponentInParent<IInteractable>() as MonoBehaviour;

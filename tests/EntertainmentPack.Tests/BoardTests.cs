@@ -67,8 +67,8 @@ public class BoardTests
             return 0;
         }
         int[] codes = { 0, 1, 2, 3, 5 };
-        // Seeds 0-9 deal all seven shapes.
-        for (int seed = 0; seed < 10; seed++)
+        // Seeds 0-17 deal all seven shapes.
+        for (int seed = 0; seed < 18; seed++)
         {
             (BlockBoard B, FallingBlock F) Make() => (new BlockBoard(seed), new FallingBlock());
             (BlockBoard B, FallingBlock F) Replay(IEnumerable<int> tiles) { var g = Make(); foreach (var t in tiles) Tile(g, t); return g; }
@@ -85,8 +85,8 @@ public class BoardTests
             }
             // Gravity waits 1.2 s, then lands the unmoved piece as a hard drop does, within the 7 s game.
             var drop = Make(); int dropped = Tile(drop, 5);
-            var fall = Make(); int ticks = 0, fell = fall.F.Step(fall.B, 1.2f, false, 1f) + fall.F.Row;
-            Assert.Equal(0, fell);
+            var fall = Make(); int ticks = 0, fell = 0;
+            Assert.Equal((0, 0), (fall.F.Step(fall.B, 1.2f, false, 1f), fall.F.Row));
             while (fell == 0 && ticks++ < 400) fell = fall.F.Step(fall.B, 0.02f, false, 1f);
             Assert.Equal((dropped, drop.F.Row), (fell, fall.F.Row));
             Assert.True(ticks * 0.02f + 1.2f < 7f);

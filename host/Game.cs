@@ -32,6 +32,8 @@ public sealed class Game
     internal Plugin Plugin;
     internal ArcadeActor Actor => Master && Master.GetBody() ? Master.GetBody().GetComponent<ArcadeActor>() : null;
 
+    [System.Runtime.InteropServices.DllImport("libc.so.6")] static extern int setenv(string name, string value, int overwrite);
+
     public Game(string data, TextWriter output)
     {
         this.output = output;
@@ -39,8 +41,8 @@ public sealed class Game
         Application.persistentDataPath = data;
         BepInEx.Paths.ConfigPath = Path.Combine(data, "BepInEx", "config");
         Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
-        Environment.SetEnvironmentVariable("WINMM_OUT_DIR", Path.Combine(data, "sounds"));
-        Directory.CreateDirectory(Path.Combine(data, "sounds"));
+        // The audio device's stand-in (native) reads its folder from the process environment.
+        Directory.CreateDirectory(Path.Combine(data, "sounds")); setenv("WINMM_OUT_DIR", Path.Combine(data, "sounds"), 1);
     }
 
     GameObject Prefab(string name)

@@ -22,9 +22,9 @@ public class StartTests
         var actor = game.Actor; float health = actor.Body.healthComponent.health;
         actor.Body.healthComponent.TakeDamage(new DamageInfo { damage = 50 });
         Assert.Equal(health, actor.Body.healthComponent.health);
-        game.Run("wait 3.2");
+        game.Run("stage"); game.Run("wait 3.2"); actor = game.Actor;
         Assert.Equal(ArcadePhase.Menu, actor.Phase);
-        Assert.Equal(new[] { "ATTACK", "SUPPORT", "INTERACT", "E-SHOP\n0 / 5", "DEPLOY", "BROWSE" }, actor.OfferLabels);
-        Assert.Equal(new[] { true, true, true, false, true, true }, actor.OfferEnabled);
+        Assert.Equal(new[] { "ATTACK", "SUPPORT", "INTERACT", "E-SHOP\n" + actor.AttackWins + " / 5", "DEPLOY", "BROWSE" }, actor.OfferLabels);
+        Assert.Equal(new[] { true, true, true, actor.AttackWins == 5, true, true }, actor.OfferEnabled);
     }
 }

@@ -133,7 +133,7 @@ static class WorldInteraction
         MonoBehaviour best = null; float bestDistance = WalkerReach;
         foreach (MonoBehaviour o in Interactables())
         {
-            Vector3 offset = o.transform.position - ray.origin;
+            Vector3 offset = o.transform.position - actor.transform.position;
             if (offset.magnitude < bestDistance && Vector3.Dot(offset, ray.direction) >= 0f) { best = o; bestDistance = offset.magnitude; }
         }
         return best;

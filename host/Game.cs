@@ -30,6 +30,7 @@ public sealed class Game
     internal NetworkClient AllyClient;
     internal CameraRigController Rig;
     internal Plugin Plugin;
+    [System.Runtime.InteropServices.DllImport("libc.so.6")] static extern int setenv(string name, string value, int overwrite);
     internal ArcadeActor Actor => Master && Master.GetBody() ? Master.GetBody().GetComponent<ArcadeActor>() : null;
 
     public Game(string data, TextWriter output)
@@ -39,7 +40,8 @@ public sealed class Game
         Application.persistentDataPath = data;
         BepInEx.Paths.ConfigPath = Path.Combine(data, "BepInEx", "config");
         Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
-        Environment.SetEnvironmentVariable("WINMM_OUT_DIR", Path.Combine(data, "sounds"));
+        // The audio stand-in (C) reads libc's environment, which Environment.SetEnvironmentVariable leaves alone on Linux.
+        Environment.SetEnvironmentVariable("WINMM_OUT_DIR", Path.Combine(data, "sounds")); setenv("WINMM_OUT_DIR", Path.Combine(data, "sounds"), 1);
         Directory.CreateDirectory(Path.Combine(data, "sounds"));
     }
 

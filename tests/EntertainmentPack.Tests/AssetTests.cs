@@ -52,6 +52,8 @@ public class AssetTests
         int visible = Enumerable.Range(0, pixels.Length / 4).Count(i => pixels[i * 4 + 3] > 0);
         Assert.True(visible >= 100, visible + " visible pixels");
         var log = new StringWriter(); var console = Console.Out; Console.SetOut(log);
+        // The portrait is made (and logged) once; a game that showed Clippy already made it.
+        ClippyPortrait.Dispose();
         try { ClippyPortrait.Draw(new Rect(0, 0, 128, 128)); } finally { Console.SetOut(console); }
         var portrait = (Texture2D)typeof(ClippyPortrait).GetField("portrait", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         Assert.True(portrait, log.ToString());

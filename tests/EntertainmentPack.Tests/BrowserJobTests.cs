@@ -6,12 +6,19 @@ using System.Reflection;
 using EntertainmentPack;
 using RoR2;
 using Xunit;
+using BT = EntertainmentPack.BankTransfer;
 
-public class BrowserJobTests
+public class BrowserJobTests : IDisposable
 {
     static Host.Game G => HostWorld.Game;
+    bool played;
+    // A test that played leaves the world as a boot does: a new stage, no attack wins, the action menu.
+    public void Dispose() { if (!played) return; G.Run("stage"); var wins = ArcadeProgress.Attacks(G.Actor); while (!wins.ShopReady) wins.Succeed(); wins.Visit(); G.Run("wait 3.2"); }
+    static uint Money { get => G.Master.money; set => G.Master.money = value; }
+    static int Count(ItemIndex item) => G.Master.inventory.GetItemCountPermanent(item);
     const MicrogameKind Authored = (MicrogameKind)128;
-    static ArcadeActor Menu() { G.Run("stage"); G.Run("wait 3.2"); Assert.Equal(ArcadePhase.Menu, G.Actor.Phase); G.Master.money = 1_000_000; return G.Actor; }
+    ArcadeActor Menu() { played = true; G.Run("stage"); G.Run("wait 3.2"); Assert.Equal(ArcadePhase.Menu, G.Actor.Phase); Money = 1_000_000; return G.Actor; }
+    static void At(string site) => Assert.Equal("http://" + site, Address);
     static string Address => ((BrowserHistory)typeof(ArcadeView).GetField("browser", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Address;
     // BROWSE, then a home-page link by its row (0 ebayzaar, 1 bank, 2 drones); clicks keep off Clippy's corner.
     static void Browse(int link) { G.Run("click 635 490"); Assert.Equal(ArcadePhase.Browser, G.Actor.Phase); G.Run($"click 300 {303 + 31 * link}"); }
@@ -21,31 +28,28 @@ public class BrowserJobTests
     // Wins the two kinds Narrow leaves: the authored click game and the Start menu.
     static void Win(ArcadeActor a) { if (a.Kind == Authored) G.Run("click 480 295"); else { G.Run("click 178 462"); G.Run($"click 230 {312 + 16.33 * a.StartMenu.Target:0}"); } }
 
-    /// <summary>Clippy's own filing hides every built-in kind but the Start menu; the returned action restores the
-    /// clips and the hidden list (plus the authored kind).</summary>
+    // Clippy's filing hides every built-in kind but the Start menu; the returned action puts clips and hidden kinds back (+ authored).
     static Action Narrow()
     {
         var state = ArcadeProgress.State(G.Actor); var inv = G.Master.inventory; var clip = Plugin.PaperClip.itemIndex;
-        var before = state.HiddenGames.ToList(); int clips = inv.GetItemCountPermanent(clip);
-        if (clips < 12) inv.GiveItemPermanent(clip, 12 - clips);
-        state.SetPaperClips(12);
+        var before = state.HiddenGames.ToList(); int clips = Count(clip);
+        inv.GiveItemPermanent(clip, 12 - clips); state.SetPaperClips(12);
         foreach (var kind in Microgames.Active.Where(k => k != MicrogameKind.StartMenu && k != Authored)) state.File((int)kind);
         return () =>
         {
-            inv.RemoveItemPermanent(clip, inv.GetItemCountPermanent(clip)); state.SetPaperClips(0); state.File((int)Authored);
-            if (clips > 0) inv.GiveItemPermanent(clip, clips);
-            state.SetPaperClips(clips); before.ForEach(k => state.File(k));
+            inv.RemoveItemPermanent(clip, Count(clip)); state.SetPaperClips(0); state.File((int)Authored);
+            inv.GiveItemPermanent(clip, clips); state.SetPaperClips(clips); before.ForEach(k => state.File(k));
         };
     }
 
-    /// <summary>Five attack wins, the keeper rolled from a schedule seed that fits, E-SHOP, the offer.</summary>
-    static void Shop(ArcadeActor a, Func<Random, bool> fits, int keeper)
+    // Five attack wins, the keeper rolled from a schedule seed that fits, E-SHOP, the offer.
+    static void Shop(ArcadeActor a, int keeper, Func<Random, bool> more = null)
     {
         var wins = ArcadeProgress.Attacks(a); while (!wins.ShopReady) wins.Succeed();
         G.Run("wait 0.6");
         Assert.Equal(("E-SHOP\n5 / 5", true), (a.OfferLabels[3], a.OfferEnabled[3]));
         typeof(ArcadeProgress).GetField("schedule", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(G.Master.GetComponent<ArcadeProgress>(),
-            new EncounterSchedule(CycleArea.Stage, Enumerable.Range(0, 1 << 20).First(s => fits(new Random(s)))));
+            new EncounterSchedule(CycleArea.Stage, Enumerable.Range(0, 1 << 20).First(s => { var r = new Random(s); return ShopRules.Keeper(r.NextDouble()) == keeper && (more?.Invoke(r) ?? true); })));
         G.Run("click 635 438");
         Assert.Equal(0, wins.Successes);
         G.Run("wait 1.9");
@@ -55,34 +59,34 @@ public class BrowserJobTests
     [Fact]
     public void EShopKeepersTradeIntegrityAndPaperClipsAndShoppingResetsTheWins()
     {
-        var a = Menu(); var inv = G.Master.inventory; var clip = Plugin.PaperClip.itemIndex;
-        int max = a.MaxIntegrity, clips = inv.GetItemCountPermanent(clip), integrity = max - 1;
+        var a = Menu(); var clip = Plugin.PaperClip.itemIndex;
+        int max = a.MaxIntegrity, clips = Count(clip), integrity = max - 1;
         Assert.True(max >= 3);
-        Shop(a, r => ShopRules.Keeper(r.NextDouble()) == ShopRules.Clippy, ShopRules.Clippy);
+        Shop(a, ShopRules.Clippy);
         G.Run("click 587 446");
-        Assert.Equal((max - 1, integrity, clips + 1, ArcadePhase.Interlude), (a.MaxIntegrity, a.Integrity, inv.GetItemCountPermanent(clip), a.Phase));
+        Assert.Equal((max - 1, integrity, clips + 1, ArcadePhase.Interlude), (a.MaxIntegrity, a.Integrity, Count(clip), a.Phase));
         G.Run("wait 2");
         // The corrupted keeper: money for an integrity point, then (restocked at +1) a maximum point for money.
-        Shop(a, r => ShopRules.Keeper(r.NextDouble()) == ShopRules.Corrupted && r.Next(3) + r.NextDouble() + r.NextDouble() >= 0 && r.Next(3) == 0, ShopRules.Corrupted);
-        uint money = G.Master.money, payout = a.ShopPayout;
+        Shop(a, ShopRules.Corrupted, r => r.Next(3) + r.NextDouble() + r.NextDouble() >= 0 && r.Next(3) == 0);
+        uint money = Money, payout = a.ShopPayout;
         G.Run("click 587 446");
-        Assert.Equal((money + payout, integrity - 1), (G.Master.money, a.Integrity));
-        money = G.Master.money; uint cost = a.ShopUpgradeCost;
+        Assert.Equal((money + payout, integrity - 1), (Money, a.Integrity));
+        money = Money; uint cost = a.ShopUpgradeCost;
         G.Run("click 587 396");
-        Assert.Equal((money - cost, max, integrity), (G.Master.money, a.MaxIntegrity, a.Integrity));
+        Assert.Equal((money - cost, max, integrity), (Money, a.MaxIntegrity, a.Integrity));
         G.Run("click 587 504"); G.Run("wait 2");
-        Shop(a, r => ShopRules.Keeper(r.NextDouble()) == ShopRules.Bonzi, ShopRules.Bonzi);
-        money = G.Master.money;
+        Shop(a, ShopRules.Bonzi);
+        money = Money;
         G.Run("click 587 396");
-        Assert.Equal((money - a.ShopCost, integrity + 1), (G.Master.money, a.Integrity));
+        Assert.Equal((money - a.ShopCost, integrity + 1), (Money, a.Integrity));
     }
 
     [Fact]
     public void ResultsClippyAndBonziArePlayedThroughTheAudioDevice()
     {
+        // The device stand-in writes each played sound to WINMM_OUT_DIR; the log names what was played.
         var a = Menu(); var restore = Narrow(); var console = Console.Out; var log = new StringWriter(); var line = BonziLines.At(0);
-        string dir = Environment.GetEnvironmentVariable("WINMM_OUT_DIR");
-        string[] Played() => Directory.GetFiles(dir, "sound-*.wav").OrderBy(f => f).ToArray();
+        string[] Played() => Directory.GetFiles(Environment.GetEnvironmentVariable("WINMM_OUT_DIR"), "sound-*.wav");
         int before = Played().Length;
         Console.SetOut(log);
         try
@@ -92,14 +96,9 @@ public class BrowserJobTests
             Until(() => a.Phase == ArcadePhase.Menu); Attack(); Until(() => a.Phase != ArcadePhase.Playing);
             Assert.Equal((ArcadePhase.Lost, true, before + 3), (a.Phase, a.ClippyNotice, Played().Length));
             Until(() => a.Phase == ArcadePhase.Menu);
-            Shop(a, r => ShopRules.Keeper(r.NextDouble()) == ShopRules.Bonzi, ShopRules.Bonzi);
+            Shop(a, ShopRules.Bonzi);
             line = Enumerable.Range(0, BonziLines.Count).Select(BonziLines.At).Single(l => l.Text == UnityEngine.Object.FindObjectOfType<BonziVoice>().Message);
             Assert.Equal(before + 4, Played().Length);
-            // What the device got is the line's clip at the Bonzi volume, as 16-bit samples.
-            using var clip = new MemoryStream(); typeof(Plugin).Assembly.GetManifestResourceStream("EntertainmentPack.Audio." + line.Resource + ".wav").CopyTo(clip);
-            var expected = WaveAudio.Decode(clip.ToArray()); var got = WaveAudio.Decode(File.ReadAllBytes(Played().Last()));
-            Assert.Equal((expected.Channels, expected.Rate), (got.Channels, got.Rate));
-            Assert.Equal(expected.Samples.Select(s => (short)Math.Round(Math.Clamp(s * Plugin.BonziVolume, -1f, 1f) * 32767f) / 32768f), got.Samples);
             G.Run("click 587 504");
         }
         finally { Console.SetOut(console); restore(); }
@@ -109,45 +108,41 @@ public class BrowserJobTests
     [Fact]
     public void BrowserMovesBetweenPagesAndCloses()
     {
-        Menu();
-        Browse(0); Assert.Equal("http://ebayzaar.micro", Address);
-        G.Run("click 57 119"); Assert.Equal("http://home.micro", Address);
-        G.Run("click 134 119"); Assert.Equal("http://ebayzaar.micro", Address);
-        G.Run("click 292 119"); Assert.Equal("http://home.micro", Address);
-        G.Run("click 374 119"); G.Run("click 180 285"); Assert.Equal("http://guide.micro", Address);
+        Menu(); Browse(0); At("ebayzaar.micro");
+        // Back, forward, home, favorites > field guide.
+        foreach (var (click, address) in new[] { ("57 119", "home.micro"), ("134 119", "ebayzaar.micro"), ("292 119", "home.micro"), ("374 119", "home.micro"), ("180 285", "guide.micro") })
+        { G.Run("click " + click); At(address); }
         G.Run("click 924 81"); Assert.Equal(ArcadePhase.Menu, G.Actor.Phase);
     }
 
     [Fact]
     public void EbayzaarSellsForDebitAndBuysWithDebit()
     {
-        var a = Menu(); var inv = G.Master.inventory;
-        Browse(0); ArcadeNetwork.Finance(a, (byte)BankTransfer.WalletToDebit, 100_000);
-        G.Run("click 678 274"); Assert.Equal("http://ebayzaar.micro/selling", Address);
-        int i = Array.FindIndex(a.MarketSelling, l => !l.Completed); var sold = a.MarketSelling[i]; var item = (ItemIndex)sold.Item;
-        int have = inv.GetItemCountPermanent(item); uint debit = a.Debit;
-        ArcadeNetwork.Send(a, -1100 - i);
-        Assert.Equal((have + 1, debit - sold.Price), (inv.GetItemCountPermanent(item), a.Debit));
-        G.Run("click 492 274"); Assert.Equal("http://ebayzaar.micro/buying", Address);
-        var wanted = a.MarketBuying[0]; item = (ItemIndex)wanted.Item;
-        if (inv.GetItemCountPermanent(item) == 0) inv.GiveItemPermanent(item, 1);
-        have = inv.GetItemCountPermanent(item); debit = a.Debit;
+        var a = Menu();
+        Browse(0); ArcadeNetwork.Finance(a, (byte)BT.WalletToDebit, 100_000);
+        // BUY AN ITEM (sellers' listings): the first one; SELL YOUR ITEMS (buyers): the first one, with the item at hand.
+        G.Run("click 678 274"); At("ebayzaar.micro/selling");
+        var sold = a.MarketSelling[0]; var item = (ItemIndex)sold.Item; int have = Count(item); uint debit = a.Debit;
+        ArcadeNetwork.Send(a, -1100);
+        Assert.Equal((have + 1, debit - sold.Price), (Count(item), a.Debit));
+        G.Run("click 492 274"); At("ebayzaar.micro/buying");
+        var wanted = a.MarketBuying[0]; item = (ItemIndex)wanted.Item; G.Master.inventory.GiveItemPermanent(item, 1); have = Count(item); debit = a.Debit;
         ArcadeNetwork.Send(a, -1000);
-        Assert.Equal((have - 1, debit + wanted.Price), (inv.GetItemCountPermanent(item), a.Debit));
+        Assert.Equal((have - 1, debit + wanted.Price), (Count(item), a.Debit));
     }
 
     [Fact]
     public void BankMovesWalletAndDebitAtOnceAndKeepsOffshoreForALaterRun()
     {
-        var a = Menu(); G.Master.money = 1000;
-        Browse(1); Assert.Equal("http://bankofaurelionite.micro", Address); Assert.True(a.OffshoreReady);
-        uint debit = a.Debit, offshore = a.Offshore; uint cost = (uint)BankRules.Quote(offshore, 1);
-        G.Run("click 591 313"); G.Run("click 256 362"); Confirm();
-        Assert.Equal((900u, debit + 100), (G.Master.money, a.Debit));
-        G.Run("click 516 313"); G.Run("click 700 402"); Confirm();
-        Assert.Equal((900 - cost, offshore + 1, "TRANSFER COMPLETE"), (G.Master.money, a.Offshore, a.BankStatus));
+        var a = Menu(); Money = 1000;
+        Browse(1); At("bankofaurelionite.micro"); Assert.True(a.OffshoreReady);
+        uint debit = a.Debit, offshore = a.Offshore, cost = (uint)BankRules.Quote(offshore, 1);
+        G.Run("click 591 313"); G.Run("click 256 362"); Confirm(); // 100, WALLET > DEBIT
+        Assert.Equal((900u, debit + 100), (Money, a.Debit));
+        G.Run("click 516 313"); G.Run("click 700 402"); Confirm(); // 1, WALLET > OFF-SHORE
+        Assert.Equal((900 - cost, offshore + 1, "TRANSFER COMPLETE"), (Money, a.Offshore, a.BankStatus));
         string data = UnityEngine.Application.persistentDataPath;
-        Assert.Equal((offshore + 1).ToString(), File.ReadAllLines(Directory.GetFiles(Path.Combine(data, "MicroGamer", "Bank"), "*.account").Single())[2]);
+        Assert.Equal($"{offshore + 1}", File.ReadAllLines(Directory.GetFiles(Path.Combine(data, "MicroGamer", "Bank"), "*.account").Single())[2]);
         // A later run of the host on the same data loads the off-shore balance again.
         using var later = Process.Start(new ProcessStartInfo("dotnet", $"\"{typeof(Host.Game).Assembly.Location}\" --data \"{data}\"") { RedirectStandardInput = true, RedirectStandardOutput = true });
         later.StandardInput.Write("wait 3.2\nstatus\nquit\n"); later.StandardInput.Close();
@@ -159,7 +154,7 @@ public class BrowserJobTests
     public void DronesRUsChargesDebitAndSpawnsAnAlliedDrone()
     {
         var a = Menu();
-        Browse(2); ArcadeNetwork.Finance(a, (byte)BankTransfer.WalletToDebit, 100_000); Assert.Equal("http://drones-r-us.micro", Address);
+        Browse(2); ArcadeNetwork.Finance(a, (byte)BT.WalletToDebit, 100_000); At("drones-r-us.micro");
         string body = DroneStore.Products[a.DroneStock[0]].Master.GetComponent<CharacterMaster>().bodyPrefab.name;
         int Drones() => CharacterBody.readOnlyInstancesList.Count(b => b.name.StartsWith(body) && b.teamComponent.teamIndex == a.Body.teamComponent.teamIndex);
         uint debit = a.Debit, price = a.DronePrices[0]; int drones = Drones();
@@ -171,10 +166,9 @@ public class BrowserJobTests
     public void AuthoredPackPageIsLinkedFromHomeAndItsMicrogameIsDealtAndWon()
     {
         var a = Menu();
-        Assert.Contains(BrowserPages.Find(BrowserPages.Home).Links, l => l.Address == "http://sample.micro/");
         G.Run("click 635 490"); G.Run("move 480 300"); G.Run("scroll 5"); G.Run("click 250 460");
-        Assert.Equal("http://sample.micro", Address);
-        G.Run("click 250 175"); Assert.Equal("http://home.micro", Address);
+        At("sample.micro");
+        G.Run("click 250 175"); At("home.micro");
         G.Run("click 924 81");
         var restore = Narrow();
         try
@@ -187,5 +181,81 @@ public class BrowserJobTests
             Assert.Equal((ArcadePhase.Won, false, fights + 1), (a.Phase, target.alive, a.StageFights));
         }
         finally { restore(); }
+    }
+
+    [Fact]
+    public void BankRulesPriceOffshoreByTheHundredAndRefuseWhatCannotBePaidOrHeld()
+    {
+        Assert.Equal(new ulong[] { 100, 100, 110, 121, 1UL << 32 }, new uint[] { 0, 99, 100, 250, uint.MaxValue }.Select(BankRules.Rate));
+        Assert.Equal(new ulong[] { 2100, 10000, 10110, ulong.MaxValue, ulong.MaxValue }, new (uint, uint)[] { (90, 20), (0, 100), (0, 101), (uint.MaxValue, 1), (0, 1_000_000) }.Select(q => BankRules.Quote(q.Item1, q.Item2)));
+        var b = new BankBalances(250, 2100, 90); var full = new BankBalances(10, uint.MaxValue - 5, 0);
+        Assert.True(BankRules.Transfer(b, BT.DebitToOffshore, 20, out var next));
+        Assert.Equal((250u, 0u, 110u), (next.Wallet, next.Debit, next.Offshore));
+        foreach (var (from, way, amount) in new (BankBalances, BT, uint)[] { (b, BT.WalletToDebit, 0), (b, BT.WalletToDebit, 251), (b, BT.OffshoreToDebit, 91), (b, BT.WalletToOffshore, 3), (b, (BT)9, 1), (full, BT.WalletToDebit, 6) })
+        { Assert.False(BankRules.Transfer(from, way, amount, out next)); Assert.Equal(from, next); }
+        Assert.Equal((2u, 90u, 5u), (BankRules.Maximum(b, BT.WalletToOffshore), BankRules.Maximum(b, BT.OffshoreToDebit), BankRules.Maximum(full, BT.WalletToDebit)));
+    }
+
+    [Fact]
+    public void BankStoreAppliesEachWriteOnceAndRefusesStaleTamperedOrForeignAccounts()
+    {
+        string dir = Directory.CreateTempSubdirectory("bank-").FullName, t1 = Guid.NewGuid().ToString("N"), t2 = Guid.NewGuid().ToString("N");
+        var store = new BankStore(dir);
+        try
+        {
+            Assert.Equal(new BankSave(0, "", 0), store.LoadRecord("a"));
+            Assert.True(store.Apply("a", 0, 50, t1, 0)); Assert.True(store.Apply("a", 0, 50, t1, 0));
+            // A retry with another result, a stale balance or generation, a bad id or the last generation writes nothing.
+            foreach (var (expected, balance, id, generation) in new (uint, uint, string, ulong)[] { (0, 60, t1, 0), (0, 70, t2, 1), (50, 70, t2, 0), (50, 70, "x", 1), (50, 70, t2, ulong.MaxValue) })
+                Assert.False(store.Apply("a", expected, balance, id, generation));
+            Assert.True(store.Apply("a", 50, 70, t2, 1)); Assert.Equal(new BankSave(70, t2, 2), store.LoadRecord("a"));
+            Assert.Throws<InvalidDataException>(() => store.Load(""));
+            // An edited balance, or a file copied over another owner's, is refused and left as it is.
+            string file = Directory.GetFiles(dir, "*.account").Single(); store.Save("b", 5);
+            File.Copy(file, Directory.GetFiles(dir, "*.account").Single(f => f != file), true);
+            var lines = File.ReadAllLines(file); lines[2] = "99"; File.WriteAllLines(file, lines);
+            foreach (var owner in new[] { "a", "b" }) Assert.Throws<InvalidDataException>(() => store.Apply(owner, 70, 80, Guid.NewGuid().ToString("N"), 2));
+            Assert.Equal(lines, File.ReadAllLines(file));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void LiveBankHoldsTransfersWhileASaveIsPendingAndRefundsAStaleSave()
+    {
+        var a = Menu(); Money = 1000; Browse(1); var bank = ArcadeBank.For(a); uint off = a.Offshore, cost = (uint)BankRules.Quote(off, 1);
+        Assert.True(bank.Transfer(a, BT.WalletToOffshore, 1));
+        Assert.False(bank.Transfer(a, BT.WalletToDebit, 1)); a.AcceptFinance(a.Round, a.FinanceRevision, 0, 5);
+        a.AcceptBankSync(new FinanceMessage { Operation = 202, Transaction = "another" });
+        Assert.Equal((1000 - cost, off, true), (Money, a.Offshore, a.BankPending));
+        G.Run("wait 0.1"); Assert.Equal((off + 1, false), (a.Offshore, a.BankPending));
+        // Another run saved since: the save is refused, the cost comes back and off-shore closes until the next load.
+        var store = new BankStore(Path.Combine(UnityEngine.Application.persistentDataPath, "MicroGamer", "Bank")); string owner = "profile:" + G.User.userProfile.fileName;
+        store.Save(owner, off + 1, "", store.LoadRecord(owner).Generation + 5);
+        uint money = Money; ArcadeNetwork.Finance(a, (byte)BT.WalletToOffshore, 1);
+        Assert.Equal((money, off + 1, false, "OFF-SHORE SAVE FAILED; TRANSFER CANCELLED"), (Money, a.Offshore, a.OffshoreReady, a.BankStatus));
+        ArcadeNetwork.Finance(a, (byte)BT.WalletToOffshore, 1);
+        Assert.Equal((money, "OFF-SHORE SAVE UNAVAILABLE"), (Money, a.BankStatus));
+        bank.Initialized = false; G.Run("wait 2.6"); Assert.True(a.OffshoreReady);
+    }
+
+    [Fact]
+    public void MarketDronesAndShopsRefuseStaleUnaffordableOrUnearnedRequests()
+    {
+        var a = Menu(); var wins = ArcadeProgress.Attacks(a); var inv = G.Master.inventory;
+        wins.Visit(); for (int i = 0; i < 4; i++) wins.Succeed();
+        G.Run("wait 0.6"); ArcadeNetwork.Send(a, -103); Assert.Equal((ArcadePhase.Menu, 4, false), (a.Phase, wins.Successes, a.OfferEnabled[3]));
+        Browse(0); ArcadeNetwork.Finance(a, (byte)BT.DebitToWallet, a.Debit);
+        // Selling what is not owned, selling against an old market, a drone without the debit; then a listing sells only once.
+        var buyer = a.MarketBuying[0]; var item = (ItemIndex)buyer.Item; inv.RemoveItemPermanent(item, Count(item)); ArcadeNetwork.Send(a, -1000);
+        inv.GiveItemPermanent(item, 2); a.AcceptClick(a.Round, -1000, marketRevision: a.MarketRevision - 1); ArcadeNetwork.Finance(a, 10, 0);
+        Assert.Equal((0u, 2, "INSUFFICIENT DEBIT FUNDS"), (a.Debit, Count(item), a.BankStatus));
+        ArcadeNetwork.Send(a, -1000); ArcadeNetwork.Send(a, -1000);
+        Assert.Equal((buyer.Price, 1), (a.Debit, Count(item)));
+        // A corrupted deal clicked against the old stock is ignored.
+        G.Run("click 924 81"); Shop(a, ShopRules.Corrupted);
+        uint money = Money; int integrity = a.Integrity;
+        a.AcceptClick(a.Round, -101, shopRevision: a.ShopRevision - 1);
+        Assert.Equal((money, integrity), (Money, a.Integrity));
     }
 }

@@ -10,20 +10,21 @@ public class RulesTests
     [Fact]
     public void DeckNeverDealsHiddenKindOrSameKindTwice()
     {
-        var deck = new MicrogameDeck(42); var none = new List<int>();
-        // Nothing hidden: each bag of 14 deals every kind once, and bags never join on a repeat.
-        var dealt = Enumerable.Range(0, 14 * 20).Select(_ => deck.NextHidden(none)).ToList();
-        for (int bag = 0; bag < 20; bag++) Assert.Equal(14, dealt.Skip(bag * 14).Take(14).Distinct().Count());
+        // The booted game's authored pack adds kinds to the 14 built-in ones.
+        var deck = new MicrogameDeck(42); var none = new List<int>(); int n = Microgames.Active.Length;
+        // Nothing hidden: each bag deals every kind once, and bags never join on a repeat.
+        var dealt = Enumerable.Range(0, n * 20).Select(_ => deck.NextHidden(none)).ToList();
+        for (int bag = 0; bag < 20; bag++) Assert.Equal(n, dealt.Skip(bag * n).Take(n).Distinct().Count());
         var hidden = new List<int> { (int)MicrogameKind.Taipei, (int)MicrogameKind.Golf, (int)MicrogameKind.Paint };
         for (int i = 0; i < 1000; i++) dealt.Add(deck.NextHidden(hidden));
-        Assert.Equal(11, dealt.Skip(280).Distinct().Count());
-        Assert.DoesNotContain(dealt.Skip(280), k => hidden.Contains((int)k));
+        Assert.Equal(n - 3, dealt.Skip(n * 20).Distinct().Count());
+        Assert.DoesNotContain(dealt.Skip(n * 20), k => hidden.Contains((int)k));
         // The most Clippy can hide leaves two kinds, which then alternate.
         var clippy = new IntegrityProgress(10); clippy.SetPaperClips(99);
         foreach (var kind in Microgames.Active) clippy.File((int)kind);
         for (int i = 0; i < 100; i++) dealt.Add(deck.NextHidden(clippy.HiddenGames));
-        Assert.Equal(2, dealt.Skip(1280).Distinct().Count());
-        Assert.DoesNotContain(dealt.Skip(1280), k => clippy.HiddenGames.Contains((int)k));
+        Assert.Equal(2, dealt.Skip(n * 20 + 1000).Distinct().Count());
+        Assert.DoesNotContain(dealt.Skip(n * 20 + 1000), k => clippy.HiddenGames.Contains((int)k));
         Assert.All(dealt.Zip(dealt.Skip(1)), pair => Assert.NotEqual(pair.First, pair.Second));
         Assert.Throws<ArgumentException>(() => deck.NextHidden(Microgames.Active.Skip(1).Select(k => (int)k).ToList()));
     }
@@ -59,7 +60,7 @@ public class RulesTests
         Assert.Equal(new[] { 2, 3 }, p.HiddenGames);
         p.SetPaperClips(0); Assert.Equal(new[] { 3 }, p.HiddenGames);
         p.SetPaperClips(99);
-        Assert.Equal((11, 12, false), (p.PaperClips, p.HideCapacity, p.CanBuyPaperClip));
+        Assert.Equal((Microgames.Active.Length - 3, Microgames.Active.Length - 2, false), (p.PaperClips, p.HideCapacity, p.CanBuyPaperClip));
     }
 
     [Fact]

@@ -18,8 +18,8 @@ public class BrowserJobTests : IDisposable
     static int Count(ItemIndex item) => G.Master.inventory.GetItemCountPermanent(item);
     const MicrogameKind Authored = (MicrogameKind)128;
     ArcadeActor Menu() { played = true; G.Run("stage"); G.Run("wait 3.2"); Assert.Equal(ArcadePhase.Menu, G.Actor.Phase); Money = 1_000_000; return G.Actor; }
-    static void At(string site) => Assert.Equal("http://" + site, Address);
-    static string Address => ((BrowserHistory)typeof(ArcadeView).GetField("browser", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Address;
+    // The address the browser's address bar shows.
+    static void At(string site) => Assert.Equal("http://" + site, ((BrowserHistory)typeof(ArcadeView).GetField("browser", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Address);
     // BROWSE, then a home-page link by its row (0 ebayzaar, 1 bank, 2 drones); clicks keep off Clippy's corner.
     static void Browse(int link) { G.Run("click 635 490"); Assert.Equal(ArcadePhase.Browser, G.Actor.Phase); G.Run($"click 300 {303 + 31 * link}"); }
     static void Confirm() { G.Run("move 480 300"); G.Run("scroll 5"); G.Run("click 172 418"); G.Run("scroll -5"); }
@@ -59,26 +59,18 @@ public class BrowserJobTests : IDisposable
     [Fact]
     public void EShopKeepersTradeIntegrityAndPaperClipsAndShoppingResetsTheWins()
     {
-        var a = Menu(); var clip = Plugin.PaperClip.itemIndex;
-        int max = a.MaxIntegrity, clips = Count(clip), integrity = max - 1;
-        Assert.True(max >= 3);
-        Shop(a, ShopRules.Clippy);
-        G.Run("click 587 446");
-        Assert.Equal((max - 1, integrity, clips + 1, ArcadePhase.Interlude), (a.MaxIntegrity, a.Integrity, Count(clip), a.Phase));
-        G.Run("wait 2");
-        // The corrupted keeper: money for an integrity point, then (restocked at +1) a maximum point for money.
+        var a = Menu(); var clip = Plugin.PaperClip.itemIndex; int m = a.MaxIntegrity, clips = Count(clip);
+        Assert.True(m >= 3);
+        void Buy(int y, int max, int integrity, uint money) { G.Run("click 587 " + y); Assert.Equal((max, integrity, money), (a.MaxIntegrity, a.Integrity, Money)); }
+        // Clippy twice (a maximum point for a paper clip each), Bonzi's +1 total, the corrupted keeper's money for an integrity
+        // point and (restocked at +1) a maximum point for money, Bonzi's heal.
+        for (int i = 1; i <= 2; i++) { Shop(a, ShopRules.Clippy); Buy(446, m - i, m - i, Money); G.Run("wait 2"); }
+        Assert.Equal(clips + 2, Count(clip));
+        Shop(a, ShopRules.Bonzi); Buy(446, m - 1, m - 1, Money - a.ShopUpgradeCost); G.Run("wait 2");
         Shop(a, ShopRules.Corrupted, r => r.Next(3) + r.NextDouble() + r.NextDouble() >= 0 && r.Next(3) == 0);
-        uint money = Money, payout = a.ShopPayout;
-        G.Run("click 587 446");
-        Assert.Equal((money + payout, integrity - 1), (Money, a.Integrity));
-        money = Money; uint cost = a.ShopUpgradeCost;
-        G.Run("click 587 396");
-        Assert.Equal((money - cost, max, integrity), (Money, a.MaxIntegrity, a.Integrity));
+        Buy(446, m - 1, m - 2, Money + a.ShopPayout); Buy(396, m, m - 1, Money - a.ShopUpgradeCost);
         G.Run("click 587 504"); G.Run("wait 2");
-        Shop(a, ShopRules.Bonzi);
-        money = Money;
-        G.Run("click 587 396");
-        Assert.Equal((money - a.ShopCost, integrity + 1), (Money, a.Integrity));
+        Shop(a, ShopRules.Bonzi); Buy(396, m, m, Money - a.ShopCost);
     }
 
     [Fact]

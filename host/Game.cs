@@ -269,6 +269,8 @@ public sealed class Game
         text.AppendLine($"money {Master.money}  debit {actor.Debit}  off-shore {actor.Offshore}  bank {actor.BankStatus}");
         text.AppendLine("browser " + ((BrowserHistory)typeof(ArcadeView).GetField("browser", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Address);
         text.AppendLine("items " + string.Join(", ", Master.inventory.itemAcquisitionOrder.Where(i => Master.inventory.GetItemCountPermanent(i) > 0).Select(i => ItemCatalog.GetItemDef(i).name + " x" + Master.inventory.GetItemCountPermanent(i))));
+        HealthComponent ally = Ally.GetBody() ? Ally.GetBody().healthComponent : null;
+        text.AppendLine("ally " + (ally ? $"health {ally.health:0} / {ally.fullHealth:0}" : "down") + "  items " + string.Join(", ", Ally.inventory.itemAcquisitionOrder.Select(i => ItemCatalog.GetItemDef(i).name + " x" + Ally.inventory.GetItemCountPermanent(i))));
         var hud = Rig.hud ? Rig.hud.GetComponent<CanvasGroup>() : null;
         text.AppendLine($"explore {actor.Exploring}  deployed {actor.Deployed}  camera {Rig.sceneCam.transform.position}  hud alpha {(hud ? hud.alpha : 1f)}  cursor visible {Cursor.visible} lock {Cursor.lockState} game cursor {User.eventSystem.isCursorVisible}");
         return text.ToString();

@@ -76,6 +76,7 @@ public sealed class Game
     {
         commando = Body("CommandoBody", 110, true);
         var survivor = ScriptableObject.CreateInstance<SurvivorDef>(); survivor.cachedName = "Commando"; survivor.bodyPrefab = commando; survivor.displayPrefab = Prefab("CommandoDisplay");
+        new GameObject("mdlCommando", typeof(MeshRenderer)).transform.SetParent(survivor.displayPrefab.transform, false);
         Addressables.Register("RoR2/Base/Commando/Commando.asset", survivor);
         Addressables.Register("RoR2/Base/Commando/CommandoBody.prefab", commando);
         var chest = Prefab("Chest2"); chest.AddComponent<PurchaseInteraction>().cost = 50; chest.AddComponent<ChestBehavior>().dropTier = ItemTier.Tier2; chest.AddComponent<BoxCollider>();

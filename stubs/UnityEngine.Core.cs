@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine's object model and loop (Object, GameObject, Component, Behaviour,
 // MonoBehaviour, Transform, ScriptableObject, Time, Application, Random), which can't be had here.
 // The engine keeps the live components: AddComponent runs Awake and OnEnable; Start runs before a
-// component's first Update; Engine.Frame runs one frame (FixedUpdate at Time.fixedDeltaTime steps, Update,
+// component's first FixedUpdate or Update; Engine.Frame runs one frame (FixedUpdate at Time.fixedDeltaTime steps, Update,
 // LateUpdate, OnWillRenderObject, OnGUI once per IMGUI event); Destroy runs OnDestroy at the end of the frame
 // and makes the object compare equal to null. Nothing is drawn.
 using System;
@@ -234,6 +234,7 @@ namespace UnityEngine
             Time.deltaTimeValue = seconds * Time.timeScale; Time.unscaledDeltaTime = seconds;
             Time.unscaledTime += seconds; Time.realtimeSinceStartup += seconds; Time.frameCount++;
             Input.BeginFrame(events);
+            StartPending();
             Time.inFixed = true;
             while (Time.fixedTime + Time.fixedDeltaTime <= Time.time + Time.deltaTimeValue + 1e-5f)
             {
@@ -242,7 +243,7 @@ namespace UnityEngine
             }
             Time.inFixed = false;
             Time.time += Time.deltaTimeValue;
-            foreach (var b in Live<MonoBehaviour>().Where(b => !b.started && b.isActiveAndEnabled).ToList()) { b.started = true; Call(b, "Start"); }
+            StartPending();
             Run("Update");
             foreach (var b in Live<MonoBehaviour>().ToList()) if (b.isActiveAndEnabled) foreach (var r in b.routines.ToList()) if (!Step(r)) b.routines.Remove(r);
             Run("LateUpdate");
@@ -254,6 +255,12 @@ namespace UnityEngine
             }
             Event.current = new Event { type = EventType.Layout, mousePosition = Event.GuiMouse() };
             Flush();
+        }
+
+        /// <summary>Start runs before a component's first FixedUpdate or Update.</summary>
+        static void StartPending()
+        {
+            foreach (var b in Live<MonoBehaviour>().Where(b => !b.started && b.isActiveAndEnabled).ToList()) { b.started = true; Call(b, "Start"); }
         }
 
         internal static void Flush()
@@ -270,7 +277,7 @@ namespace UnityEngine
         static void Run(string method)
         {
             foreach (var b in Live<MonoBehaviour>().ToList())
-                if (b && b.isActiveAndEnabled && (b.started || method == "FixedUpdate" || method == "OnGUI")) Call(b, method);
+                if (b && b.isActiveAndEnabled && (b.started || method == "OnGUI")) Call(b, method);
         }
 
         internal static IEnumerable<T> Live<T>()

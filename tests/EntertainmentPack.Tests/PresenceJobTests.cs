@@ -31,7 +31,11 @@ public class PresenceJobTests
     [Fact]
     public void MenuOptionsFollowTheWorldAndADisabledOptionIsIgnored()
     {
-        var actor = AtMenu();
+        Game.Run("stage");
+        var actor = Game.Actor;
+        Assert.Equal((ArcadePhase.Ready, 0), (actor.Phase, actor.OfferLabels.Length));
+        Game.Run("wait 2.8"); Assert.Equal(ArcadePhase.Ready, actor.Phase);
+        Game.Run("wait 0.4"); Assert.Equal(ArcadePhase.Menu, actor.Phase);
         Assert.True(actor.OfferEnabled[0]);
         foreach (var enemy in CharacterBody.readOnlyInstancesList.Where(b => b.teamComponent.teamIndex == TeamIndex.Monster).ToList())
             enemy.healthComponent.TakeDamage(new DamageInfo { damage = 1e6f });

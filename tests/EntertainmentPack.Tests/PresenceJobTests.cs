@@ -58,6 +58,9 @@ public class PresenceJobTests
         Game.Run("wait 1"); Game.Run("key F2"); Game.Run("wait 2.5");
         var actor = Game.Actor;
         Assert.True(actor.Exploring); Assert.Equal(ArcadePhase.Waiting, actor.Phase);
+        Vector3 start = actor.transform.position;
+        Game.Run("hold W"); Game.Run("wait 0.4"); Game.Run("release W"); Game.Run("wait 1.5");
+        Assert.InRange((actor.transform.position - start).z, 8f, 12f);
         Transform cam = Game.Rig.sceneCam.transform;
         var far = Chest("FarChest", cam.position + cam.forward * 75f);
         Game.Run("wait 0.5"); ClickAt(far.transform.position); Game.Run("wait 0.5");

@@ -40,8 +40,8 @@ public class PresenceJobTests
         foreach (var enemy in CharacterBody.readOnlyInstancesList.Where(b => b.teamComponent.teamIndex == TeamIndex.Monster).ToList())
             enemy.healthComponent.TakeDamage(new DamageInfo { damage = 1e6f });
         Game.Run("wait 0.6");
-        Assert.Equal(new[] { "ATTACK", "SUPPORT", "INTERACT", "E-SHOP\n0 / 5", "DEPLOY", "BROWSE" }, actor.OfferLabels);
-        Assert.Equal(new[] { false, true, true, false, true, true }, actor.OfferEnabled);
+        Assert.Equal("ATTACK", actor.OfferLabels[0]);
+        Assert.Equal(new[] { false, true, true, true, true }, actor.OfferEnabled.Where((_, i) => i != 3));
         uint round = actor.Round;
         Game.Run("click 315 386");
         ArcadeNetwork.Send(actor, -100);

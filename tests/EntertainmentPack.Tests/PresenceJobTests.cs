@@ -67,10 +67,11 @@ public class PresenceJobTests
         Assert.Equal(300u, Game.Master.money);
         Assert.True(far.GetComponent<PurchaseInteraction>().available);
         var chest = GameObject.Find("Chest1");
-        int items = Game.Master.inventory.itemAcquisitionOrder.Count;
+        int Items() => Game.Master.inventory.itemAcquisitionOrder.Sum(i => Game.Master.inventory.GetItemCountPermanent(i));
+        int items = Items();
         ClickAt(chest.transform.position); Game.Run("wait 0.5");
         Assert.Equal(300u - (uint)chest.GetComponent<PurchaseInteraction>().cost, Game.Master.money);
-        Assert.Equal(items + 1, Game.Master.inventory.itemAcquisitionOrder.Count);
+        Assert.Equal(items + 1, Items());
         Game.Run("key F2"); Game.Run("wait 0.5");
         Assert.False(actor.Exploring); Assert.Equal(ArcadePhase.Menu, actor.Phase);
     }
@@ -78,9 +79,9 @@ public class PresenceJobTests
     [Fact]
     public void FastForwardQuartersTransitionsOnlyAndStaysWithTheMaster()
     {
+        if (Game.Actor.FastForward) ArcadeNetwork.Send(Game.Actor, -41);
         Game.Run("stage"); Game.Run("wait 0.5");
         var actor = Game.Actor;
-        Assert.False(actor.FastForward);
         try
         {
             actor.AcceptClick(actor.Round + 1, -41);

@@ -11,17 +11,14 @@ public class AudioDeviceTests
     // On Linux, Environment.SetEnvironmentVariable changes only .NET's own copy; the C stand-in's getenv reads libc's.
     [DllImport("libc.so.6")] static extern int setenv(string name, string value, int overwrite);
     [DllImport("libc.so.6")] static extern int unsetenv(string name);
-    static void SetOutDir(string dir)
-    {
-        Environment.SetEnvironmentVariable("WINMM_OUT_DIR", dir);
-        if (dir == null) unsetenv("WINMM_OUT_DIR"); else setenv("WINMM_OUT_DIR", dir, 1);
-    }
+    [DllImport("libc.so.6")] static extern IntPtr getenv(string name);
+    static void SetOutDir(string dir) { if (dir == null) unsetenv("WINMM_OUT_DIR"); else setenv("WINMM_OUT_DIR", dir, 1); }
 
     [Fact]
     public void PlayedSoundsAreWrittenWithTheirSamples()
     {
         // Files stay in a WINMM_OUT_DIR given from outside (to check them with sox); otherwise a temporary folder.
-        string given = Environment.GetEnvironmentVariable("WINMM_OUT_DIR"), dir = given ?? Directory.CreateTempSubdirectory("winmm-").FullName;
+        string given = Marshal.PtrToStringAnsi(getenv("WINMM_OUT_DIR")), dir = given ?? Directory.CreateTempSubdirectory("winmm-").FullName;
         SetOutDir(dir);
         try
         {

@@ -17,7 +17,7 @@ public class BrowserJobTests : IDisposable
     static uint Money { get => G.Master.money; set => G.Master.money = value; }
     static int Count(ItemIndex item) => G.Master.inventory.GetItemCountPermanent(item);
     const MicrogameKind Authored = (MicrogameKind)128;
-    ArcadeActor Menu() { played = true; G.Run("stage"); G.Run("wait 3.2"); Assert.Equal(ArcadePhase.Menu, G.Actor.Phase); Money = 1_000_000; return G.Actor; }
+    ArcadeActor Menu() { played = true; return HostWorld.Fresh(); }
     // The address the browser's address bar shows.
     static void At(string site) => Assert.Equal("http://" + site, ((BrowserHistory)typeof(ArcadeView).GetField("browser", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Address);
     // BROWSE, then a home-page link by its row (0 ebayzaar, 1 bank, 2 drones); clicks keep off Clippy's corner.
@@ -78,7 +78,7 @@ public class BrowserJobTests : IDisposable
     {
         // The device stand-in writes each played sound to WINMM_OUT_DIR; the log names what was played.
         var a = Menu(); var restore = Narrow(); var console = Console.Out; var log = new StringWriter(); var line = BonziLines.At(0);
-        string[] Played() => Directory.GetFiles(Environment.GetEnvironmentVariable("WINMM_OUT_DIR"), "sound-*.wav");
+        string[] Played() => Directory.GetFiles(Path.Combine(UnityEngine.Application.persistentDataPath, "sounds"), "sound-*.wav");
         int before = Played().Length;
         Console.SetOut(log);
         try

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using EntertainmentPack;
 using Host;
+using RoR2;
 using Xunit;
 
 // The engine and the game are process-wide, so the tests share one booted host and run one at a time.
@@ -16,4 +18,16 @@ static class HostWorld
         var booted = new Game(data, TextWriter.Null); booted.Boot(); return booted;
     });
     internal static Game Game => game.Value;
+
+    /// <summary>The player as a new run would have it (no progress, bank or items; the run's first stages), on a new
+    /// stage whose new body has reached the action menu: what other tests did to the shared world doesn't show.</summary>
+    internal static ArcadeActor Fresh(uint money = 1_000_000)
+    {
+        var master = Game.Master;
+        UnityEngine.Object.DestroyImmediate(master.GetComponent<ArcadeProgress>()); UnityEngine.Object.DestroyImmediate(master.GetComponent<ArcadeBank>());
+        foreach (var item in ItemCatalog.allItems) master.inventory.RemoveItemPermanent(item, 999);
+        UnityEngine.Object.DestroyImmediate(Run.instance.gameObject); new UnityEngine.GameObject("Run").AddComponent<Run>();
+        Game.Run("stage"); Game.Run("wait 3.2"); master.money = money;
+        Assert.Equal(ArcadePhase.Menu, Game.Actor.Phase); return Game.Actor;
+    }
 }

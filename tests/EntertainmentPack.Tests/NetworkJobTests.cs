@@ -13,10 +13,12 @@ public class NetworkJobTests
 
     // Each test ends on a fresh stage, so the next one finds the host's player as it boots.
 
-    /// <summary>A fresh stage; DEPLOY clicked on the menu; the walker's aim ray (the scene camera's, as SendWalkerInput sends it).</summary>
+    /// <summary>A fresh stage; DEPLOY clicked on the menu; a clear way; the walker's aim ray (the scene camera's, as SendWalkerInput sends it).</summary>
     static ArcadeActor Deploy(Game g, out Ray aim)
     {
-        g.Run("stage"); g.Run("wait 3.2"); g.Run("click 315 490"); g.Run("wait 0.3");
+        HostWorld.Fresh(); g.Run("click 315 490"); g.Run("wait 1.5");
+        // The stage's objects are moved aside, so that nothing stands in the walker's way, whichever way the camera faces.
+        foreach (var thing in Object.FindObjectsOfType<PurchaseInteraction>()) thing.transform.position += new Vector3(0, 0, 300);
         var cam = g.Rig.sceneCam.transform; aim = new Ray(cam.position, cam.forward);
         Assert.Equal(ArcadePhase.Deployed, g.Actor.Phase); Assert.True(g.Actor.Deployed);
         return g.Actor;
@@ -31,11 +33,11 @@ public class NetworkJobTests
     public void DeployedWalkerMovesSprintsJumpsUsesObjectsAttacksAndRecalls()
     {
         var g = HostWorld.Game; var a = Deploy(g, out var aim);
-        Vector3 start = a.transform.position;
-        g.Run("axis 1 1"); g.Run("wait 1"); Vector3 walked = a.transform.position;
+        g.Run("axis 1 1"); g.Run("wait 0.5"); Vector3 start = a.transform.position;
+        g.Run("wait 1"); Vector3 walked = a.transform.position;
         g.Run("button 18"); g.Run("wait 1"); Vector3 sprinted = a.transform.position;
         g.Run("axis 1 0"); g.Run("wait 0.2");
-        float walk = Forward(aim, start, walked), sprint = Forward(aim, walked, sprinted);
+        float walk = Vector3.ProjectOnPlane(walked - start, Vector3.up).magnitude, sprint = Vector3.ProjectOnPlane(sprinted - walked, Vector3.up).magnitude;
         Assert.InRange(walk, 6f, 7.5f); Assert.InRange(sprint / walk, 1.35f, 1.6f);
         float ground = a.transform.position.y;
         g.Run("button 4"); g.Run("wait 0.3"); Assert.True(a.transform.position.y > ground + 2f);

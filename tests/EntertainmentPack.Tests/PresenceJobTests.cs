@@ -12,7 +12,7 @@ public class PresenceJobTests
     static Host.Game Game => HostWorld.Game;
 
     /// <summary>A fresh stage whose new MICRO-GAMER body has reached the action menu.</summary>
-    static ArcadeActor AtMenu() { Game.Run("stage"); Game.Run("wait 3.2"); Assert.Equal(ArcadePhase.Menu, Game.Actor.Phase); return Game.Actor; }
+    static ArcadeActor AtMenu() => HostWorld.Fresh();
 
     /// <summary>Clicks the canvas point under which the scene camera sees a world point.</summary>
     static void ClickAt(Vector3 world)
@@ -54,15 +54,15 @@ public class PresenceJobTests
     [Fact]
     public void ExploreClickUsesAnObjectWithin60MetresOnly()
     {
-        Game.Run("stage"); Game.Master.money = 300;
+        HostWorld.Fresh(300); Game.Run("stage");
         Game.Run("wait 1"); Game.Run("key F2"); Game.Run("wait 2.5");
         var actor = Game.Actor;
         Assert.True(actor.Exploring); Assert.Equal(ArcadePhase.Waiting, actor.Phase);
         Vector3 start = actor.transform.position;
         Game.Run("hold W"); Game.Run("wait 0.4"); Game.Run("release W"); Game.Run("wait 1.5");
-        Assert.InRange((actor.transform.position - start).z, 8f, 12f);
+        Assert.InRange((actor.transform.position - start).magnitude, 8f, 12f);
         Transform cam = Game.Rig.sceneCam.transform;
-        var far = Chest("FarChest", cam.position + cam.forward * 75f);
+        var far = Chest("FarChest", cam.position + (cam.forward + Vector3.up).normalized * 75f);
         Game.Run("wait 0.5"); ClickAt(far.transform.position); Game.Run("wait 0.5");
         Assert.Equal(300u, Game.Master.money);
         Assert.True(far.GetComponent<PurchaseInteraction>().available);

@@ -18,11 +18,9 @@ public class WorldJobTests
     static readonly FieldInfo deck = typeof(ArcadeActor).GetField("deck", BindingFlags.Instance | BindingFlags.NonPublic);
 
     // A fresh stage whose new body has reached the action menu at normal speed, with the money set.
-    static ArcadeActor Fresh(uint money = 1000)
+    static ArcadeActor Fresh(uint money = 1_000_000)
     {
-        G.Run("stage"); Wait("3.2"); G.Master.money = money;
-        if (G.Actor.FastForward) Tap(G.Actor, -41);
-        Assert.Equal(Menu, G.Actor.Phase); return G.Actor;
+        var a = HostWorld.Fresh(money); if (a.FastForward) Tap(a, -41); return a;
     }
     static void Wait(string seconds) => G.Run("wait " + seconds);
     static void Tap(ArcadeActor a, int tile) { ArcadeNetwork.Send(a, tile); G.Frames(1); }
@@ -182,13 +180,13 @@ public class WorldJobTests
     [Fact]
     public void OnlyLivesBearAndClipsCountWinProcsLandAtTheTargetAndOnlyTheCardEnablesEquipment()
     {
-        var a = Fresh(); var inv = a.Body.inventory; var restore = Keep(a); int capacity = a.HideCapacity;
+        var a = Fresh(); var inv = a.Body.inventory; var restore = Keep(a);
         var given = new[] { Items.ExtraLife, DLC1Content.Items.ExtraLifeVoid, Items.Bear, Items.Hoof, Items.Missile, Items.Behemoth, Plugin.PaperClip };
         foreach (var item in given) { inv.RemoveItemPermanent(item.itemIndex, 999); inv.GiveItemPermanent(item.itemIndex, 2); }
         try
         {
             Assert.Equal(new[] { 2, 2, 2, 0, 0, 0, 0 }, given.Select(i => inv.GetItemCountEffective(i)));
-            Wait("0.2"); Assert.Equal(capacity + 2, a.HideCapacity);
+            Wait("0.2"); Assert.Equal(1 + 2, a.HideCapacity);
             var slot = a.GetComponent<EquipmentSlot>(); Assert.False(slot.enabled);
             inv.SetEquipmentIndex(DLC1Content.Equipment.MultiShopCard.equipmentIndex); Wait("0.1"); Assert.True(slot.enabled);
             inv.SetEquipmentIndex(EquipmentIndex.None); Wait("0.1"); Assert.False(slot.enabled);
@@ -207,7 +205,7 @@ public class WorldJobTests
     [Fact]
     public void DropsOfUsedObjectsGoToTheUserAndBossDropsGoToPlayersInTurn()
     {
-        var a = Fresh(); G.Ally.money = 1000; var inv = a.Body.inventory; var restore = Keep(a); int pickups = Count<GenericPickupController>();
+        var a = Fresh(); G.Ally.money = 1_000_000; var inv = a.Body.inventory; var restore = Keep(a); int pickups = Count<GenericPickupController>();
         G.Ally.GetBody().GetComponent<Interactor>().AttemptInteraction(Named<PurchaseInteraction>("Chest2").gameObject); G.Frames(1);
         Assert.Equal(pickups + 1, Count<GenericPickupController>());
         int items = Count(inv); Open(a, Chest); Pick(a, "Chest1"); G.Frames(1);

@@ -145,12 +145,13 @@ public sealed class Game
         var thing = new GameObject(name); thing.transform.position = position; thing.AddComponent<BoxCollider>().size = size; return thing;
     }
 
-    /// <summary>The stage: ground, enemies, a teleporter whose boss comes when it starts, chests, a multishop, a
-    /// shrine, a drone, an item on the ground and a dormant event.</summary>
+    /// <summary>The stage: ground, enemies (more come when they are gone), a teleporter whose boss comes when it
+    /// starts, chests, a multishop, a shrine, a drone, an item on the ground and a dormant event.</summary>
     void World()
     {
         Place("Ground", new Vector3(0, -0.5f, 0), new Vector3(500, 1, 500)).layer = LayerIndex.world.intVal;
         for (int i = 0; i < 2; i++) new MasterSummon { masterPrefab = lemurianMaster, position = new Vector3(10 + 5 * i, 0, 10), teamIndexOverride = TeamIndex.Monster }.Perform();
+        new GameObject("Director").AddComponent<Director>().monster = lemurianMaster;
         var teleporter = Place("Teleporter", new Vector3(40, 0, 40), new Vector3(4, 1, 4));
         teleporter.AddComponent<HoldoutZoneController>().baseChargeDuration = 10f; teleporter.AddComponent<BossGroup>();
         teleporter.AddComponent<TeleporterInteraction>(); teleporter.AddComponent<BossArrival>().boss = lemurianMaster;
@@ -169,6 +170,18 @@ public sealed class Game
         var zone = Place("CheckpointZone", new Vector3(-30, 0, -30), Vector3.one * 10); zone.GetComponent<BoxCollider>().isTrigger = true;
         var encounter = new GameObject("Encounter").AddComponent<ScriptedCombatEncounter>(); encounter.spawnMasterPrefabs = new[] { lemurianMaster };
         zone.AddComponent<MultiBodyTrigger>().onFirstQualifyingBodyEnter.AddPersistentListener(encounter, "BeginEncounter");
+    }
+
+    /// <summary>The stage's combat director: 10 s after the last monster falls, two more lemurians come.</summary>
+    sealed class Director : MonoBehaviour
+    {
+        internal GameObject monster; float clearedAt = float.MaxValue;
+        void FixedUpdate()
+        {
+            if (CharacterBody.readOnlyInstancesList.Any(b => b.teamComponent.teamIndex == TeamIndex.Monster && b.healthComponent.alive)) { clearedAt = float.MaxValue; return; }
+            clearedAt = Mathf.Min(clearedAt, Time.fixedTime);
+            if (Time.fixedTime - clearedAt >= 10f) for (int i = 0; i < 2; i++) new MasterSummon { masterPrefab = monster, position = new Vector3(10 + 5 * i, 0, 10), teamIndexOverride = TeamIndex.Monster }.Perform();
+        }
     }
 
     /// <summary>The teleporter event's boss: it arrives when the teleporter starts charging.</summary>

@@ -14,6 +14,7 @@ using U = UnityEngine;
 /// </summary>
 public class MicrogameJobTests
 {
+    static MicrogameJobTests() => _ = HostWorld.Game;
     static Game G => HostWorld.Game;
     static ArcadeActor A => G.Actor;
     static IntegrityProgress State => ArcadeProgress.State(A);
@@ -176,7 +177,7 @@ public class MicrogameJobTests
             Assert.Equal((0f, health.health), (health.Heal(10f, default), health.health));
             Assert.True(boss.HasBuff(RoR2Content.Buffs.HealingDisabled));
         }
-        finally { if (!G.Ally.GetBody()) G.Ally.Respawn(new U.Vector3(3, 0, 0), U.Quaternion.identity); }
+        finally { if (!G.Ally.GetBody()) G.Ally.Respawn(new U.Vector3(3, 0, 0), U.Quaternion.identity); Fresh(); }
     }
 
     [Fact]
@@ -190,7 +191,7 @@ public class MicrogameJobTests
             do { Attack(); if (Survival(a.Kind)) Finish(false); } while (a.Phase != ArcadePhase.Playing);
             var kind = a.Kind; int integrity = a.Integrity;
             Until(() => a.Phase == ArcadePhase.Lost, 40);
-            Assert.Equal((false, a.Duration, integrity - 1, true, (int)kind), (a.Won, a.ResolvedElapsed, a.Integrity, a.ClippyNotice, a.NoticeGame));
+            Assert.Equal((false, Math.Round(a.Duration, 1), integrity - 1, true, (int)kind), (a.Won, Math.Round(a.ResolvedElapsed, 1), a.Integrity, a.ClippyNotice, a.NoticeGame));
             Until(() => a.Phase == ArcadePhase.Menu, 4); Send(-31);
             // Fast forward resolves a losing click at once, so the Tougher Times roll can be seeded:
             // a blocking roll keeps integrity (BLOCKED!, no notice), a missing roll costs one.

@@ -70,10 +70,6 @@ public enum EncounterStep
 }
 
 /// <summary>
-/// Explicit byte values; rarities are distinguished by number, so new entries should take new
-/// numbers.
-/// </summary>
-/// <summary>
 /// Bank sync operations of a finance message: 201 tells the owner's client to save, 202 says the save was
 /// committed (203 is a failed save).
 /// </summary>
@@ -83,6 +79,10 @@ public enum FinanceResponse : byte
     OffshoreCommitted = 202,
 }
 
+/// <summary>
+/// Explicit byte values; rarities are distinguished by number, so new entries should take new
+/// numbers.
+/// </summary>
 public enum MarketRarity : byte
 {
     White = 0,

@@ -8,16 +8,13 @@ using RoR2;
 using Xunit;
 using BT = EntertainmentPack.BankTransfer;
 
-public class BrowserJobTests : IDisposable
+public class BrowserJobTests
 {
     static Host.Game G => HostWorld.Game;
-    bool played;
-    // A test that played leaves the world as a boot does: a new stage, no attack wins, the action menu.
-    public void Dispose() { if (!played) return; G.Run("stage"); var wins = ArcadeProgress.Attacks(G.Actor); while (!wins.ShopReady) wins.Succeed(); wins.Visit(); G.Run("wait 3.2"); }
     static uint Money { get => G.Master.money; set => G.Master.money = value; }
     static int Count(ItemIndex item) => G.Master.inventory.GetItemCountPermanent(item);
     const MicrogameKind Authored = (MicrogameKind)128;
-    ArcadeActor Menu() { played = true; return HostWorld.Fresh(); }
+    static ArcadeActor Menu() => HostWorld.Fresh();
     // The address the browser's address bar shows.
     static void At(string site) => Assert.Equal("http://" + site, ((BrowserHistory)typeof(ArcadeView).GetField("browser", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Address);
     // BROWSE, then a home-page link by its row (0 ebayzaar, 1 bank, 2 drones); clicks keep off Clippy's corner.

@@ -19,13 +19,14 @@ static class HostWorld
     });
     internal static Game Game => game.Value;
 
-    /// <summary>The player as a new run would have it (no progress, bank or items; the run's first stages), on a new
+    /// <summary>The player as a new run would have it (no progress, bank, items or drones; the run's first stages), on a new
     /// stage whose new body has reached the action menu: what other tests did to the shared world doesn't show.</summary>
     internal static ArcadeActor Fresh(uint money = 1_000_000)
     {
         var master = Game.Master;
         UnityEngine.Object.DestroyImmediate(master.GetComponent<ArcadeProgress>()); UnityEngine.Object.DestroyImmediate(master.GetComponent<ArcadeBank>());
         foreach (var item in ItemCatalog.allItems) master.inventory.RemoveItemPermanent(item, 999);
+        foreach (var other in UnityEngine.Object.FindObjectsOfType<CharacterMaster>()) if (!other.GetComponent<PlayerCharacterMasterController>()) UnityEngine.Object.DestroyImmediate(other.gameObject);
         UnityEngine.Object.DestroyImmediate(Run.instance.gameObject); new UnityEngine.GameObject("Run").AddComponent<Run>();
         Game.Run("stage"); Game.Run("wait 3.2"); master.money = money;
         Assert.Equal(ArcadePhase.Menu, Game.Actor.Phase); return Game.Actor;

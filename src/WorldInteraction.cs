@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -68,8 +69,7 @@ static class WorldInteraction
         if (page < ActionPage.Chest) return list;
         foreach (MonoBehaviour o in Interactables()) if (Page(o) == page) list.Add(o);
         if (page == ActionPage.Shrine) list.AddRange(ProgressZones.List(actor));
-        list.Sort((a, b) => { int order = Rank(a, page).CompareTo(Rank(b, page)); return order != 0 ? order : a.GetInstanceID().CompareTo(b.GetInstanceID()); });
-        return list;
+        return list.OrderBy(o => Rank(o, page)).ThenBy(o => o.GetInstanceID()).ToList();
     }
 
     static Interactor User(ArcadeActor actor) => actor && actor.Body ? actor.Body.GetComponent<Interactor>() : null;

@@ -248,7 +248,7 @@ namespace EntertainmentPack
                 if(action>=menuObjects.Count||!WorldInteraction.Available(this,menuObjects[action])){ShowMenu(MenuPage);return;}var o = menuObjects[action];
                 // The position is captured before Use, since using a chest can change or remove
                 // the object. Adaptive (roulette) chests get their own stop-the-wheel phase.
-                if(MenuPage == ActionPage.Chest){var position=o.transform.position+Vector3.up;if(!WorldInteraction.Use(this,o)){ShowMenu(MenuPage);return;}if(o&&o.GetComponent<RouletteChestController>()){BeginRoulette(o);return;}ResetEncounter();Focus=position;Round++;ChangePhase(ArcadePhase.Interlude,1.8f);}else{ResetEncounter();offer = o;BeginWorldOffer();}
+                if(MenuPage == ActionPage.Chest && !(o is MultiShopController)){var position=o.transform.position+Vector3.up;if(!WorldInteraction.Use(this,o)){ShowMenu(MenuPage);return;}if(o&&o.GetComponent<RouletteChestController>()){BeginRoulette(o);return;}ResetEncounter();Focus=position;Round++;ChangePhase(ArcadePhase.Interlude,1.8f);}else{ResetEncounter();offer = o;BeginWorldOffer();}
             }
         }
         void BeginAttack(bool boss) { var t = FindTarget(boss, !boss); if (t == null) { ShowMenu(ActionPage.Main); return; } ResetEncounter();BossAttack = boss;Round++;SetTarget(t);ChangePhase(ArcadePhase.Pan, 1.85f); }
@@ -459,7 +459,7 @@ namespace EntertainmentPack
             // zero movement.
             if (Phase == ArcadePhase.Playing && CustomRound != null) { moveInput=input.MenuOpen?Vector3.zero:Vector3.ClampMagnitude(input.Move,1f);inputAt=Time.fixedTime;return; }
             if (Deployed) { AcceptDeployed(input);return; }
-            if (input.ToggleExplore) Exploring=!Exploring;
+            if (input.ToggleExplore) { Exploring=!Exploring; if (Exploring && Phase == ArcadePhase.Menu) OpenActionMenu(); }
             moveInput=Vector3.ClampMagnitude(input.Move,1f);inputAt=Time.fixedTime;
             // A click is accepted only within 100 units of the avatar (10000 squared), with a
             // direction of roughly unit length (squared length between 0.9 and 1.1), and at most

@@ -10,7 +10,7 @@ namespace EntertainmentPack;
 
 /// <summary>
 /// The world's interactables as the action menu, the deployed walker and the explore camera see them. A
-/// multishop is listed as one entry whose terminals are its choices; progress zones join the shrine page.
+/// multishop is listed as one entry on the chest page whose terminals are its choices; progress zones join the shrine page.
 /// </summary>
 static class WorldInteraction
 {
@@ -51,7 +51,7 @@ static class WorldInteraction
         string name = Name(o);
         return ActionRules.Category(o is TeleporterInteraction || name.IndexOf("portal", StringComparison.OrdinalIgnoreCase) >= 0,
             o is GenericPickupController || o is PickupPickerController, o.GetComponent<SummonMasterBehavior>() || ActionRules.DroneName(name),
-            o.GetComponent<ChestBehavior>() || o.GetComponent<RouletteChestController>() || o.GetComponent<OptionChestBehavior>() || ActionRules.ItemRewardName(name));
+            o is MultiShopController || o.GetComponent<ChestBehavior>() || o.GetComponent<RouletteChestController>() || o.GetComponent<OptionChestBehavior>() || ActionRules.ItemRewardName(name));
     }
 
     static int Rank(MonoBehaviour o, ActionPage page)

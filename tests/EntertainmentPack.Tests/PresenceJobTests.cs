@@ -66,7 +66,7 @@ public class PresenceJobTests
         Game.Run("wait 0.5"); ClickAt(far.transform.position); Game.Run("wait 0.5");
         Assert.Equal(300u, Game.Master.money);
         Assert.True(far.GetComponent<PurchaseInteraction>().available);
-        var chest = GameObject.Find("Chest1");
+        var chest = Chest("NearChest", cam.position + (cam.forward + Vector3.up).normalized * 40f);
         int Items() => Game.Master.inventory.itemAcquisitionOrder.Sum(i => Game.Master.inventory.GetItemCountPermanent(i));
         int items = Items();
         ClickAt(chest.transform.position); Game.Run("wait 0.5");
@@ -74,6 +74,7 @@ public class PresenceJobTests
         Assert.Equal(items + 1, Items());
         Game.Run("key F2"); Game.Run("wait 0.5");
         Assert.False(actor.Exploring); Assert.Equal(ArcadePhase.Menu, actor.Phase);
+        Game.Run("key F2"); Assert.Equal((true, ArcadePhase.Waiting), (actor.Exploring, actor.Phase));
     }
 
     [Fact]

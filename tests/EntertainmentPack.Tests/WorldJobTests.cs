@@ -116,14 +116,14 @@ public class WorldJobTests
         void Paid(int cost, int gained) { Assert.Equal((money - (uint)cost, items + gained), (G.Master.money, Count(inv))); money = G.Master.money; items = Count(inv); }
         try
         {
-            Open(a, Chest); Assert.Equal(new[] { "Chest1", "Chest2", "CasinoChest", "ShrineChance" }, a.OfferLabels.Select(l => l.Split('\n')[0]));
+            Open(a, Chest); Assert.Equal(new[] { "Chest1", "Multi-shop", "Chest2", "CasinoChest", "ShrineChance" }, a.OfferLabels.Select(l => l.Split('\n')[0]));
             Pick(a, "Chest1"); Paid(Named<PurchaseInteraction>("Chest1").cost, 1);
             Wait("1.9"); Open(a, Chest); Pick(a, "CasinoChest"); Assert.Equal(Roulette, a.Phase); Wait("0.5");
             Tap(a, -42); Paid(Named<PurchaseInteraction>("CasinoChest").cost, 1);
             var shrine = Named<PurchaseInteraction>("ShrineChance"); int price = shrine.cost;
             Wait("1.9"); Open(a, Chest); Pick(a, "ShrineChance");
             Assert.Equal(money - (uint)price, G.Master.money); Assert.True(shrine.cost > price); money = G.Master.money; items = Count(inv);
-            Wait("1.9"); Reach(a, Shrine, "Multi-shop"); Assert.Equal(new[] { true, true, true }, a.OfferEnabled);
+            Wait("1.9"); Reach(a, Chest, "Multi-shop"); Assert.Equal(new[] { true, true, true }, a.OfferEnabled);
             var terminals = Named<MultiShopController>("TripleShop").terminalGameObjects.Select(t => t.GetComponent<PurchaseInteraction>()).ToArray();
             Tap(a, -101); Paid(terminals[1].cost, 1); Assert.All(terminals, t => Assert.False(t.available));
             Wait("1.9"); Reach(a, Drone, "Drone1Broken");
@@ -232,11 +232,11 @@ public class WorldJobTests
             PickupIndex I(ItemDef item) => PickupCatalog.FindPickupIndex(item.itemIndex);
             var knurl = Drop(I(Items.Knurl)); var temp = Drop(I(Items.Missile), 1); var life = Drop(I(Items.ExtraLife));
             var card = Drop(PickupCatalog.FindPickupIndex(DLC1Content.Equipment.MultiShopCard.equipmentIndex));
-            // Chest page: barrels, small chests, large chests, the rest (ActionRules.ChestRank); items: boss, tier 3,
+            // Chest page: barrels, small chests, multishops, large chests, the rest (ActionRules.ChestRank); items: boss, tier 3,
             // tier 1, equipment, temporary (ItemRank); ties in the order the objects were made.
-            Assert.Equal(new MonoBehaviour[] { barrel, P("Chest1"), P("Chest2"), large, P("CasinoChest"), P("ShrineChance") }, WorldInteraction.List(a, Chest));
+            Assert.Equal(new MonoBehaviour[] { barrel, P("Chest1"), Named<MultiShopController>("TripleShop"), P("Chest2"), large, P("CasinoChest"), P("ShrineChance") }, WorldInteraction.List(a, Chest));
             Assert.Equal(new MonoBehaviour[] { knurl, life, hoof, card, temp }, WorldInteraction.List(a, Item));
-            Assert.Equal(new MonoBehaviour[] { gold, Named<MultiShopController>("TripleShop"), altar }, WorldInteraction.List(a, Shrine).Where(o => !(o is ProgressZoneOffer)));
+            Assert.Equal(new MonoBehaviour[] { gold, altar }, WorldInteraction.List(a, Shrine).Where(o => !(o is ProgressZoneOffer)));
             Assert.Equal(new MonoBehaviour[] { P("Drone1Broken"), turret }, WorldInteraction.List(a, Drone));
             Assert.Equal(new MonoBehaviour[] { TeleporterInteraction.instance, portal }, WorldInteraction.List(a, Teleport));
             // With $40 the large chest and Chest2 are out of reach, the free barrel and Chest1 are not.

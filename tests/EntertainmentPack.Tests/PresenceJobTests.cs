@@ -40,7 +40,7 @@ public class PresenceJobTests
         foreach (var enemy in CharacterBody.readOnlyInstancesList.Where(b => b.teamComponent.teamIndex == TeamIndex.Monster).ToList())
             enemy.healthComponent.TakeDamage(new DamageInfo { damage = 1e6f });
         Game.Run("wait 0.6");
-        Assert.Equal("ATTACK", actor.OfferLabels[0]);
+        Assert.Equal(new[] { "ATTACK", "SUPPORT", "INTERACT", "E-SHOP\n" + actor.AttackWins + " / 5", "DEPLOY", "BROWSE" }, actor.OfferLabels);
         Assert.Equal(new[] { false, true, true, true, true }, actor.OfferEnabled.Where((_, i) => i != 3));
         uint round = actor.Round;
         Game.Run("click 315 386");

@@ -7,7 +7,7 @@ using Xunit;
 public class StartTests
 {
     [Fact]
-    public void BootLoadsTheSurvivorInstallsOnceAndReachesTheActionMenu()
+    public void BootLoadsTheSurvivorInstallsOnceAndTheBodyRejectsDamage()
     {
         var game = HostWorld.Game;
         var packs = ContentManager.allLoadedContentPacks;
@@ -19,12 +19,9 @@ public class StartTests
         Assert.Equal(15f, Plugin.GameSeconds);
         RoR2Application.RaiseLoad();
         Assert.Single(UnityEngine.Object.FindObjectsOfType<ArcadeGUI>());
-        var actor = game.Actor; float health = actor.Body.healthComponent.health;
-        actor.Body.healthComponent.TakeDamage(new DamageInfo { damage = 50 });
-        Assert.Equal(health, actor.Body.healthComponent.health);
-        game.Run("stage"); game.Run("wait 3.2"); actor = game.Actor;
-        Assert.Equal(ArcadePhase.Menu, actor.Phase);
-        Assert.Equal(new[] { "ATTACK", "SUPPORT", "INTERACT", "E-SHOP\n" + actor.AttackWins + " / 5", "DEPLOY", "BROWSE" }, actor.OfferLabels);
-        Assert.Equal(new[] { true, true, true, actor.AttackWins == 5, true, true }, actor.OfferEnabled);
+        // God mode (set in Start) is off for the hit, so that only the mod's hook can turn it away.
+        var health = game.Actor.Body.healthComponent; float before = health.health; health.godMode = false;
+        try { health.TakeDamage(new DamageInfo { damage = 50 }); } finally { health.godMode = true; }
+        Assert.Equal(before, health.health);
     }
 }

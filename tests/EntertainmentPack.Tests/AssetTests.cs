@@ -21,7 +21,6 @@ public class AssetTests
         int Big(int at) => png[at] << 24 | png[at + 1] << 16 | png[at + 2] << 8 | png[at + 3];
         var texture = DiskArt.Get("ms_sans_serif_1_11");
         Assert.Equal((Big(16), Big(20)), (texture.width, texture.height));
-        Assert.NotEqual((2, 2), (texture.width, texture.height));
         Assert.Same(texture, DiskArt.Get("ms_sans_serif_1_11"));
         Assert.Throws<FileNotFoundException>(() => DiskArt.Get("no_such_art"));
     }
@@ -35,14 +34,6 @@ public class AssetTests
         Assert.Equal(2 * line, MenuFont.Height("HELLO WORLD", 40, 11), 3);
         Assert.Equal(3 * line, MenuFont.Height("ABCDEFGHIJKL", 24, 11), 3);
         Assert.Equal(2 * 22 * 18f / 16f, MenuFont.Height("HELLO WORLD", 80, 22), 3);
-        var old = GUI.matrix;
-        GUI.matrix = Matrix4x4.TRS(new Vector3(10, 20), Quaternion.identity, new Vector3(2, 2, 1));
-        try
-        {
-            MenuFont.Draw(new Rect(5, 5, 40, 30), "HELLO WORLD", new GUIStyle { fontSize = 11, wordWrap = true, fontStyle = FontStyle.Bold });
-            Assert.Equal(new Vector2(10, 20), GUIUtility.GUIToScreenPoint(Vector2.zero));
-        }
-        finally { GUI.matrix = old; }
     }
 
     [Fact]

@@ -213,18 +213,18 @@ public class BrowserJobTests
     public void LiveBankHoldsTransfersWhileASaveIsPendingAndRefundsAStaleSave()
     {
         var a = Menu(); Money = 1000; Browse(1); var bank = ArcadeBank.For(a); uint off = a.Offshore, cost = (uint)BankRules.Quote(off, 1);
+        // Another run saved since, so this run's save will be refused.
+        var store = new BankStore(Path.Combine(UnityEngine.Application.persistentDataPath, "MicroGamer", "Bank")); string owner = "profile:" + G.User.userProfile.fileName;
+        store.Save(owner, off, "", store.LoadRecord(owner).Generation + 5);
         Assert.True(bank.Transfer(a, BT.WalletToOffshore, 1));
         Assert.False(bank.Transfer(a, BT.WalletToDebit, 1)); a.AcceptFinance(a.Round, a.FinanceRevision, 0, 5);
         a.AcceptBankSync(new FinanceMessage { Operation = 202, Transaction = "another" });
         Assert.Equal((1000 - cost, off, true), (Money, a.Offshore, a.BankPending));
-        G.Run("wait 0.1"); Assert.Equal((off + 1, false), (a.Offshore, a.BankPending));
-        // Another run saved since: the save is refused, the cost comes back and off-shore closes until the next load.
-        var store = new BankStore(Path.Combine(UnityEngine.Application.persistentDataPath, "MicroGamer", "Bank")); string owner = "profile:" + G.User.userProfile.fileName;
-        store.Save(owner, off + 1, "", store.LoadRecord(owner).Generation + 5);
-        uint money = Money; ArcadeNetwork.Finance(a, (byte)BT.WalletToOffshore, 1);
-        Assert.Equal((money, off + 1, false, "OFF-SHORE SAVE FAILED; TRANSFER CANCELLED"), (Money, a.Offshore, a.OffshoreReady, a.BankStatus));
+        // The save is refused: the cost comes back and off-shore closes until the next load.
+        G.Run("wait 0.1");
+        Assert.Equal((1000u, off, false, false, "OFF-SHORE SAVE FAILED; TRANSFER CANCELLED"), (Money, a.Offshore, a.BankPending, a.OffshoreReady, a.BankStatus));
         ArcadeNetwork.Finance(a, (byte)BT.WalletToOffshore, 1);
-        Assert.Equal((money, "OFF-SHORE SAVE UNAVAILABLE"), (Money, a.BankStatus));
+        Assert.Equal((1000u, "OFF-SHORE SAVE UNAVAILABLE"), (Money, a.BankStatus));
         bank.Initialized = false; G.Run("wait 2.6"); Assert.True(a.OffshoreReady);
     }
 

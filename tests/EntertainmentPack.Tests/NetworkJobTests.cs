@@ -142,13 +142,11 @@ public class NetworkJobTests
     }
 
     [Fact]
-    public void MessagesForAnotherPlayersActorStaleOrReplayedFinanceAndFailedSavesAreRefused()
+    public void MessagesForAnotherPlayersActorAndStaleOrReplayedFinanceAreRefused()
     {
         var g = HostWorld.Game; var remote = AddRemote(g, out var client); var host = g.Actor; var wallet = remote.Body.master;
         try
         {
-            FinanceMessage saved = null;
-            client.RegisterHandler(Finance, m => saved = m.ReadMessage<FinanceMessage>());
             client.Send(Click, new TileClick { BodyId = remote.netId, Round = remote.Round, Tile = -105 }); ArcadeNetwork.Send(host, -105);
             client.Send(Finance, new FinanceMessage { BodyId = remote.netId, Operation = 200, Success = true });
             // The Ally's connection can't click, steer or spend for the remote player, nor the remote client for the host's player.
@@ -163,15 +161,6 @@ public class NetworkJobTests
             client.Send(Finance, stale);
             client.Send(Finance, new FinanceMessage { BodyId = remote.netId, Operation = 200, Success = true, Amount = 1000000 });
             Assert.Equal((2000u, 0u, 0u), (wallet.money, remote.Debit, remote.Offshore));
-            // A save answer for another transaction is ignored; a failed save refunds and shuts off-shore transfers.
-            client.Send(Finance, Money(remote, BankTransfer.WalletToOffshore, 5)); g.Run("wait 0.1");
-            Assert.Equal(1500u, wallet.money); Assert.Equal(201, saved.Operation);
-            client.Send(Finance, new FinanceMessage { BodyId = remote.netId, Operation = 202, Transaction = System.Guid.NewGuid().ToString("N") });
-            Assert.True(remote.BankPending); Assert.Equal(0u, remote.Offshore);
-            client.Send(Finance, new FinanceMessage { BodyId = remote.netId, Operation = 203, Transaction = saved.Transaction });
-            Assert.Equal((false, false, 2000u, 0u, "OFF-SHORE SAVE FAILED; TRANSFER CANCELLED"), (remote.BankPending, remote.OffshoreReady, wallet.money, remote.Offshore, remote.BankStatus));
-            client.Send(Finance, Money(remote, BankTransfer.WalletToOffshore, 5));
-            Assert.Equal((2000u, "OFF-SHORE SAVE UNAVAILABLE"), (wallet.money, remote.BankStatus));
         }
         finally { RemoveRemote(g, remote, client); }
     }

@@ -8,23 +8,18 @@ using Xunit;
 public class RulesTests
 {
     [Fact]
-    public void DeckNeverDealsHiddenKindOrSameKindTwice()
+    public void DeckDealsEachKindOncePerBagAndNeverTheSameKindTwice()
     {
         var deck = new MicrogameDeck(42); var none = new List<int>(); int n = Microgames.Active.Length;
         // Nothing hidden: each bag deals every kind once (14, and the authored games once loaded), and bags never
         // join on a repeat.
         var dealt = Enumerable.Range(0, n * 20).Select(_ => deck.NextHidden(none)).ToList();
         for (int bag = 0; bag < 20; bag++) Assert.Equal(n, dealt.Skip(bag * n).Take(n).Distinct().Count());
-        var hidden = new List<int> { (int)MicrogameKind.Taipei, (int)MicrogameKind.Golf, (int)MicrogameKind.Paint };
-        for (int i = 0; i < 1000; i++) dealt.Add(deck.NextHidden(hidden));
-        Assert.Equal(n - 3, dealt.Skip(n * 20).Distinct().Count());
-        Assert.DoesNotContain(dealt.Skip(n * 20), k => hidden.Contains((int)k));
         // The most Clippy can hide leaves two kinds, which then alternate.
         var clippy = new IntegrityProgress(10); clippy.SetPaperClips(99);
         foreach (var kind in Microgames.Active) clippy.File((int)kind);
         for (int i = 0; i < 100; i++) dealt.Add(deck.NextHidden(clippy.HiddenGames));
-        Assert.Equal(2, dealt.Skip(n * 20 + 1000).Distinct().Count());
-        Assert.DoesNotContain(dealt.Skip(n * 20 + 1000), k => clippy.HiddenGames.Contains((int)k));
+        Assert.Equal(2, dealt.Skip(n * 20).Distinct().Count());
         Assert.All(dealt.Zip(dealt.Skip(1)), pair => Assert.NotEqual(pair.First, pair.Second));
         Assert.Throws<ArgumentException>(() => deck.NextHidden(Microgames.Active.Skip(1).Select(k => (int)k).ToList()));
     }

@@ -25,7 +25,7 @@ public class NetworkJobTests
     }
 
     /// <summary>The point of the aim ray at the height.</summary>
-    static Vector3 OnAim(Ray aim, float height) => aim.GetPoint((aim.origin.y - height) / -aim.direction.y);
+    static Vector3 OnAim(Ray aim, float height) => aim.origin + aim.direction * ((aim.origin.y - height) / -aim.direction.y);
 
     static float Forward(Ray aim, Vector3 from, Vector3 to) => Vector3.Dot(to - from, new Vector3(aim.direction.x, 0, aim.direction.z).normalized);
 
@@ -37,7 +37,7 @@ public class NetworkJobTests
         g.Run("wait 1"); Vector3 walked = a.transform.position;
         g.Run("button 18"); g.Run("wait 1"); Vector3 sprinted = a.transform.position;
         g.Run("axis 1 0"); g.Run("wait 0.2");
-        float walk = Vector3.ProjectOnPlane(walked - start, Vector3.up).magnitude, sprint = Vector3.ProjectOnPlane(sprinted - walked, Vector3.up).magnitude;
+        float walk = ((walked - start) with { y = 0 }).magnitude, sprint = ((sprinted - walked) with { y = 0 }).magnitude;
         Assert.InRange(walk, 6f, 7.5f); Assert.InRange(sprint / walk, 1.35f, 1.6f);
         float ground = a.transform.position.y;
         g.Run("button 4"); g.Run("wait 0.3"); Assert.True(a.transform.position.y > ground + 2f);

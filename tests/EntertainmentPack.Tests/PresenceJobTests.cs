@@ -125,10 +125,10 @@ public class PresenceJobTests
             var icon = display.transform.Find("Desktop").GetComponent<SpriteRenderer>();
             Assert.True(icon.enabled && !icon.forceRenderingOff);
             Assert.Same(Plugin.Icon, icon.sprite);
-            Assert.True(Quaternion.Angle(camera.rotation, icon.transform.rotation) < .01f);
+            Assert.True(Mathf.Abs(Quaternion.Dot(camera.rotation, icon.transform.rotation)) > 0.999999f);
             camera.rotation = Quaternion.Euler(-5, -25, 0); model.enabled = true;
             Game.Frames(1);
-            Assert.True(Quaternion.Angle(camera.rotation, icon.transform.rotation) < .01f);
+            Assert.True(Mathf.Abs(Quaternion.Dot(camera.rotation, icon.transform.rotation)) > 0.999999f);
             Assert.False(model.enabled);
         }
         finally { Object.Destroy(lobby); Game.Frames(1); }
@@ -141,7 +141,7 @@ public class PresenceJobTests
         Transform cam = Game.Rig.sceneCam.transform;
         Vector3 toFocus = actor.Focus - cam.position;
         Assert.InRange(toFocus.magnitude, 11.5f, 12.5f);
-        Assert.True(Vector3.Angle(cam.forward, toFocus) < 1f);
+        Assert.True(Vector3.Dot(cam.forward, toFocus.normalized) > Mathf.Cos(Mathf.Deg2Rad));
         var hud = Game.Rig.hud.GetComponent<CanvasGroup>();
         Assert.Equal((0f, false, true, false), (hud.alpha, Cursor.visible, Game.User.eventSystem.isCursorVisible, Cursor.lockState == CursorLockMode.Locked));
         Game.Run("hold Tab");

@@ -32,7 +32,7 @@ namespace RoR2
     {
         public ItemIndex itemIndex { get; internal set; } = ItemIndex.None;
         public string nameToken = "", pickupToken = "", descriptionToken = "";
-        [SerializeField] ItemTier deprecatedTier = ItemTier.NoTier;
+        ItemTier deprecatedTier = ItemTier.NoTier;
         public ItemTier tier { get => deprecatedTier; set => deprecatedTier = value; }
         public bool canRemove = true, hidden;
         public ItemTag[] tags = Array.Empty<ItemTag>();
@@ -694,7 +694,7 @@ namespace RoR2
     /// <summary>A skill slot: its skill is the first variant of its family.</summary>
     public partial class GenericSkill : MonoBehaviour
     {
-        [SerializeField] Skills.SkillFamily _skillFamily;
+        Skills.SkillFamily _skillFamily;
         public string skillName = "";
         public Skills.SkillDef skillDef => _skillFamily && _skillFamily.variants.Length > 0 ? _skillFamily.variants[0].skillDef : null;
     }

@@ -31,7 +31,6 @@ namespace UnityEngine
         public override int GetHashCode() => id;
         public static void Destroy(Object o) { if (o) Engine.pendingDestroy.Add(o); }
         public static void Destroy(Object o, float delay) => Destroy(o);
-        public static void DestroyImmediate(Object o) => Engine.DestroyNow(o);
         public static void DontDestroyOnLoad(Object o) { var go = o as GameObject ?? (o as Component)?.gameObject; if (go) go.transform.root.gameObject.keep = true; }
         public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent);
@@ -62,10 +61,8 @@ namespace UnityEngine
             foreach (var t in types) AddComponent(t);
         }
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
         public void SetActive(bool value)
         {
             if (value == activeSelfValue) return;
@@ -87,13 +84,10 @@ namespace UnityEngine
         }
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => c && type.IsInstanceOfType(c));
-        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null && (object)component is Component c && c;
         public T[] GetComponents<T>() => components.Where(c => c && c is T).Cast<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.SelfAndDescendants().Where(t => includeInactive || t.gameObject.activeInHierarchy).SelectMany(t => t.gameObject.GetComponents<T>()).ToArray();
         public T GetComponentInParent<T>() { for (var t = transform; t != null; t = t.parent) { var c = t.gameObject.GetComponent<T>(); if (c != null) return c; } return default; }
-        public bool CompareTag(string value) => tag == value;
-        public static GameObject Find(string name) => Engine.objects.FirstOrDefault(o => o && o.name == name && o.activeInHierarchy);
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -104,25 +98,16 @@ namespace UnityEngine
         public RequireComponent(Type type, Type type2) { m_Type0 = type; m_Type1 = type2; }
         public RequireComponent(Type type, Type type2, Type type3) { m_Type0 = type; m_Type1 = type2; m_Type2 = type3; }
     }
-    [AttributeUsage(AttributeTargets.Class)] public sealed partial class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed partial class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed partial class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed partial class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
 
     public partial class Component : Object
     {
         internal GameObject gameObjectValue;
         public GameObject gameObject => gameObjectValue;
         public Transform transform => gameObjectValue.transform;
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public bool CompareTag(string value) => gameObject.tag == value;
     }
 
     public partial class Behaviour : Component
@@ -144,14 +129,7 @@ namespace UnityEngine
     public partial class MonoBehaviour : Behaviour
     {
         internal bool started;
-        internal readonly List<IEnumerator> routines = new List<IEnumerator>();
-        public Coroutine StartCoroutine(IEnumerator routine) { var c = new Coroutine(routine); if (Engine.Step(routine)) routines.Add(routine); return c; }
-        public void StopCoroutine(Coroutine routine) => routines.Remove(routine.routine);
-        public void StopAllCoroutines() => routines.Clear();
-        public static void print(object message) => Debug.Log(message);
     }
-
-    public sealed partial class Coroutine { internal readonly IEnumerator routine; internal Coroutine(IEnumerator routine) { this.routine = routine; } }
 
     public partial class ScriptableObject : Object
     {
@@ -166,10 +144,8 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public Transform parent { get => parentValue; set => SetParent(value); }
+        public Transform parent => parentValue;
         public Transform root => parentValue == null ? this : parentValue.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         public Transform Find(string path)
         {
@@ -178,7 +154,6 @@ namespace UnityEngine
             return t;
         }
         internal IEnumerable<Transform> SelfAndDescendants() { yield return this; foreach (var c in children.ToList()) foreach (var d in c.SelfAndDescendants()) yield return d; }
-        public void SetParent(Transform value) => SetParent(value, true);
         public void SetParent(Transform value, bool worldPositionStays)
         {
             Vector3 p = position; Quaternion r = rotation;
@@ -199,10 +174,7 @@ namespace UnityEngine
         }
         public Vector3 lossyScale => parentValue == null ? localScale : Vector3.Scale(parentValue.lossyScale, localScale);
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
+        public Vector3 forward => rotation * Vector3.forward;
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 InverseTransformPoint(Vector3 p)
@@ -210,12 +182,6 @@ namespace UnityEngine
             var s = lossyScale; var v = Quaternion.Inverse(rotation) * (p - position);
             return new Vector3(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public void LookAt(Vector3 target) { if (target != position) rotation = Quaternion.LookRotation(target - position); }
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
-        public void Translate(Vector3 d) => position += d;
     }
 
     /// <summary>The engine loop: what the game's runtime does each frame.</summary>
@@ -224,8 +190,6 @@ namespace UnityEngine
         internal static readonly List<GameObject> objects = new List<GameObject>();
         internal static readonly List<Object> pendingDestroy = new List<Object>();
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
-        /// <summary>The IMGUI events of the coming frame, set by the host; Repaint is added last.</summary>
-        internal static readonly List<Event> queuedEvents = new List<Event>();
         internal static event Action<Camera> render;
 
         /// <summary>Runs one frame of the given length (the host's only entry point into the loop).</summary>
@@ -245,7 +209,6 @@ namespace UnityEngine
             Time.time += Time.deltaTimeValue;
             StartPending();
             Run("Update");
-            foreach (var b in Live<MonoBehaviour>().ToList()) if (b.isActiveAndEnabled) foreach (var r in b.routines.ToList()) if (!Step(r)) b.routines.Remove(r);
             Run("LateUpdate");
             foreach (var camera in Live<Camera>().Where(c => c.isActiveAndEnabled).ToList()) render?.Invoke(camera);
             foreach (var e in events.Where(e => e.type != EventType.KeyUp && e.type != EventType.MouseUp && e.type != EventType.MouseMove).Append(new Event { type = EventType.Repaint, mousePosition = Event.GuiMouse() }))
@@ -266,12 +229,6 @@ namespace UnityEngine
         internal static void Flush()
         {
             while (pendingDestroy.Count > 0) { var all = pendingDestroy.ToList(); pendingDestroy.Clear(); foreach (var o in all) DestroyNow(o); }
-        }
-
-        internal static bool Step(IEnumerator routine)
-        {
-            if (routine.Current is IEnumerator inner && Step(inner)) return true;
-            return routine.MoveNext();
         }
 
         static void Run(string method)
@@ -403,18 +360,13 @@ namespace UnityEngine
     public static partial class Application
     {
         public static bool isFocused { get; set; } = true;
-        public static bool isPlaying => true;
         public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "unity-data");
-        public static string version => "1.0";
     }
 
     public static partial class Random
     {
         static System.Random rng = new System.Random(1);
-        public static void InitState(int seed) => rng = new System.Random(seed);
         public static float value => (float)rng.NextDouble();
-        public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
-        public static Vector2 insideUnitCircle { get { var a = value * 2 * Mathf.PI; var r = (float)Math.Sqrt(value); return new Vector2(Mathf.Cos(a) * r, Mathf.Sin(a) * r); } }
     }
 }

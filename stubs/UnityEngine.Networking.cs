@@ -154,7 +154,6 @@ namespace UnityEngine.Networking
     }
 
     /// <summary>Every live object with a NetworkIdentity gets its own net id when it wakes.</summary>
-    [DisallowMultipleComponent]
     public sealed partial class NetworkIdentity : MonoBehaviour
     {
         static uint nextId;

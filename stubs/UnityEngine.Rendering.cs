@@ -14,7 +14,6 @@ namespace UnityEngine
         public float aspect => (float)pixelWidth / pixelHeight;
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
-        public static Camera main => Engine.Live<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.tag == "MainCamera");
         public static Camera current { get; internal set; }
         /// <summary>A ray from the camera through a screen point (bottom-left origin, in pixels).</summary>
         public Ray ScreenPointToRay(Vector3 p)

@@ -24,10 +24,10 @@ static class HostWorld
     internal static ArcadeActor Fresh(uint money = 1_000_000)
     {
         var master = Game.Master;
-        UnityEngine.Object.DestroyImmediate(master.GetComponent<ArcadeProgress>()); UnityEngine.Object.DestroyImmediate(master.GetComponent<ArcadeBank>());
+        UnityEngine.Object.Destroy(master.GetComponent<ArcadeProgress>()); UnityEngine.Object.Destroy(master.GetComponent<ArcadeBank>());
         foreach (var item in ItemCatalog.allItems) master.inventory.RemoveItemPermanent(item, 999);
-        foreach (var other in UnityEngine.Object.FindObjectsOfType<CharacterMaster>()) if (!other.GetComponent<PlayerCharacterMasterController>()) UnityEngine.Object.DestroyImmediate(other.gameObject);
-        UnityEngine.Object.DestroyImmediate(Run.instance.gameObject); new UnityEngine.GameObject("Run").AddComponent<Run>();
+        foreach (var other in UnityEngine.Object.FindObjectsOfType<CharacterMaster>()) if (!other.GetComponent<PlayerCharacterMasterController>()) UnityEngine.Object.Destroy(other.gameObject);
+        UnityEngine.Object.Destroy(Run.instance.gameObject); Game.Frames(1); new UnityEngine.GameObject("Run").AddComponent<Run>();
         Game.Run("stage"); Game.Run("wait 3.2"); master.money = money;
         Assert.Equal(ArcadePhase.Menu, Game.Actor.Phase); return Game.Actor;
     }

@@ -193,20 +193,18 @@ public class MicrogameJobTests
             Until(() => a.Phase == ArcadePhase.Lost, 40);
             Assert.Equal((false, Math.Round(a.Duration, 1), integrity - 1, true, (int)kind), (a.Won, Math.Round(a.ResolvedElapsed, 1), a.Integrity, a.ClippyNotice, a.NoticeGame));
             Until(() => a.Phase == ArcadePhase.Menu, 4); Send(-31);
-            // Fast forward resolves a losing click at once, so the Tougher Times roll can be seeded:
-            // a blocking roll keeps integrity (BLOCKED!, no notice), a missing roll costs one.
+            // Fast forward resolves a losing click at once. A hundred million bears block all but one Tougher Times
+            // roll in ten million: a blocking roll keeps integrity (BLOCKED!, no notice); with none, the loss costs one.
             if (!fast) Send(-41);
-            Hold(Bear, 1); float chance = IntegrityRules.BlockChance(1);
             foreach (bool blocks in new[] { true, false })
             {
-                int seed = Enumerable.Range(0, 1000).First(n => { U.Random.InitState(n); return U.Random.value * 100f < chance == blocks; });
+                Hold(Bear, blocks ? 100_000_000 : 0);
                 do { Attack(); if (!BuiltIn(a.Kind) || Survival(a.Kind) || a.Kind is Rodent or Chips) Finish(true); } while (a.Phase != ArcadePhase.Playing);
                 integrity = a.Integrity;
-                U.Random.InitState(seed); Play(a, false);
+                Play(a, false);
                 Assert.Equal((ArcadePhase.Lost, blocks, integrity - (blocks ? 0 : 1), !blocks), (a.Phase, a.DamageBlocked, a.Integrity, a.ClippyNotice));
                 Until(() => a.Phase == ArcadePhase.Menu, 4); Send(-31);
             }
-            Hold(Bear, 0);
             // Lost down to zero integrity: the body dies once the loss is shown.
             while (a.Integrity > 0) { Attack(); Assert.False(Finish(false, a.Integrity > 1)); }
             Until(() => !G.Master.GetBody(), 3);

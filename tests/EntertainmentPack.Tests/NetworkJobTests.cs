@@ -134,7 +134,7 @@ public class NetworkJobTests
             var writer = new NetworkWriter(); remote.OnSerialize(writer, true); byte[] sent = writer.ToArray();
             var copy = Object.Instantiate(SurvivorCatalog.allSurvivorDefs.First(s => s.cachedName == "EntertainmentPack").bodyPrefab).GetComponent<ArcadeActor>();
             copy.OnDeserialize(new NetworkReader(sent), true);
-            var again = new NetworkWriter(); copy.OnSerialize(again, true); Object.DestroyImmediate(copy.gameObject);
+            var again = new NetworkWriter(); copy.OnSerialize(again, true); Object.Destroy(copy.gameObject);
             Assert.Equal(sent, again.ToArray());
             Assert.Equal((ArcadePhase.Browser, 100u, 50u, remote.Round, remote.Exploring), (copy.Phase, copy.Debit, copy.Offshore, copy.Round, copy.Exploring));
         }

@@ -66,7 +66,7 @@ public class PresenceJobTests
         Game.Run("wait 0.5"); ClickAt(far.transform.position); Game.Run("wait 0.5");
         Assert.Equal(300u, Game.Master.money);
         Assert.True(far.GetComponent<PurchaseInteraction>().available);
-        var chest = GameObject.Find("Chest1");
+        var chest = Object.FindObjectsOfType<PurchaseInteraction>().First(p => p.name == "Chest1").gameObject;
         int Items() => Game.Master.inventory.itemAcquisitionOrder.Sum(i => Game.Master.inventory.GetItemCountPermanent(i));
         int items = Items();
         ClickAt(chest.transform.position); Game.Run("wait 0.5");
@@ -187,7 +187,7 @@ public class PresenceJobTests
         Assert.NotSame(actor.gameObject, ai.currentEnemy.gameObject);
         Game.Run("wait 0.6");
         Assert.Same(Game.Ally.GetBody().gameObject, ai.currentEnemy.gameObject);
-        var box = actor.GetComponentInChildren<HurtBox>(true);
+        var box = actor.gameObject.GetComponentInChildren<HurtBox>(true);
         box.enabled = true;
         try
         {

@@ -72,7 +72,6 @@ namespace UnityEngine.Networking
 
     public partial class NetworkMessage
     {
-        public short msgType;
         public NetworkConnection conn;
         public NetworkReader reader;
         public TMsg ReadMessage<TMsg>() where TMsg : MessageBase, new() => reader.ReadMessage<TMsg>();
@@ -90,14 +89,8 @@ namespace UnityEngine.Networking
         {
             if (peer == null || !peerHandlers.TryGetValue(msgType, out var handler)) return false;
             var writer = new NetworkWriter(); msg.Serialize(writer);
-            handler(new NetworkMessage { msgType = msgType, conn = peer, reader = new NetworkReader(writer.ToArray()) });
+            handler(new NetworkMessage { conn = peer, reader = new NetworkReader(writer.ToArray()) });
             return true;
-        }
-        /// <summary>Cuts the link at both ends; the server forgets its end.</summary>
-        public virtual void Disconnect()
-        {
-            var other = peer; peer = null; NetworkServer.connectionList.Remove(this);
-            other?.Disconnect();
         }
         public override string ToString() => "connection " + connectionId;
     }
@@ -118,19 +111,12 @@ namespace UnityEngine.Networking
     public static partial class NetworkServer
     {
         static readonly Dictionary<short, NetworkMessageDelegate> handlers = new Dictionary<short, NetworkMessageDelegate>();
-        internal static readonly List<NetworkConnection> connectionList = new List<NetworkConnection>();
         /// <summary>The server's end of the host's own local client, if a host runs.</summary>
         internal static NetworkConnection hostConnection;
         public static bool active { get; private set; }
         public static bool Listen(int serverPort) => active = true;
         public static void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlers[msgType] = handler;
         public static void UnregisterHandler(short msgType) => handlers.Remove(msgType);
-        /// <summary>Disconnects every client, forgets the handlers and stops the server.</summary>
-        public static void Shutdown()
-        {
-            foreach (var c in connectionList.ToList()) c.Disconnect();
-            handlers.Clear(); hostConnection = null; active = false;
-        }
         /// <summary>Connects a new client to the running server over a loopback link (a remote player's machine
         /// in the game): returns the client; its serverSideConnection is the player's connection on the server.</summary>
         public static NetworkClient ConnectLoopbackClient()
@@ -139,7 +125,7 @@ namespace UnityEngine.Networking
             var client = new NetworkClient();
             NetworkConnection clientEnd = new NetworkConnection { peerHandlers = handlers }, serverEnd = new NetworkConnection { peerHandlers = client.handlers };
             clientEnd.peer = serverEnd; serverEnd.peer = clientEnd;
-            client.connection = clientEnd; connectionList.Add(serverEnd);
+            client.connection = clientEnd;
             return client;
         }
         /// <summary>Gives the connection's client authority over the object.</summary>

@@ -97,10 +97,10 @@ public class NetworkJobTests
         return master.GetBody().GetComponent<ArcadeActor>();
     }
 
-    static void RemoveRemote(Game g, ArcadeActor remote, NetworkClient client)
+    static void RemoveRemote(Game g, ArcadeActor remote)
     {
         var master = remote.Body.master; var user = master.GetComponent<PlayerCharacterMasterController>().networkUser;
-        Object.Destroy(remote.gameObject); Object.Destroy(master.gameObject); Object.Destroy(user.gameObject); client.connection.Disconnect(); g.Frames(1); g.Run("stage");
+        Object.Destroy(remote.gameObject); Object.Destroy(master.gameObject); Object.Destroy(user.gameObject); g.Frames(1); g.Run("stage");
     }
 
     static FinanceMessage Money(ArcadeActor actor, BankTransfer transfer, uint amount) => new() { BodyId = actor.netId, Round = actor.Round, Revision = actor.FinanceRevision, Operation = (byte)transfer, Amount = amount };
@@ -138,7 +138,7 @@ public class NetworkJobTests
             Assert.Equal(sent, again.ToArray());
             Assert.Equal((ArcadePhase.Browser, 100u, 50u, remote.Round, remote.Exploring), (copy.Phase, copy.Debit, copy.Offshore, copy.Round, copy.Exploring));
         }
-        finally { RemoveRemote(g, remote, client); }
+        finally { RemoveRemote(g, remote); }
     }
 
     [Fact]
@@ -173,6 +173,6 @@ public class NetworkJobTests
             client.Send(Finance, Money(remote, BankTransfer.WalletToOffshore, 5));
             Assert.Equal((2000u, "OFF-SHORE SAVE UNAVAILABLE"), (wallet.money, remote.BankStatus));
         }
-        finally { RemoveRemote(g, remote, client); }
+        finally { RemoveRemote(g, remote); }
     }
 }

@@ -23,9 +23,7 @@ namespace BepInEx
         public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = new Version(Version); }
     }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public partial class BepInDependency : Attribute { public string DependencyGUID { get; } public BepInDependency(string DependencyGUID) => this.DependencyGUID = DependencyGUID; }
-
-    public partial class PluginInfo { public BepInPlugin Metadata { get; internal set; } public BaseUnityPlugin Instance { get; internal set; } }
+    public partial class BepInDependency : Attribute { public BepInDependency(string DependencyGUID) { } }
 
     /// <summary>A plug-in: made by the engine's AddComponent, so its config and logger exist before Awake.</summary>
     public abstract partial class BaseUnityPlugin : UnityEngine.MonoBehaviour
@@ -51,7 +49,7 @@ namespace BepInEx.Logging
 }
 namespace BepInEx.Configuration
 {
-    /// <summary>A plug-in's .cfg file: read at creation (unknown keys are kept), written on each Bind and set.</summary>
+    /// <summary>A plug-in's .cfg file: read at creation (unknown keys are kept), written on each Bind.</summary>
     public partial class ConfigFile
     {
         readonly Dictionary<(string, string), ConfigEntryBase> entries = new();
@@ -69,7 +67,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)
         {
             if (entries.TryGetValue((section, key), out var old)) return (ConfigEntry<T>)old;
-            var e = new ConfigEntry<T>(this, defaultValue, description); entries[(section, key)] = e;
+            var e = new ConfigEntry<T>(defaultValue, description); entries[(section, key)] = e;
             if (read.TryGetValue((section, key), out var text)) e.SetText(text);
             Save(); return e;
         }
@@ -95,7 +93,7 @@ namespace BepInEx.Configuration
 
     public abstract partial class ConfigEntryBase
     {
-        internal ConfigFile file; public string Description { get; internal set; }
+        public string Description { get; internal set; }
         public abstract Type SettingType { get; }
         public abstract object DefaultValue { get; }
         internal abstract string Text { get; }
@@ -105,12 +103,11 @@ namespace BepInEx.Configuration
     public sealed partial class ConfigEntry<T> : ConfigEntryBase
     {
         T value; readonly T defaultValue;
-        internal ConfigEntry(ConfigFile file, T defaultValue, string description) { this.file = file; Description = description; value = this.defaultValue = defaultValue; }
+        internal ConfigEntry(T defaultValue, string description) { Description = description; value = this.defaultValue = defaultValue; }
         public override Type SettingType => typeof(T);
         public override object DefaultValue => defaultValue;
         internal override string Text => Write(value);
-        /// <summary>Setting a new value saves the file.</summary>
-        public T Value { get => value; set { if (Equals(this.value, value)) return; this.value = value; file.Save(); } }
+        public T Value => value;
         /// <summary>A value read from the file; one that does not parse as T leaves the default.</summary>
         internal void SetText(string text) { try { value = (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text); } catch (Exception) { } }
     }
@@ -119,15 +116,13 @@ namespace BepInEx.Bootstrap
 {
     public static partial class Chainloader
     {
-        public static Dictionary<string, PluginInfo> PluginInfos { get; } = new();
         /// <summary>Loads a plug-in: a GameObject named after it (kept across scenes) gets the plug-in component,
         /// whose Awake runs there; its config is `Paths.ConfigPath/GUID.cfg`.</summary>
         public static BaseUnityPlugin Load(Type pluginType)
         {
             var meta = pluginType.GetCustomAttribute<BepInPlugin>() ?? throw new ArgumentException(pluginType + " has no [BepInPlugin]");
-            var info = PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta };
             var go = new UnityEngine.GameObject(meta.Name); UnityEngine.Object.DontDestroyOnLoad(go);
-            return info.Instance = (BaseUnityPlugin)go.AddComponent(pluginType);
+            return (BaseUnityPlugin)go.AddComponent(pluginType);
         }
     }
 }

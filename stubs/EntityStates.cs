@@ -2,7 +2,6 @@
 // EntityStateMachine runs, and the void seed's idle state.
 using System;
 using RoR2;
-using UnityEngine;
 using UnityEngine.Networking;
 
 namespace EntityStates
@@ -16,8 +15,6 @@ namespace EntityStates
     public partial class EntityState
     {
         public EntityStateMachine outer { get; internal set; }
-        public GameObject gameObject => outer ? outer.gameObject : null;
-        public CharacterBody characterBody => gameObject ? gameObject.GetComponent<CharacterBody>() : null;
         /// <summary>Whether this machine acts here: its object's authority (the server's when it has no identity).</summary>
         public bool isAuthority => outer && outer.networkIdentity ? outer.networkIdentity.hasAuthority : NetworkServer.active;
         public virtual void OnEnter() { }

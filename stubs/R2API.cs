@@ -34,9 +34,7 @@ namespace R2API.Utils
     [AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class)]
     public partial class NetworkCompatibility : Attribute
     {
-        public CompatibilityLevel CompatibilityLevel { get; } public VersionStrictness VersionStrictness { get; }
-        public NetworkCompatibility(CompatibilityLevel compatibility = CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness versionStrictness = VersionStrictness.EveryoneNeedSameModVersion)
-        { CompatibilityLevel = compatibility; VersionStrictness = versionStrictness; }
+        public NetworkCompatibility(CompatibilityLevel compatibility = CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness versionStrictness = VersionStrictness.EveryoneNeedSameModVersion) { }
     }
 }
 namespace RoR2

@@ -94,7 +94,6 @@ namespace RoR2
         public static int itemCount => itemDefs.Length;
         public static IEnumerable<ItemIndex> allItems => Enumerable.Range(0, itemCount).Select(i => (ItemIndex)i);
         public static ItemDef GetItemDef(ItemIndex itemIndex) => itemIndex >= 0 && (int)itemIndex < itemCount ? itemDefs[(int)itemIndex] : null;
-        public static ItemIndex FindItemIndex(string itemName) => itemDefs.FirstOrDefault(d => d.name == itemName)?.itemIndex ?? ItemIndex.None;
     }
     public static partial class BuffCatalog
     {
@@ -207,8 +206,6 @@ namespace RoR2
         public PickupIndex(int value) { this.value = value; }
         public static readonly PickupIndex none = new PickupIndex(-1);
         public bool isValid => PickupCatalog.GetPickupDef(this) != null;
-        public static bool operator ==(PickupIndex a, PickupIndex b) => a.value == b.value;
-        public static bool operator !=(PickupIndex a, PickupIndex b) => a.value != b.value;
         public bool Equals(PickupIndex other) => value == other.value;
         public override bool Equals(object obj) => obj is PickupIndex p && p.value == value;
         public override int GetHashCode() => value;
@@ -239,7 +236,6 @@ namespace RoR2
             .Select((d, i) => { d.pickupIndex = new PickupIndex(i); return d; }).ToArray();
         public static PickupDef GetPickupDef(PickupIndex pickupIndex) => pickupIndex.value >= 0 && pickupIndex.value < pickupDefs.Length ? pickupDefs[pickupIndex.value] : null;
         public static PickupIndex FindPickupIndex(ItemIndex itemIndex) => pickupDefs.FirstOrDefault(d => d.itemIndex == itemIndex && itemIndex != ItemIndex.None)?.pickupIndex ?? PickupIndex.none;
-        public static PickupIndex FindPickupIndex(EquipmentIndex equipmentIndex) => pickupDefs.FirstOrDefault(d => d.equipmentIndex == equipmentIndex && equipmentIndex != EquipmentIndex.None)?.pickupIndex ?? PickupIndex.none;
     }
 
     /// <summary>An item (or equipment) lying in the world; whoever interacts gets it. A pickup with options is
@@ -293,7 +289,7 @@ namespace RoR2
         public void SetParticipantMaster(CharacterMaster master) => currentParticipantMaster = master;
     }
 
-    /// <summary>A choice of pickups: interacting opens the prompt for the interactor's master; SubmitChoice creates
+    /// <summary>A choice of pickups: interacting opens the prompt for the interactor's master; CreatePickup creates
     /// the chosen pickup here and the choice goes.</summary>
     public partial class PickupPickerController : NetworkBehaviour, IInteractable
     {
@@ -307,7 +303,6 @@ namespace RoR2
             var prompt = GetComponent<NetworkUIPromptController>() ?? gameObject.AddComponent<NetworkUIPromptController>();
             prompt.SetParticipantMaster(body ? body.master : null);
         }
-        public void SubmitChoice(int choiceIndex) { if (choiceIndex >= 0 && choiceIndex < options.Length && options[choiceIndex].available) CreatePickup(options[choiceIndex].pickup); }
         public void CreatePickup(UniquePickup pickup) => On.RoR2.PickupPickerController.createPickup.Run((self, p) =>
         {
             var info = new GenericPickupController.CreatePickupInfo { pickup = p, position = self.transform.position, rotation = Quaternion.identity };
@@ -609,8 +604,6 @@ namespace RoR2
         public UnityEvent onTriggerStart = new UnityEvent();
         readonly Queue<Collider> collisionQueueServer = new Queue<Collider>();
         bool triggerActiveServer;
-        /// <summary>The physics engine's message while a collider is in the volume.</summary>
-        public void OnTriggerStay(Collider other) { if (NetworkServer.active) collisionQueueServer.Enqueue(other); }
         void FixedUpdate() => On.RoR2.AllPlayersTrigger.fixedUpdate.Run(self => self.Count())(this);
         void Count()
         {
@@ -632,8 +625,6 @@ namespace RoR2
         readonly Queue<Collider> collisionsQueue = new Queue<Collider>();
         readonly List<CharacterBody> encounteredBodies = new List<CharacterBody>();
         bool allCandidatesPreviouslyTriggering;
-        /// <summary>The physics engine's message when a collider enters the volume.</summary>
-        public void OnTriggerEnter(Collider other) { if (NetworkServer.active) collisionsQueue.Enqueue(other); }
         void FixedUpdate() => On.RoR2.MultiBodyTrigger.fixedUpdate.Run(self => self.Count())(this);
         void Count()
         {
@@ -696,7 +687,6 @@ namespace RoR2
     {
         Skills.SkillFamily _skillFamily;
         public string skillName = "";
-        public Skills.SkillDef skillDef => _skillFamily && _skillFamily.variants.Length > 0 ? _skillFamily.variants[0].skillDef : null;
     }
 
     /// <summary>Runs one entity state at a time: it starts in its initial (else main) state; a next state set by

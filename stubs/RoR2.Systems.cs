@@ -41,8 +41,6 @@ namespace RoR2.ContentManagement
     public partial class NamedAssetCollection<T> : IEnumerable<T>, INamedAssetCollection
     {
         readonly List<T> assets = new List<T>();
-        public int Length => assets.Count;
-        public T this[int index] => assets[index];
         public void Add(T[] newAssets) => assets.AddRange(newAssets.Where(a => a != null));
         public IEnumerator<T> GetEnumerator() => assets.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -234,12 +232,9 @@ namespace RoR2.Networking
 
 namespace RoR2.Navigation
 {
-    /// <summary>A scene's walkable points.</summary>
-    public partial class NodeGraph : ScriptableObject
-    {
-        public List<Vector3> nodePositions = new List<Vector3>();
-        public Vector3 FindClosestNode(Vector3 position) => nodePositions.OrderBy(n => (n - position).sqrMagnitude).DefaultIfEmpty(position).First();
-    }
+    /// <summary>A scene's walkable points. src names the namespace (`using RoR2.Navigation;` in DroneProduct.cs)
+    /// but calls none of it.</summary>
+    public partial class NodeGraph : ScriptableObject { }
 }
 
 namespace RoR2.Artifacts

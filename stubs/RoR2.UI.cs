@@ -77,11 +77,7 @@ namespace RoR2.UI
     }
 
     /// <summary>The run's difficulty bar: one segment per levelsPerSegment ambient levels.</summary>
-    public partial class DifficultyBarController : MonoBehaviour
-    {
-        public float levelsPerSegment = 3f;
-        public int segment => Run.instance ? Mathf.FloorToInt((Run.instance.ambientLevel - 1f) / levelsPerSegment) : 0;
-    }
+    public partial class DifficultyBarController : MonoBehaviour { public float levelsPerSegment = 3f; }
 
     /// <summary>The pause screen: while one exists, the local user is paused.</summary>
     public partial class PauseScreenController : MonoBehaviour { }

@@ -35,7 +35,7 @@ namespace RoR2
         public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo { damageType = damageType };
     }
 
-    public partial struct ProcChainMask { public uint mask; }
+    public partial struct ProcChainMask { }
 
     public partial class DamageInfo
     {
@@ -49,15 +49,13 @@ namespace RoR2
     public partial class DamageReport
     {
         public readonly DamageInfo damageInfo;
-        public readonly HealthComponent victim;
         public readonly GameObject attacker;
         public readonly CharacterBody attackerBody, victimBody;
-        public readonly CharacterMaster attackerMaster, victimMaster;
+        public readonly CharacterMaster victimMaster;
         public DamageReport(DamageInfo damageInfo, HealthComponent victim)
         {
-            this.damageInfo = damageInfo; this.victim = victim;
+            this.damageInfo = damageInfo;
             attacker = damageInfo.attacker; attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
-            attackerMaster = attackerBody ? attackerBody.master : null;
             victimBody = victim ? victim.body : null; victimMaster = victimBody ? victimBody.master : null;
         }
     }
@@ -311,7 +309,6 @@ namespace RoR2
     public partial class NetworkUser : NetworkBehaviour
     {
         static readonly List<NetworkUser> list = new List<NetworkUser>();
-        public static ReadOnlyCollection<NetworkUser> readOnlyInstancesList => list.AsReadOnly();
         public static ReadOnlyCollection<NetworkUser> readOnlyLocalPlayersList => list.Where(u => u.localUser != null).ToList().AsReadOnly();
         public string userName = "";
         public uint lunarCoins;
@@ -577,13 +574,5 @@ namespace RoR2
     public enum Interactability { Disabled = 0, ConditionsNotMet = 1, Available = 2 }
 
     /// <summary>What lets a body use world objects.</summary>
-    public partial class Interactor : MonoBehaviour
-    {
-        /// <summary>Uses the object if it is an interactable available to this interactor.</summary>
-        public void AttemptInteraction(GameObject interactableObject)
-        {
-            var interactable = interactableObject ? interactableObject.GetComponent<IInteractable>() : null;
-            if (interactable != null && interactable.GetInteractability(this) == Interactability.Available) interactable.OnInteractionBegin(this);
-        }
-    }
+    public partial class Interactor : MonoBehaviour { }
 }

@@ -15,7 +15,7 @@ public class StartTests
         Assert.True(body.GetComponent<InvisibleAvatar>() && body.GetComponent<ArcadeActor>());
         Assert.Equal(4, packs.SelectMany(p => p.skillDefs).Count(s => s.activationState.stateType == typeof(CursorSkill)));
         Assert.Contains(packs.SelectMany(p => p.survivorDefs), s => s.cachedName == "EntertainmentPack");
-        Assert.NotEqual(ItemIndex.None, ItemCatalog.FindItemIndex("EP_PaperClip"));
+        Assert.Contains(packs.SelectMany(p => p.itemDefs), i => i.name == "EP_PaperClip");
         Assert.Equal(15f, Plugin.GameSeconds);
         RoR2Application.RaiseLoad();
         Assert.Single(UnityEngine.Object.FindObjectsOfType<ArcadeGUI>());

@@ -206,7 +206,7 @@ public class WorldJobTests
     public void DropsOfUsedObjectsGoToTheUserAndBossDropsGoToPlayersInTurn()
     {
         var a = Fresh(); G.Ally.money = 1_000_000; var inv = a.Body.inventory; var restore = Keep(a); int pickups = Count<GenericPickupController>();
-        G.Ally.GetBody().GetComponent<Interactor>().AttemptInteraction(Named<PurchaseInteraction>("Chest2").gameObject); G.Frames(1);
+        Named<PurchaseInteraction>("Chest2").OnInteractionBegin(G.Ally.GetBody().GetComponent<Interactor>()); G.Frames(1);
         Assert.Equal(pickups + 1, Count<GenericPickupController>());
         int items = Count(inv); Open(a, Chest); Pick(a, "Chest1"); G.Frames(1);
         Assert.Equal((items + 1, pickups + 1), (Count(inv), Count<GenericPickupController>()));
@@ -231,7 +231,7 @@ public class WorldJobTests
             var turret = Make("Turret1Broken", 30); var portal = Make("PortalShop"); var altar = Make("Altar");
             PickupIndex I(ItemDef item) => PickupCatalog.FindPickupIndex(item.itemIndex);
             var knurl = Drop(I(Items.Knurl)); var temp = Drop(I(Items.Missile), 1); var life = Drop(I(Items.ExtraLife));
-            var card = Drop(PickupCatalog.FindPickupIndex(DLC1Content.Equipment.MultiShopCard.equipmentIndex));
+            var card = Drop(Enumerable.Range(0, 1000).Select(i => new PickupIndex(i)).First(p => PickupCatalog.GetPickupDef(p)?.equipmentIndex == DLC1Content.Equipment.MultiShopCard.equipmentIndex));
             // Chest page: barrels, small chests, large chests, the rest (ActionRules.ChestRank); items: boss, tier 3,
             // tier 1, equipment, temporary (ItemRank); ties in the order the objects were made.
             Assert.Equal(new MonoBehaviour[] { barrel, P("Chest1"), P("Chest2"), large, P("CasinoChest"), P("ShrineChance") }, WorldInteraction.List(a, Chest));

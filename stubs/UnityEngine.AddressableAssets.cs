@@ -23,14 +23,14 @@ namespace UnityEngine.AddressableAssets
         public static void Release<T>(AsyncOperationHandle<T> handle) { if (handle.IsValid()) handle.op.released = true; }
     }
 
+    /// <summary>The game's serialized data sets its guid; nothing here makes one.</summary>
     public partial class AssetReference
     {
         readonly string guid;
-        public AssetReference(string guid) => this.guid = guid;
         public virtual object RuntimeKey => guid;
         public bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(guid);
     }
-    public partial class AssetReferenceT<TObject> : AssetReference where TObject : Object { public AssetReferenceT(string guid) : base(guid) { } }
+    public partial class AssetReferenceT<TObject> : AssetReference where TObject : Object { }
 }
 
 namespace UnityEngine.ResourceManagement.AsyncOperations

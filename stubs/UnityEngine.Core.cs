@@ -211,12 +211,12 @@ namespace UnityEngine
             Run("Update");
             Run("LateUpdate");
             foreach (var camera in Live<Camera>().Where(c => c.isActiveAndEnabled).ToList()) render?.Invoke(camera);
-            foreach (var e in events.Where(e => e.type != EventType.KeyUp && e.type != EventType.MouseUp && e.type != EventType.MouseMove).Append(new Event { type = EventType.Repaint, mousePosition = Event.GuiMouse() }))
+            foreach (var e in events.Where(e => e.type != EventType.KeyUp && e.type != EventType.MouseUp && e.type != EventType.MouseMove).Append(new Event { type = EventType.Repaint }))
             {
                 Event.current = e;
                 Run("OnGUI");
             }
-            Event.current = new Event { type = EventType.Layout, mousePosition = Event.GuiMouse() };
+            Event.current = new Event { type = EventType.Layout };
             Flush();
         }
 

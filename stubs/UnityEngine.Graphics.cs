@@ -31,13 +31,12 @@ namespace UnityEngine
             }
             finally { Camera.current = null; }
         }
-        internal MaterialPropertyBlock block;
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
         public Material[] sharedMaterials { get; set; } = { };
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => block = new MaterialPropertyBlock(properties);
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { }
     }
 
     public partial class MeshRenderer : Renderer { }
@@ -60,27 +59,19 @@ namespace UnityEngine
 
     public partial class Shader : Object { public static Shader Find(string name) => new Shader { name = name }; }
 
-    /// <summary>A material has the float properties set on it; a copy takes its shader, properties and keywords.</summary>
+    /// <summary>A material has the float properties set on it; a copy takes its shader and properties.</summary>
     public partial class Material : Object
     {
         readonly Dictionary<string, float> floats = new Dictionary<string, float>();
-        readonly HashSet<string> keywords = new HashSet<string>();
         readonly Shader shader;
         public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; }
-        public Material(Material source) { shader = source.shader; name = source.name; floats = new Dictionary<string, float>(source.floats); keywords = new HashSet<string>(source.keywords); }
+        public Material(Material source) { shader = source.shader; name = source.name; floats = new Dictionary<string, float>(source.floats); }
         public bool HasProperty(string property) => floats.ContainsKey(property);
         public void SetFloat(string property, float value) => floats[property] = value;
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
+        public void DisableKeyword(string keyword) { }
     }
 
-    public sealed partial class MaterialPropertyBlock
-    {
-        readonly Dictionary<string, float> floats = new Dictionary<string, float>();
-        public MaterialPropertyBlock() { }
-        internal MaterialPropertyBlock(MaterialPropertyBlock source) => floats = new Dictionary<string, float>(source.floats);
-        public void SetFloat(string name, float value) => floats[name] = value;
-    }
+    public sealed partial class MaterialPropertyBlock { public void SetFloat(string name, float value) { } }
 
     public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }

@@ -25,47 +25,38 @@ namespace UnityEngine
     {
         public static Event current { get; set; } = new Event { type = EventType.Layout };
         public EventType type { get; set; }
-        public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }
         public int button { get; set; }
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
-        public bool shift { get; set; }
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
         public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
         public void Use() => type = EventType.Used;
-        /// <summary>The mouse in GUI space: top-left origin.</summary>
-        internal static Vector2 GuiMouse() => new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
     }
 
     public static partial class Input
     {
-        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
         static Vector3 lastMouse;
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; private set; }
-        public static bool anyKeyDown => down.Count > 0;
         public static string inputString { get; private set; } = "";
         static Vector3 mouseDelta;
         internal static void BeginFrame(IEnumerable<Event> events)
         {
-            down.Clear(); up.Clear(); mouseScrollDelta = Vector2.zero; inputString = "";
+            down.Clear(); mouseScrollDelta = Vector2.zero; inputString = "";
             mouseDelta = mousePosition - lastMouse; lastMouse = mousePosition;
             foreach (var e in events)
             {
                 var key = e.isMouse ? KeyCode.Mouse0 + e.button : e.keyCode;
                 if (e.type == EventType.KeyDown || e.type == EventType.MouseDown) { if (held.Add(key)) down.Add(key); if (e.character != 0) inputString += e.character; }
-                else if (e.type == EventType.KeyUp || e.type == EventType.MouseUp) { if (held.Remove(key)) up.Add(key); }
+                else if (e.type == EventType.KeyUp || e.type == EventType.MouseUp) held.Remove(key);
                 else if (e.type == EventType.ScrollWheel) mouseScrollDelta += new Vector2(e.delta.x, -e.delta.y);
-                if (e.isMouse || e.type == EventType.ScrollWheel) e.mousePosition = Event.GuiMouse();
             }
         }
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static bool GetMouseButton(int button) => held.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => up.Contains(KeyCode.Mouse0 + button);
         /// <summary>"Mouse X"/"Mouse Y" follow the mouse's movement this frame; "Horizontal"/"Vertical" the WASD keys.</summary>
         public static float GetAxis(string axis) => axis switch
         {

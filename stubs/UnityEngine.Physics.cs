@@ -1,6 +1,6 @@
-// Stand-in for the Unity engine's physics (Physics, Collider, BoxCollider, SphereCollider, CharacterController,
-// RaycastHit, LayerMask, QueryTriggerInteraction, Bounds), which can't be had here. Every collider is an
-// axis-aligned box (its transform's position and scale with its own size or radius); casts test rays against
+// Stand-in for the Unity engine's physics (Physics, Collider, BoxCollider, CharacterController, RaycastHit,
+// QueryTriggerInteraction, Bounds), which can't be had here. Every collider is an axis-aligned box (its
+// transform's position and scale with its own size or radius); casts test rays against
 // the live enabled colliders' boxes, a sphere cast against boxes grown by its radius. A cast that starts inside
 // a box does not hit it (SphereCastAll reports it at distance 0).
 using System.Collections.Generic;
@@ -9,13 +9,6 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-
-    public partial struct LayerMask
-    {
-        public int value { get; set; }
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-    }
 
     public partial struct Bounds
     {
@@ -55,13 +48,6 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
         internal override (Vector3, Vector3) Local => (center, size);
-    }
-
-    public partial class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        internal override (Vector3, Vector3) Local => (center, Vector3.one * radius * 2f);
     }
 
     /// <summary>A walking capsule (its box here). Move slides along the ground it finds below, stops at walls

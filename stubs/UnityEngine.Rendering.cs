@@ -38,7 +38,6 @@ namespace UnityEngine.SceneManagement
     {
         public int handle { get; internal set; }
         public string name { get; internal set; }
-        public bool IsValid() => handle != 0;
     }
     public enum LoadSceneMode { Single = 0, Additive = 1 }
 

@@ -418,7 +418,6 @@ namespace RoR2
     {
         public ItemTier itemTier = ItemTier.Tier1;
         public PickupIndex pickupIndex = PickupIndex.none;
-        public bool hasBeenPurchased { get; private set; }
         internal MultiShopController multiShop;
         void Awake() { if (!pickupIndex.isValid) pickupIndex = Drops.Roll(itemTier).pickupIndex; }
         public PickupIndex CurrentPickupIndex() => pickupIndex;
@@ -428,7 +427,7 @@ namespace RoR2
             DropPickup(false);
             if (multiShop) multiShop.OnTerminalPurchased(this, activator);
         }
-        public void DropPickup(bool isDuplicated) => On.RoR2.ShopTerminalBehavior.dropPickup.Run((self, d) => { self.hasBeenPurchased = true; Drops.Drop(self, new UniquePickup(self.pickupIndex)); })(this, isDuplicated);
+        public void DropPickup(bool isDuplicated) => On.RoR2.ShopTerminalBehavior.dropPickup.Run((self, d) => Drops.Drop(self, new UniquePickup(self.pickupIndex)))(this, isDuplicated);
     }
 
     /// <summary>A multishop: buying at one terminal closes the others, unless the buyer holds a Multishop Card in

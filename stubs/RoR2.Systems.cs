@@ -33,9 +33,9 @@ namespace RoR2.ContentManagement
         IEnumerator GenerateContentPackAsync(GetContentPackAsyncArgs args);
         IEnumerator FinalizeAsync(FinalizeAsyncArgs args);
     }
-    public partial class LoadStaticContentAsyncArgs { public float progress { get; private set; } public void ReportProgress(float value) => progress = Mathf.Clamp01(value); }
-    public partial class GetContentPackAsyncArgs { public ContentPack output; public float progress { get; private set; } public void ReportProgress(float value) => progress = Mathf.Clamp01(value); }
-    public partial class FinalizeAsyncArgs { public float progress { get; private set; } public void ReportProgress(float value) => progress = Mathf.Clamp01(value); }
+    public partial class LoadStaticContentAsyncArgs { public void ReportProgress(float value) { } }
+    public partial class GetContentPackAsyncArgs { public ContentPack output; public void ReportProgress(float value) { } }
+    public partial class FinalizeAsyncArgs { public void ReportProgress(float value) { } }
 
     internal interface INamedAssetCollection { void CopyTo(object other); }
     public partial class NamedAssetCollection<T> : IEnumerable<T>, INamedAssetCollection
@@ -68,7 +68,6 @@ namespace RoR2.ContentManagement
     {
         public delegate void AddContentPackProviderDelegate(IContentPackProvider contentPackProvider);
         public static event Action<AddContentPackProviderDelegate> collectContentPackProviders;
-        public static IReadOnlyList<ContentPack> allLoadedContentPacks { get; private set; } = Array.Empty<ContentPack>();
 
         /// <summary>The game's content loading: the base content and every provider that collectContentPackProviders
         /// hands in load their static content, generate their packs and finalize, in turn (each step may take
@@ -85,7 +84,6 @@ namespace RoR2.ContentManagement
                     while (step.MoveNext()) yield return step.Current;
                 }
             Catalogs.Set(packs);
-            allLoadedContentPacks = packs.AsReadOnly();
         }
     }
 }

@@ -53,12 +53,10 @@ namespace RoR2.UI
         void OnDisable() { if (opened) opened.cursorOpenerCount--; opened = null; _opening = false; }
     }
 
-    /// <summary>Shows an inventory's items in acquisition order with their effective counts.</summary>
+    /// <summary>Shows an inventory's items in acquisition order with their effective counts (nothing is drawn).</summary>
     public partial class ItemInventoryDisplay : MonoBehaviour
     {
         Inventory inventory;
-        public ItemIndex[] itemOrder { get; private set; } = new ItemIndex[0];
-        public int[] itemStacks { get; private set; } = new int[0];
         public void SetSubscribedInventory(Inventory newInventory)
         {
             if (inventory == newInventory) return;
@@ -72,7 +70,7 @@ namespace RoR2.UI
             var shown = self.inventory ? self.inventory : null;
             self.SetItems(shown ? shown.itemAcquisitionOrder : new List<ItemIndex>(), ItemCatalog.allItems.Select(i => shown ? shown.GetItemCountEffective(i) : 0).ToArray());
         })(this);
-        public void SetItems(List<ItemIndex> newItemOrder, int[] newItemStacks) { itemOrder = newItemOrder.ToArray(); itemStacks = (int[])newItemStacks.Clone(); }
+        public void SetItems(List<ItemIndex> newItemOrder, int[] newItemStacks) { }
         void OnDestroy() { if (inventory) inventory.onInventoryChanged -= OnInventoryChanged; }
     }
 

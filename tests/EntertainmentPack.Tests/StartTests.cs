@@ -1,7 +1,8 @@
 using System.Linq;
+using System.Reflection;
 using EntertainmentPack;
 using RoR2;
-using RoR2.ContentManagement;
+using RoR2.Skills;
 using Xunit;
 
 public class StartTests
@@ -10,12 +11,12 @@ public class StartTests
     public void BootLoadsTheSurvivorInstallsOnceAndReachesTheActionMenu()
     {
         var game = HostWorld.Game;
-        var packs = ContentManager.allLoadedContentPacks;
-        var body = packs.SelectMany(p => p.bodyPrefabs).Single(b => b.name == "EntertainmentPackBody");
-        Assert.True(body.GetComponent<InvisibleAvatar>() && body.GetComponent<ArcadeActor>());
-        Assert.Equal(4, packs.SelectMany(p => p.skillDefs).Count(s => s.activationState.stateType == typeof(CursorSkill)));
-        Assert.Contains(packs.SelectMany(p => p.survivorDefs), s => s.cachedName == "EntertainmentPack");
-        Assert.Contains(packs.SelectMany(p => p.itemDefs), i => i.name == "EP_PaperClip");
+        // The catalogs are made from the loaded packs; the slots hold their families where the mod put them.
+        var body = SurvivorCatalog.allSurvivorDefs.Single(s => s.cachedName == "EntertainmentPack").bodyPrefab;
+        Assert.True(body.name == "EntertainmentPackBody" && body.GetComponent<InvisibleAvatar>() && body.GetComponent<ArcadeActor>());
+        var family = typeof(GenericSkill).GetField("_skillFamily", BindingFlags.Instance | BindingFlags.NonPublic);
+        Assert.Equal(4, body.GetComponents<GenericSkill>().Count(s => family.GetValue(s) is SkillFamily f && f.variants[0].skillDef.activationState.stateType == typeof(CursorSkill)));
+        Assert.Contains(ItemCatalog.allItems, i => ItemCatalog.GetItemDef(i).name == "EP_PaperClip");
         Assert.Equal(15f, Plugin.GameSeconds);
         RoR2Application.RaiseLoad();
         Assert.Single(UnityEngine.Object.FindObjectsOfType<ArcadeGUI>());

@@ -1,8 +1,8 @@
 // Stand-in for the Unity engine's physics (Physics, Collider, BoxCollider, CharacterController, RaycastHit,
 // QueryTriggerInteraction, Bounds), which can't be had here. Every collider is an axis-aligned box (its
-// transform's position and scale with its own size or radius); casts test rays against
-// the live enabled colliders' boxes, a sphere cast against boxes grown by its radius. A cast that starts inside
-// a box does not hit it (SphereCastAll reports it at distance 0).
+// transform's position and scale with its own size or radius); casts test rays against the live enabled
+// colliders' boxes, a sphere cast against boxes grown by its radius. A cast that starts inside a box does not
+// hit it (SphereCastAll reports it at distance 0).
 using System.Collections.Generic;
 using System.Linq;
 

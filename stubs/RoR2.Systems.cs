@@ -33,16 +33,14 @@ namespace RoR2.ContentManagement
         IEnumerator GenerateContentPackAsync(GetContentPackAsyncArgs args);
         IEnumerator FinalizeAsync(FinalizeAsyncArgs args);
     }
-    public partial class LoadStaticContentAsyncArgs { public float progress { get; private set; } public void ReportProgress(float value) => progress = Mathf.Clamp01(value); }
-    public partial class GetContentPackAsyncArgs { public ContentPack output; public float progress { get; private set; } public void ReportProgress(float value) => progress = Mathf.Clamp01(value); }
-    public partial class FinalizeAsyncArgs { public float progress { get; private set; } public void ReportProgress(float value) => progress = Mathf.Clamp01(value); }
+    public partial class LoadStaticContentAsyncArgs { public void ReportProgress(float value) { } }
+    public partial class GetContentPackAsyncArgs { public ContentPack output; public void ReportProgress(float value) { } }
+    public partial class FinalizeAsyncArgs { public void ReportProgress(float value) { } }
 
     internal interface INamedAssetCollection { void CopyTo(object other); }
     public partial class NamedAssetCollection<T> : IEnumerable<T>, INamedAssetCollection
     {
         readonly List<T> assets = new List<T>();
-        public int Length => assets.Count;
-        public T this[int index] => assets[index];
         public void Add(T[] newAssets) => assets.AddRange(newAssets.Where(a => a != null));
         public IEnumerator<T> GetEnumerator() => assets.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -70,7 +68,6 @@ namespace RoR2.ContentManagement
     {
         public delegate void AddContentPackProviderDelegate(IContentPackProvider contentPackProvider);
         public static event Action<AddContentPackProviderDelegate> collectContentPackProviders;
-        public static IReadOnlyList<ContentPack> allLoadedContentPacks { get; private set; } = Array.Empty<ContentPack>();
 
         /// <summary>The game's content loading: the base content and every provider that collectContentPackProviders
         /// hands in load their static content, generate their packs and finalize, in turn (each step may take
@@ -87,7 +84,6 @@ namespace RoR2.ContentManagement
                     while (step.MoveNext()) yield return step.Current;
                 }
             Catalogs.Set(packs);
-            allLoadedContentPacks = packs.AsReadOnly();
         }
     }
 }
@@ -234,12 +230,9 @@ namespace RoR2.Networking
 
 namespace RoR2.Navigation
 {
-    /// <summary>A scene's walkable points.</summary>
-    public partial class NodeGraph : ScriptableObject
-    {
-        public List<Vector3> nodePositions = new List<Vector3>();
-        public Vector3 FindClosestNode(Vector3 position) => nodePositions.OrderBy(n => (n - position).sqrMagnitude).DefaultIfEmpty(position).First();
-    }
+    /// <summary>A scene's walkable points. src names the namespace (`using RoR2.Navigation;` in DroneProduct.cs)
+    /// but calls none of it.</summary>
+    public partial class NodeGraph : ScriptableObject { }
 }
 
 namespace RoR2.Artifacts

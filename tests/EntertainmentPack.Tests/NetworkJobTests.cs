@@ -25,7 +25,7 @@ public class NetworkJobTests
     }
 
     /// <summary>The point of the aim ray at the height.</summary>
-    static Vector3 OnAim(Ray aim, float height) => aim.GetPoint((aim.origin.y - height) / -aim.direction.y);
+    static Vector3 OnAim(Ray aim, float height) => aim.origin + aim.direction * ((aim.origin.y - height) / -aim.direction.y);
 
     static float Forward(Ray aim, Vector3 from, Vector3 to) => Vector3.Dot(to - from, new Vector3(aim.direction.x, 0, aim.direction.z).normalized);
 
@@ -37,7 +37,7 @@ public class NetworkJobTests
         g.Run("wait 1"); Vector3 walked = a.transform.position;
         g.Run("button 18"); g.Run("wait 1"); Vector3 sprinted = a.transform.position;
         g.Run("axis 1 0"); g.Run("wait 0.2");
-        float walk = Vector3.ProjectOnPlane(walked - start, Vector3.up).magnitude, sprint = Vector3.ProjectOnPlane(sprinted - walked, Vector3.up).magnitude;
+        float walk = ((walked - start) with { y = 0 }).magnitude, sprint = ((sprinted - walked) with { y = 0 }).magnitude;
         Assert.InRange(walk, 6f, 7.5f); Assert.InRange(sprint / walk, 1.35f, 1.6f);
         float ground = a.transform.position.y;
         g.Run("button 4"); g.Run("wait 0.3"); Assert.True(a.transform.position.y > ground + 2f);
@@ -97,10 +97,10 @@ public class NetworkJobTests
         return master.GetBody().GetComponent<ArcadeActor>();
     }
 
-    static void RemoveRemote(Game g, ArcadeActor remote, NetworkClient client)
+    static void RemoveRemote(Game g, ArcadeActor remote)
     {
         var master = remote.Body.master; var user = master.GetComponent<PlayerCharacterMasterController>().networkUser;
-        Object.Destroy(remote.gameObject); Object.Destroy(master.gameObject); Object.Destroy(user.gameObject); client.connection.Disconnect(); g.Frames(1); g.Run("stage");
+        Object.Destroy(remote.gameObject); Object.Destroy(master.gameObject); Object.Destroy(user.gameObject); g.Frames(1); g.Run("stage");
     }
 
     static FinanceMessage Money(ArcadeActor actor, BankTransfer transfer, uint amount) => new() { BodyId = actor.netId, Round = actor.Round, Revision = actor.FinanceRevision, Operation = (byte)transfer, Amount = amount };
@@ -134,11 +134,11 @@ public class NetworkJobTests
             var writer = new NetworkWriter(); remote.OnSerialize(writer, true); byte[] sent = writer.ToArray();
             var copy = Object.Instantiate(SurvivorCatalog.allSurvivorDefs.First(s => s.cachedName == "EntertainmentPack").bodyPrefab).GetComponent<ArcadeActor>();
             copy.OnDeserialize(new NetworkReader(sent), true);
-            var again = new NetworkWriter(); copy.OnSerialize(again, true); Object.DestroyImmediate(copy.gameObject);
+            var again = new NetworkWriter(); copy.OnSerialize(again, true); Object.Destroy(copy.gameObject);
             Assert.Equal(sent, again.ToArray());
             Assert.Equal((ArcadePhase.Browser, 100u, 50u, remote.Round, remote.Exploring), (copy.Phase, copy.Debit, copy.Offshore, copy.Round, copy.Exploring));
         }
-        finally { RemoveRemote(g, remote, client); }
+        finally { RemoveRemote(g, remote); }
     }
 
     [Fact]
@@ -162,6 +162,6 @@ public class NetworkJobTests
             client.Send(Finance, new FinanceMessage { BodyId = remote.netId, Operation = 200, Success = true, Amount = 1000000 });
             Assert.Equal((2000u, 0u, 0u), (wallet.money, remote.Debit, remote.Offshore));
         }
-        finally { RemoveRemote(g, remote, client); }
+        finally { RemoveRemote(g, remote); }
     }
 }

@@ -133,13 +133,14 @@ public sealed class Game
         network.StartHost();
         User = new LocalUser(); User.userProfile.fileName = "host-player";
         NetworkUser user = network.AddLocalPlayer(User, "Player");
+        // Each stage that begins on the server gets its world once, whatever began it (the run, `stage`, the teleporter).
+        Stage.onServerStageBegin += _ => World();
         new GameObject("Run").AddComponent<RoR2.Run>();
         RoR2.Run.instance.AdvanceStage(SceneCatalog.GetSceneDefFromSceneName("golemplains"));
         Master = RoR2.Run.instance.AddPlayer(user, survivor.bodyPrefab, Vector3.zero); Master.money = 300;
         Ally = RoR2.Run.instance.AddPlayer(network.AddRemotePlayer("Ally", out AllyClient), commando, new Vector3(3, 0, 0));
         var events = new GameObject("MPEventSystem").AddComponent<RoR2.UI.MPEventSystem>(); events.localUser = User; User.eventSystem = events; Object.DontDestroyOnLoad(events.gameObject);
         Rig = new GameObject("Camera Rig").AddComponent<CameraRigController>(); Rig.localUserViewer = User; Object.DontDestroyOnLoad(Rig.gameObject);
-        World();
         Frames(2);
     }
 
@@ -256,8 +257,7 @@ public sealed class Game
                     Frames(1); break;
                 case "stage":
                     SceneDef next = RoR2.Run.instance.nextStageScene;
-                    Stage.instance.BeginAdvanceStage(next);
-                    World(); Frames(2);
+                    Stage.instance.BeginAdvanceStage(next); Frames(2);
                     output.WriteLine("Stage: " + SceneCatalog.mostRecentSceneDef.cachedName);
                     break;
                 case "status": output.Write(Status()); break;

@@ -516,10 +516,12 @@ namespace RoR2
     public partial class Stage : NetworkBehaviour
     {
         public static Stage instance { get; private set; }
-        public static event System.Action<Stage> onServerStageComplete;
+        public static event System.Action<Stage> onServerStageBegin, onServerStageComplete;
         public SceneDef sceneDef;
         public float entryDifficultyCoefficient { get; private set; } = 1f;
         void Awake() { instance = this; if (Run.instance) entryDifficultyCoefficient = Run.instance.difficultyCoefficient; }
+        /// <summary>The stage begins: onServerStageBegin fires (on the server).</summary>
+        void Start() { if (NetworkServer.active) onServerStageBegin?.Invoke(this); }
         void OnDestroy() { if (instance == this) instance = null; }
         /// <summary>The stage is complete: onServerStageComplete fires (on the server), the run counts the cleared
         /// stage and moves on to the destination (if any).</summary>

@@ -159,7 +159,11 @@ public class WorldJobTests
         var zone = teleporter.holdoutZoneController; Vector3 far = teleporter.transform.position + Vector3.up * 500;
         Assert.True(HoldoutZoneController.IsBodyInChargingRadius(zone, far, 1f, a.Body));
         Assert.False(HoldoutZoneController.IsBodyInChargingRadius(zone, far, 1f, G.Ally.GetBody()));
-        Wait("0.5"); Assert.True(zone.charge > 0f); restore();
+        Wait("0.5"); Assert.True(zone.charge > 0f);
+        // Charged and its boss fallen, it takes the cursor to the next stage, which gets its own world.
+        CharacterBody.readOnlyInstancesList.Single(b => b.isChampion).healthComponent.TakeDamage(new DamageInfo { damage = 1e6f }); Wait("10");
+        Reach(a, Teleport, "Teleporter"); Tap(a, -10); Wait("0.1");
+        Assert.True(TeleporterInteraction.instance && TeleporterInteraction.instance != teleporter && Count<ChestBehavior>() > 0); restore();
     }
 
     [Fact]

@@ -149,6 +149,13 @@ public sealed class Game
         var thing = new GameObject(name); thing.transform.position = position; thing.AddComponent<BoxCollider>().size = size; return thing;
     }
 
+    /// <summary>An object for sale made as from a template: its base cost is set before it wakes (and scales with the run).</summary>
+    GameObject ForSale(string name, Vector3 position, int cost, Type behaviour)
+    {
+        var prefab = Prefab(name); prefab.AddComponent<BoxCollider>(); prefab.AddComponent<PurchaseInteraction>().cost = cost; prefab.AddComponent(behaviour);
+        var thing = Object.Instantiate(prefab, position, Quaternion.identity); thing.name = name; Object.Destroy(prefab); return thing;
+    }
+
     /// <summary>The stage: ground, enemies (more come when they are gone), a teleporter whose boss comes when it
     /// starts, chests, a multishop, a shrine, a drone, an item on the ground and a dormant event.</summary>
     void World()
@@ -159,15 +166,12 @@ public sealed class Game
         var teleporter = Place("Teleporter", new Vector3(40, 0, 40), new Vector3(4, 1, 4));
         teleporter.AddComponent<HoldoutZoneController>().baseChargeDuration = 10f; teleporter.AddComponent<BossGroup>();
         teleporter.AddComponent<TeleporterInteraction>(); teleporter.AddComponent<BossArrival>().boss = lemurianMaster;
-        var small = Place("Chest1", new Vector3(-5, 0, 5), Vector3.one); small.AddComponent<PurchaseInteraction>().cost = 25; small.AddComponent<ChestBehavior>();
+        ForSale("Chest1", new Vector3(-5, 0, 5), 25, typeof(ChestBehavior));
         Object.Instantiate(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Chest2/Chest2.prefab").Result, new Vector3(-8, 0, 5), Quaternion.identity);
-        var casino = Place("CasinoChest", new Vector3(-11, 0, 5), Vector3.one); casino.AddComponent<PurchaseInteraction>().cost = 30; casino.AddComponent<RouletteChestController>();
+        ForSale("CasinoChest", new Vector3(-11, 0, 5), 30, typeof(RouletteChestController));
         var shop = Place("TripleShop", new Vector3(5, 0, -8), Vector3.one);
-        shop.AddComponent<MultiShopController>().terminalGameObjects = Enumerable.Range(0, 3).Select(i =>
-        {
-            var terminal = Place("MultiShopTerminal", new Vector3(4 + i, 0, -8), Vector3.one); terminal.AddComponent<PurchaseInteraction>().cost = 25; terminal.AddComponent<ShopTerminalBehavior>(); return terminal;
-        }).ToArray();
-        var shrine = Place("ShrineChance", new Vector3(8, 0, -4), Vector3.one); shrine.AddComponent<PurchaseInteraction>().cost = 17; shrine.AddComponent<ShrineChanceBehavior>();
+        shop.AddComponent<MultiShopController>().terminalGameObjects = Enumerable.Range(0, 3).Select(i => ForSale("MultiShopTerminal", new Vector3(4 + i, 0, -8), 25, typeof(ShopTerminalBehavior))).ToArray();
+        ForSale("ShrineChance", new Vector3(8, 0, -4), 17, typeof(ShrineChanceBehavior));
         Object.Instantiate(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Drones/Drone1Broken.prefab").Result, new Vector3(-4, 0, -4), Quaternion.identity);
         var item = new GenericPickupController.CreatePickupInfo { pickup = new UniquePickup(PickupCatalog.FindPickupIndex(RoR2Content.Items.Hoof.itemIndex)), position = new Vector3(2, 0, 6) };
         GenericPickupController.CreatePickup(ref item);

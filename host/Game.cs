@@ -26,7 +26,7 @@ public sealed class Game
     GameObject holder, commando, lemurianMaster;
     NetworkManagerSystem network;
     internal LocalUser User;
-    internal CharacterMaster Master, Ally;
+    internal CharacterMaster Master, Ally, SecondAlly;
     internal NetworkClient AllyClient;
     internal CameraRigController Rig;
     internal Plugin Plugin;
@@ -139,6 +139,7 @@ public sealed class Game
         RoR2.Run.instance.AdvanceStage(SceneCatalog.GetSceneDefFromSceneName("golemplains"));
         Master = RoR2.Run.instance.AddPlayer(user, survivor.bodyPrefab, Vector3.zero); Master.money = 300;
         Ally = RoR2.Run.instance.AddPlayer(network.AddRemotePlayer("Ally", out AllyClient), commando, new Vector3(3, 0, 0));
+        SecondAlly = RoR2.Run.instance.AddPlayer(network.AddRemotePlayer("Ally 2", out _), commando, new Vector3(6, 0, 0));
         var events = new GameObject("MPEventSystem").AddComponent<RoR2.UI.MPEventSystem>(); events.localUser = User; User.eventSystem = events; Object.DontDestroyOnLoad(events.gameObject);
         Rig = new GameObject("Camera Rig").AddComponent<CameraRigController>(); Rig.localUserViewer = User; Object.DontDestroyOnLoad(Rig.gameObject);
         Frames(2);
@@ -289,8 +290,11 @@ public sealed class Game
         text.AppendLine($"money {Master.money}  debit {actor.Debit}  off-shore {actor.Offshore}  bank {actor.BankStatus}");
         text.AppendLine("browser " + ((BrowserHistory)typeof(ArcadeView).GetField("browser", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Address);
         text.AppendLine("items " + string.Join(", ", Master.inventory.itemAcquisitionOrder.Where(i => Master.inventory.GetItemCountPermanent(i) > 0).Select(i => ItemCatalog.GetItemDef(i).name + " x" + Master.inventory.GetItemCountPermanent(i))));
-        HealthComponent ally = Ally.GetBody() ? Ally.GetBody().healthComponent : null;
-        text.AppendLine("ally " + (ally ? $"health {ally.health:0} / {ally.fullHealth:0}" : "down") + "  items " + string.Join(", ", Ally.inventory.itemAcquisitionOrder.Select(i => ItemCatalog.GetItemDef(i).name + " x" + Ally.inventory.GetItemCountPermanent(i))));
+        foreach (var (name, master) in new[] { ("ally", Ally), ("ally 2", SecondAlly) })
+        {
+            HealthComponent ally = master.GetBody() ? master.GetBody().healthComponent : null;
+            text.AppendLine(name + " " + (ally ? $"health {ally.health:0} / {ally.fullHealth:0}" : "down") + "  items " + string.Join(", ", master.inventory.itemAcquisitionOrder.Select(i => ItemCatalog.GetItemDef(i).name + " x" + master.inventory.GetItemCountPermanent(i))));
+        }
         var hud = Rig.hud ? Rig.hud.GetComponent<CanvasGroup>() : null;
         text.AppendLine($"explore {actor.Exploring}  deployed {actor.Deployed}  camera {Rig.sceneCam.transform.position}  hud alpha {(hud ? hud.alpha : 1f)}  cursor visible {Cursor.visible} lock {Cursor.lockState} game cursor {User.eventSystem.isCursorVisible}");
         return text.ToString();

@@ -171,13 +171,13 @@ public class MicrogameJobTests
             Assert.InRange(Attack3(true, true, true), 0.2f, 0.99f);
             Assert.True(health.Heal(1f, default) > 0f);
             Assert.Equal(0f, Attack3(true, false, true));
-            // Alone (the ally's body gone, not dead), a hit locks the boss's healing.
-            U.Object.Destroy(G.Ally.GetBody().gameObject); G.Frames(1);
+            // Alone (the allies' bodies gone, not dead), a hit locks the boss's healing.
+            U.Object.Destroy(G.Ally.GetBody().gameObject); U.Object.Destroy(G.SecondAlly.GetBody().gameObject); G.Frames(1);
             Assert.InRange(Attack3(true, true, true), 0.2f, 0.99f);
             Assert.Equal((0f, health.health), (health.Heal(10f, default), health.health));
             Assert.True(boss.HasBuff(RoR2Content.Buffs.HealingDisabled));
         }
-        finally { if (!G.Ally.GetBody()) G.Ally.Respawn(new U.Vector3(3, 0, 0), U.Quaternion.identity); Fresh(); }
+        finally { foreach (var ally in new[] { G.Ally, G.SecondAlly }) if (!ally.GetBody()) ally.Respawn(new U.Vector3(3, 0, 0), U.Quaternion.identity); Fresh(); }
     }
 
     [Fact]

@@ -186,7 +186,7 @@ public class PresenceJobTests
         lemurian.healthComponent.TakeDamage(new DamageInfo { damage = 1, attacker = actor.Body.gameObject });
         Assert.NotSame(actor.gameObject, ai.currentEnemy.gameObject);
         Game.Run("wait 0.6");
-        Assert.Same(Game.Ally.GetBody().gameObject, ai.currentEnemy.gameObject);
+        Assert.Contains(ai.currentEnemy.gameObject, new[] { Game.Ally, Game.SecondAlly }.Select(m => m.GetBody().gameObject));
         var box = actor.GetComponentInChildren<HurtBox>(true);
         box.enabled = true;
         try

@@ -66,24 +66,18 @@ public class WorldJobTests
         var a = Fresh(); var ally = G.Ally; var restore = Keep(a); var inv = a.Body.inventory; ItemIndex hoof = Items.Hoof.itemIndex;
         inv.GiveItemPermanent(hoof, 2); int mine = inv.GetItemCountPermanent(hoof), theirs = ally.inventory.GetItemCountPermanent(hoof);
         G.Run("damage ally 50"); var health = ally.GetBody().healthComponent; Assert.True(health.health < health.fullHealth);
-        Pick(a, "SUPPORT"); Assert.Equal(new[] { "Ally" }, a.OfferLabels); Pick(a, "Ally"); Wait("1.9");
+        Pick(a, "SUPPORT"); Assert.Equal(new[] { "Ally", "Ally 2" }, a.OfferLabels); Pick(a, "Ally"); Wait("1.9");
         Assert.Equal(new[] { "FULL HEAL", "GIVE ITEM", "REBOOT\nCOST: 1 MAX INTEGRITY" }, a.OfferLabels);
         Assert.Equal(new[] { true, true, false }, a.OfferEnabled);
         Win(a, () => { Tap(a, -100); Wait("1.2"); }); Assert.Equal(health.fullHealth, health.health);
         Wait("1.9"); Reach(a, Players, "Ally"); Tap(a, -101); Assert.True(a.GiftMenu); Tap(a, -100 - Array.IndexOf(a.OfferIcons, (int)hoof));
         Assert.Equal((mine - 1, theirs + 1), (inv.GetItemCountPermanent(hoof), ally.inventory.GetItemCountPermanent(hoof)));
         ally.inventory.RemoveItemPermanent(hoof, 1); restore();
-        // A fallen ally is rebooted while a third player stands (with no one standing the cursor goes too).
-        var user = ((RoR2.Networking.NetworkManagerSystem)UnityEngine.Networking.NetworkManager.singleton).AddRemotePlayer("Third", out _);
-        var third = Run.instance.AddPlayer(user, ally.bodyPrefab, new Vector3(-3, 0, 0));
-        try
-        {
-            Wait("1.9"); G.Run("damage ally 1000"); Assert.True(ally.IsDeadAndOutOfLivesServer() && a);
-            int max = a.MaxIntegrity; Reach(a, Players, "Ally (DOWN)"); Assert.Equal(new[] { false, false, true }, a.OfferEnabled);
-            Tap(a, -102); Assert.True(ally.GetBody() && ally.GetBody().healthComponent.alive);
-            Assert.Equal((max - 1, max - 1), (a.MaxIntegrity, ArcadeProgress.State(a).Maximum));
-        }
-        finally { Object.Destroy(third.GetBody()?.gameObject); Object.Destroy(third.gameObject); Object.Destroy(user.gameObject); G.Frames(1); }
+        // A fallen ally is rebooted while the second ally stands (with no one standing the cursor goes too).
+        Wait("1.9"); G.Run("damage ally 1000"); Assert.True(ally.IsDeadAndOutOfLivesServer() && a && G.SecondAlly.GetBody());
+        int max = a.MaxIntegrity; Reach(a, Players, "Ally (DOWN)"); Assert.Equal(new[] { false, false, true }, a.OfferEnabled);
+        Tap(a, -102); Assert.True(ally.GetBody() && ally.GetBody().healthComponent.alive);
+        Assert.Equal((max - 1, max - 1), (a.MaxIntegrity, ArcadeProgress.State(a).Maximum));
     }
 
     [Fact]
@@ -215,7 +209,7 @@ public class WorldJobTests
         int items = Count(inv); Open(a, Chest); Pick(a, "Chest1"); G.Frames(1);
         Assert.Equal((items + 1, pickups + 1), (Count(inv), Count<GenericPickupController>()));
         int theirs = Count(G.Ally.inventory); TeleporterInteraction.instance.bossGroup.DropRewards(); G.Frames(1);
-        Assert.Equal((items + 2, theirs, pickups + 2), (Count(inv), Count(G.Ally.inventory), Count<GenericPickupController>()));
+        Assert.Equal((items + 2, theirs, pickups + 3), (Count(inv), Count(G.Ally.inventory), Count<GenericPickupController>()));
         restore();
     }
 

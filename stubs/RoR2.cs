@@ -413,13 +413,15 @@ namespace RoR2
         public float fov;
     }
 
-    /// <summary>A local user's view: each frame it frames the user's body from behind and sets that state
-    /// (SetCameraState) on its scene camera. It makes its scene camera and HUD.</summary>
+    /// <summary>A local user's view: each frame the user's mouse-look actions (Rewired axes 2 and 3, 90 degrees a
+    /// second at 1) turn its own yaw and pitch, and it frames the user's body from behind at that rotation and sets
+    /// that state (SetCameraState) on its scene camera. It makes its scene camera and HUD.</summary>
     public partial class CameraRigController : MonoBehaviour
     {
         public LocalUser localUserViewer { get; set; }
         public Camera sceneCam;
         public RoR2.UI.HUD hud;
+        float yaw, pitch;
         public GameObject target => localUserViewer?.cachedBody ? localUserViewer.cachedBody.gameObject : null;
         void Awake()
         {
@@ -430,7 +432,9 @@ namespace RoR2
         }
         void LateUpdate()
         {
-            var state = new CameraState { position = sceneCam.transform.position, rotation = sceneCam.transform.rotation, fov = sceneCam.fieldOfView };
+            var look = localUserViewer?.inputPlayer;
+            if (look != null) { yaw += look.GetAxis(2) * 90f * Time.deltaTime; pitch = Mathf.Clamp(pitch - look.GetAxis(3) * 90f * Time.deltaTime, -70f, 70f); }
+            var state = new CameraState { position = sceneCam.transform.position, rotation = Quaternion.Euler(pitch, yaw, 0f), fov = sceneCam.fieldOfView };
             var t = target;
             if (t) state.position = t.transform.position + Vector3.up * 2f - state.rotation * Vector3.forward * 10f;
             SetCameraState(state);

@@ -13,13 +13,15 @@ public class NetworkJobTests
 
     // Each test ends on a fresh stage, so the next one finds the host's player as it boots.
 
-    /// <summary>A fresh stage; DEPLOY clicked on the menu; a clear way; the walker's aim ray (the scene camera's, as SendWalkerInput sends it).</summary>
+    /// <summary>A fresh stage; DEPLOY clicked on the menu; a clear way; the view turned (the game's mouse look) to
+    /// look down ahead; the walker's aim ray (the scene camera's, as SendWalkerInput sends it).</summary>
     static ArcadeActor Deploy(Game g, out Ray aim)
     {
         HostWorld.Fresh(); g.Run("click 315 490"); g.Run("wait 1.5");
         // The stage's objects are moved aside, so that nothing stands in the walker's way, whichever way the camera faces.
         foreach (var thing in Object.FindObjectsOfType<PurchaseInteraction>()) thing.transform.position += new Vector3(0, 0, 300);
-        var cam = g.Rig.sceneCam.transform; aim = new Ray(cam.position, cam.forward);
+        var cam = g.Rig.sceneCam.transform; g.Run("axis 3 -1"); while (cam.forward.y > -.3f) g.Frames(1);
+        g.Run("axis 3 0"); aim = new Ray(cam.position, cam.forward);
         Assert.Equal(ArcadePhase.Deployed, g.Actor.Phase); Assert.True(g.Actor.Deployed);
         return g.Actor;
     }

@@ -26,7 +26,7 @@ public sealed class Game
     GameObject holder, commando, lemurianMaster;
     NetworkManagerSystem network;
     internal LocalUser User;
-    internal CharacterMaster Master, Ally;
+    internal CharacterMaster Master, Ally, SecondAlly;
     internal NetworkClient AllyClient;
     internal CameraRigController Rig;
     internal Plugin Plugin;
@@ -133,19 +133,28 @@ public sealed class Game
         network.StartHost();
         User = new LocalUser(); User.userProfile.fileName = "host-player";
         NetworkUser user = network.AddLocalPlayer(User, "Player");
+        // Each stage that begins on the server gets its world once, whatever began it (the run, `stage`, the teleporter).
+        Stage.onServerStageBegin += _ => World();
         new GameObject("Run").AddComponent<RoR2.Run>();
         RoR2.Run.instance.AdvanceStage(SceneCatalog.GetSceneDefFromSceneName("golemplains"));
         Master = RoR2.Run.instance.AddPlayer(user, survivor.bodyPrefab, Vector3.zero); Master.money = 300;
         Ally = RoR2.Run.instance.AddPlayer(network.AddRemotePlayer("Ally", out AllyClient), commando, new Vector3(3, 0, 0));
+        SecondAlly = RoR2.Run.instance.AddPlayer(network.AddRemotePlayer("Ally 2", out _), commando, new Vector3(6, 0, 0));
         var events = new GameObject("MPEventSystem").AddComponent<RoR2.UI.MPEventSystem>(); events.localUser = User; User.eventSystem = events; Object.DontDestroyOnLoad(events.gameObject);
         Rig = new GameObject("Camera Rig").AddComponent<CameraRigController>(); Rig.localUserViewer = User; Object.DontDestroyOnLoad(Rig.gameObject);
-        World();
         Frames(2);
     }
 
     static GameObject Place(string name, Vector3 position, Vector3 size)
     {
         var thing = new GameObject(name); thing.transform.position = position; thing.AddComponent<BoxCollider>().size = size; return thing;
+    }
+
+    /// <summary>An object for sale made as from a template: its base cost is set before it wakes (and scales with the run).</summary>
+    GameObject ForSale(string name, Vector3 position, int cost, Type behaviour)
+    {
+        var prefab = Prefab(name); prefab.AddComponent<BoxCollider>(); prefab.AddComponent<PurchaseInteraction>().cost = cost; prefab.AddComponent(behaviour);
+        var thing = Object.Instantiate(prefab, position, Quaternion.identity); thing.name = name; Object.Destroy(prefab); return thing;
     }
 
     /// <summary>The stage: ground, enemies (more come when they are gone), a teleporter whose boss comes when it
@@ -158,15 +167,12 @@ public sealed class Game
         var teleporter = Place("Teleporter", new Vector3(40, 0, 40), new Vector3(4, 1, 4));
         teleporter.AddComponent<HoldoutZoneController>().baseChargeDuration = 10f; teleporter.AddComponent<BossGroup>();
         teleporter.AddComponent<TeleporterInteraction>(); teleporter.AddComponent<BossArrival>().boss = lemurianMaster;
-        var small = Place("Chest1", new Vector3(-5, 0, 5), Vector3.one); small.AddComponent<PurchaseInteraction>().cost = 25; small.AddComponent<ChestBehavior>();
+        ForSale("Chest1", new Vector3(-5, 0, 5), 25, typeof(ChestBehavior));
         Object.Instantiate(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Chest2/Chest2.prefab").Result, new Vector3(-8, 0, 5), Quaternion.identity);
-        var casino = Place("CasinoChest", new Vector3(-11, 0, 5), Vector3.one); casino.AddComponent<PurchaseInteraction>().cost = 30; casino.AddComponent<RouletteChestController>();
+        ForSale("CasinoChest", new Vector3(-11, 0, 5), 30, typeof(RouletteChestController));
         var shop = Place("TripleShop", new Vector3(5, 0, -8), Vector3.one);
-        shop.AddComponent<MultiShopController>().terminalGameObjects = Enumerable.Range(0, 3).Select(i =>
-        {
-            var terminal = Place("MultiShopTerminal", new Vector3(4 + i, 0, -8), Vector3.one); terminal.AddComponent<PurchaseInteraction>().cost = 25; terminal.AddComponent<ShopTerminalBehavior>(); return terminal;
-        }).ToArray();
-        var shrine = Place("ShrineChance", new Vector3(8, 0, -4), Vector3.one); shrine.AddComponent<PurchaseInteraction>().cost = 17; shrine.AddComponent<ShrineChanceBehavior>();
+        shop.AddComponent<MultiShopController>().terminalGameObjects = Enumerable.Range(0, 3).Select(i => ForSale("MultiShopTerminal", new Vector3(4 + i, 0, -8), 25, typeof(ShopTerminalBehavior))).ToArray();
+        ForSale("ShrineChance", new Vector3(8, 0, -4), 17, typeof(ShrineChanceBehavior));
         Object.Instantiate(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Drones/Drone1Broken.prefab").Result, new Vector3(-4, 0, -4), Quaternion.identity);
         var item = new GenericPickupController.CreatePickupInfo { pickup = new UniquePickup(PickupCatalog.FindPickupIndex(RoR2Content.Items.Hoof.itemIndex)), position = new Vector3(2, 0, 6) };
         GenericPickupController.CreatePickup(ref item);
@@ -256,8 +262,7 @@ public sealed class Game
                     Frames(1); break;
                 case "stage":
                     SceneDef next = RoR2.Run.instance.nextStageScene;
-                    Stage.instance.BeginAdvanceStage(next);
-                    World(); Frames(2);
+                    Stage.instance.BeginAdvanceStage(next); Frames(2);
                     output.WriteLine("Stage: " + SceneCatalog.mostRecentSceneDef.cachedName);
                     break;
                 case "status": output.Write(Status()); break;
@@ -285,8 +290,11 @@ public sealed class Game
         text.AppendLine($"money {Master.money}  debit {actor.Debit}  off-shore {actor.Offshore}  bank {actor.BankStatus}");
         text.AppendLine("browser " + ((BrowserHistory)typeof(ArcadeView).GetField("browser", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Address);
         text.AppendLine("items " + string.Join(", ", Master.inventory.itemAcquisitionOrder.Where(i => Master.inventory.GetItemCountPermanent(i) > 0).Select(i => ItemCatalog.GetItemDef(i).name + " x" + Master.inventory.GetItemCountPermanent(i))));
-        HealthComponent ally = Ally.GetBody() ? Ally.GetBody().healthComponent : null;
-        text.AppendLine("ally " + (ally ? $"health {ally.health:0} / {ally.fullHealth:0}" : "down") + "  items " + string.Join(", ", Ally.inventory.itemAcquisitionOrder.Select(i => ItemCatalog.GetItemDef(i).name + " x" + Ally.inventory.GetItemCountPermanent(i))));
+        foreach (var (name, master) in new[] { ("ally", Ally), ("ally 2", SecondAlly) })
+        {
+            HealthComponent ally = master.GetBody() ? master.GetBody().healthComponent : null;
+            text.AppendLine(name + " " + (ally ? $"health {ally.health:0} / {ally.fullHealth:0}" : "down") + "  items " + string.Join(", ", master.inventory.itemAcquisitionOrder.Select(i => ItemCatalog.GetItemDef(i).name + " x" + master.inventory.GetItemCountPermanent(i))));
+        }
         var hud = Rig.hud ? Rig.hud.GetComponent<CanvasGroup>() : null;
         text.AppendLine($"explore {actor.Exploring}  deployed {actor.Deployed}  camera {Rig.sceneCam.transform.position}  hud alpha {(hud ? hud.alpha : 1f)}  cursor visible {Cursor.visible} lock {Cursor.lockState} game cursor {User.eventSystem.isCursorVisible}");
         return text.ToString();

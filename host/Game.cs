@@ -162,7 +162,7 @@ public sealed class Game
     void World()
     {
         Place("Ground", new Vector3(0, -0.5f, 0), new Vector3(500, 1, 500)).layer = LayerIndex.world.intVal;
-        for (int i = 0; i < 2; i++) new MasterSummon { masterPrefab = lemurianMaster, position = new Vector3(10 + 5 * i, 0, 10), teamIndexOverride = TeamIndex.Monster }.Perform();
+        for (int i = 0; i < 2; i++) new MasterSummon { masterPrefab = lemurianMaster, position = new Vector3(10 + 5 * i, 1, 10), teamIndexOverride = TeamIndex.Monster }.Perform();
         new GameObject("Director").AddComponent<Director>().monster = lemurianMaster;
         var teleporter = Place("Teleporter", new Vector3(40, 0, 40), new Vector3(4, 1, 4));
         teleporter.AddComponent<HoldoutZoneController>().baseChargeDuration = 10f; teleporter.AddComponent<BossGroup>();
@@ -189,7 +189,7 @@ public sealed class Game
         {
             if (CharacterBody.readOnlyInstancesList.Any(b => b.teamComponent.teamIndex == TeamIndex.Monster && b.healthComponent.alive)) { clearedAt = float.MaxValue; return; }
             clearedAt = Mathf.Min(clearedAt, Time.fixedTime);
-            if (Time.fixedTime - clearedAt >= 10f) for (int i = 0; i < 2; i++) new MasterSummon { masterPrefab = monster, position = new Vector3(10 + 5 * i, 0, 10), teamIndexOverride = TeamIndex.Monster }.Perform();
+            if (Time.fixedTime - clearedAt >= 10f) for (int i = 0; i < 2; i++) new MasterSummon { masterPrefab = monster, position = new Vector3(10 + 5 * i, 1, 10), teamIndexOverride = TeamIndex.Monster }.Perform();
         }
     }
 
@@ -202,7 +202,7 @@ public sealed class Game
             var teleporter = GetComponent<TeleporterInteraction>();
             if (arrived || teleporter.isIdle) return;
             arrived = true;
-            CharacterMaster master = new MasterSummon { masterPrefab = boss, position = transform.position + new Vector3(6, 0, 0), teamIndexOverride = TeamIndex.Monster }.Perform();
+            CharacterMaster master = new MasterSummon { masterPrefab = boss, position = transform.position + new Vector3(6, 1, 0), teamIndexOverride = TeamIndex.Monster }.Perform();
             master.GetBody().isChampion = true; GetComponent<BossGroup>().AddBossMemory(master);
         }
     }

@@ -137,7 +137,7 @@ public class MicrogameJobTests
                     if (!result) { Assert.Equal(integrity - 1, a.Integrity); Send(BuiltIn(kind) ? -30 : -31); if (!filing) Hold(Clip, 11); filing = true; continue; }
                     Assert.False(target && target.healthComponent.alive);
                     Assert.Equal((Math.Min(5, wins + 1), fights + 1, integrity), (a.AttackWins, a.StageFights, a.Integrity));
-                    won.Add(kind);
+                    if (BuiltIn(kind)) won.Add(kind);
                 }
         }
         finally { restore(); }

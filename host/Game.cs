@@ -157,12 +157,18 @@ public sealed class Game
         var thing = Object.Instantiate(prefab, position, Quaternion.identity); thing.name = name; Object.Destroy(prefab); return thing;
     }
 
+    /// <summary>A monster standing on the ground at the point (its middle 1 m up, as the walker's).</summary>
+    static CharacterMaster Monster(GameObject prefab, Vector3 ground) => new MasterSummon { masterPrefab = prefab, position = ground + Vector3.up, teamIndexOverride = TeamIndex.Monster }.Perform();
+
+    /// <summary>The stage's two enemies, where they first stand and where more come.</summary>
+    static void Enemies(GameObject monster) { for (int i = 0; i < 2; i++) Monster(monster, new Vector3(10 + 5 * i, 0, 10)); }
+
     /// <summary>The stage: ground, enemies (more come when they are gone), a teleporter whose boss comes when it
     /// starts, chests, a multishop, a shrine, a drone, an item on the ground and a dormant event.</summary>
     void World()
     {
         Place("Ground", new Vector3(0, -0.5f, 0), new Vector3(500, 1, 500)).layer = LayerIndex.world.intVal;
-        for (int i = 0; i < 2; i++) new MasterSummon { masterPrefab = lemurianMaster, position = new Vector3(10 + 5 * i, 1, 10), teamIndexOverride = TeamIndex.Monster }.Perform();
+        Enemies(lemurianMaster);
         new GameObject("Director").AddComponent<Director>().monster = lemurianMaster;
         var teleporter = Place("Teleporter", new Vector3(40, 0, 40), new Vector3(4, 1, 4));
         teleporter.AddComponent<HoldoutZoneController>().baseChargeDuration = 10f; teleporter.AddComponent<BossGroup>();
@@ -189,7 +195,7 @@ public sealed class Game
         {
             if (CharacterBody.readOnlyInstancesList.Any(b => b.teamComponent.teamIndex == TeamIndex.Monster && b.healthComponent.alive)) { clearedAt = float.MaxValue; return; }
             clearedAt = Mathf.Min(clearedAt, Time.fixedTime);
-            if (Time.fixedTime - clearedAt >= 10f) for (int i = 0; i < 2; i++) new MasterSummon { masterPrefab = monster, position = new Vector3(10 + 5 * i, 1, 10), teamIndexOverride = TeamIndex.Monster }.Perform();
+            if (Time.fixedTime - clearedAt >= 10f) Enemies(monster);
         }
     }
 
@@ -202,7 +208,7 @@ public sealed class Game
             var teleporter = GetComponent<TeleporterInteraction>();
             if (arrived || teleporter.isIdle) return;
             arrived = true;
-            CharacterMaster master = new MasterSummon { masterPrefab = boss, position = transform.position + new Vector3(6, 1, 0), teamIndexOverride = TeamIndex.Monster }.Perform();
+            CharacterMaster master = Monster(boss, transform.position + new Vector3(6, 0, 0));
             master.GetBody().isChampion = true; GetComponent<BossGroup>().AddBossMemory(master);
         }
     }

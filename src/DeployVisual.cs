@@ -231,6 +231,8 @@ namespace EntertainmentPack
                 renderer.forceRenderingOff = !visible;
                 renderer.enabled = visible;
             }
+            // Without a body there is no speed to drive the walk; the visual stays hidden.
+            if (!owner.Body) return;
 
             // Deploy velocity only drives the walk while deployed; the walk
             // projection uses the visual's own yaw.

@@ -40,6 +40,10 @@ public sealed class MicrogameDeck
     private MicrogameKind Deal(Predicate<MicrogameKind> excluded)
     {
         MicrogameKind next;
+        // A deal that no kind but the last one, or none, may pass would spin forever.
+        bool dealable = false;
+        for (int i = 0; i < bag.Length; i++) dealable |= !excluded(Microgames.Active[i]) && !(dealt && Microgames.Active[i] == last);
+        if (!dealable) throw new ArgumentException("No microgame can be dealt without repeating the last one.");
         do
         {
             if (remaining == 0)

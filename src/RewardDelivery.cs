@@ -215,6 +215,8 @@ namespace EntertainmentPack
                 // Cleared during the give so a droplet created by the fallback or by the pickup
                 // does not re-enter the rotation.
                 bossRecipients = null;
+                // Created at the droplet's origin, as an ordinary drop is.
+                info.position = position;
                 try
                 {
                     if (!GiveBossItem(master, info))

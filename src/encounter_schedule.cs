@@ -94,7 +94,7 @@ namespace EntertainmentPack
             else if (Area == CycleArea.Stage) { Phase = bossFightStarted ? 3 : 1; index = 0; }
         }
 
-        public bool PortalGroup => (Area == CycleArea.Bazaar && index == 2) || (Area == CycleArea.Stage && Phase == 2);
+        public bool PortalGroup => (Area == CycleArea.Bazaar && index == 2) || (Area == CycleArea.Stage && Phase == 2 && index >= Second.Length);
     }
 
     public sealed class VisitRotation

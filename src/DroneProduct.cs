@@ -1,8 +1,6 @@
 using System;
-using HG;
 using Rewired;
 using RoR2;
-using RoR2.Navigation;
 using UnityEngine;
 using UnityEngine.Networking;
 using Object = UnityEngine.Object;

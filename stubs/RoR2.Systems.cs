@@ -1,5 +1,5 @@
 // Stand-in for the game Risk of Rain 2's subsystems (RoR2.ContentManagement, RoR2.Skills, RoR2.Projectile,
-// RoR2.Orbs, RoR2.CharacterAI, RoR2.Networking, RoR2.Navigation, RoR2.Artifacts), which can't be had here:
+// RoR2.Orbs, RoR2.CharacterAI, RoR2.Networking, RoR2.Artifacts), which can't be had here:
 // content loading through the registered content pack providers into the catalogs, skill definitions,
 // projectiles and orbs that fly to their target and hurt it, the monsters' targeting, and the host's side of
 // players joining.
@@ -226,13 +226,6 @@ namespace RoR2.Networking
             return NetworkUser.Create(remoteClient.serverSideConnection, userName, null);
         }
     }
-}
-
-namespace RoR2.Navigation
-{
-    /// <summary>A scene's walkable points. src names the namespace (`using RoR2.Navigation;` in DroneProduct.cs)
-    /// but calls none of it.</summary>
-    public partial class NodeGraph : ScriptableObject { }
 }
 
 namespace RoR2.Artifacts

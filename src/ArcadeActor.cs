@@ -541,7 +541,7 @@ namespace EntertainmentPack
             // The keeper is rolled from the run's progress random source: 0 is the paper-clip
             // shop, 2 is the corrupted shop, and anything else is the normal shop.
             ShopKeeper=ShopRules.Keeper(random.NextDouble());
-            if(ShopKeeper==2) RollCorruptStock();
+            if(ShopKeeper==ShopRules.Corrupted) RollCorruptStock();
             else{ShopGain=1;ShopUpgradeCost=ShopRules.UpgradePrice(RunDifficulty.LargeChestCost);}
             SetTarget(null);Focus=base.transform.position;
             ArcadeProgress.For(this).SelectedTurn();RefreshOffer();ChangePhase(ArcadePhase.Pan,1.85f);
@@ -570,21 +570,21 @@ namespace EntertainmentPack
             if (IsShop)
             {
                 var progress=ArcadeProgress.State(this);SyncFiling(progress);ShopCost = RunDifficulty.NormalChestCost;
-                if(ShopKeeper==0){
+                if(ShopKeeper==ShopRules.Clippy){
                     TargetName="Clippy's Shop";OfferContext="PAPER CLIPS  "+PaperClips+"     HIDDEN  "+HiddenCount+" / "+HideCapacity;
                     OfferLabels=new[]{"1 PAPER CLIP\nCOST: 1 MAX INTEGRITY"};
                     OfferEnabled=new[]{progress.CanBuyPaperClip};
-                }else if(ShopKeeper==2){
+                }else if(ShopKeeper==ShopRules.Corrupted){
                     TargetName="Corrupted BonziBUDDY";OfferContext="";
                     OfferLabels=new[]{"MAX INTEGRITY +"+ShopGain+"\n$"+ShopUpgradeCost,"GAIN $"+ShopPayout+"\nLOSE 1 INTEGRITY"+(Integrity==1?" (LETHAL)":"")};
                     // The corrupted upgrade must not push the maximum above 10. The payout is
                     // offered only while Integrity > 0 and the payout would not overflow the
                     // funds.
-                    OfferEnabled=new[]{Body.master&&ShopFunds>=ShopUpgradeCost&&MaxIntegrity+ShopGain<=10,Integrity>0&&CanShopPayout(ShopPayout)};
+                    OfferEnabled=new[]{Body.master&&ShopFunds>=ShopUpgradeCost&&MaxIntegrity+ShopGain<=IntegrityProgress.Cap,Integrity>0&&CanShopPayout(ShopPayout)};
                 }else{
                     TargetName="BonziBUDDY's Shop";OfferContext="Patch things up, or make room for one more mistake.";
                     OfferLabels=new[]{"INTEGRITY HEAL\n$"+ShopCost,"INCREASE TOTAL +1\n$"+ShopUpgradeCost};
-                    OfferEnabled=new[]{Body.master&&ShopFunds>=ShopCost&&Integrity<MaxIntegrity,Body.master&&ShopFunds>=ShopUpgradeCost&&MaxIntegrity<10&&!progress.NormalUpgradeBought};
+                    OfferEnabled=new[]{Body.master&&ShopFunds>=ShopCost&&Integrity<MaxIntegrity,Body.master&&ShopFunds>=ShopUpgradeCost&&MaxIntegrity<IntegrityProgress.Cap&&!progress.NormalUpgradeBought};
                 }
                 // While the bank is locked, every option is shown but disabled.
                 if (ShopBankLocked) { for (int i = 0; i < OfferEnabled.Length; i++) OfferEnabled[i] = false; }
@@ -685,7 +685,7 @@ namespace EntertainmentPack
                 {
                     // A corrupted-shop click made before the last reroll is ignored, so it cannot
                     // buy at a stale price.
-                    if (IsShop&&ShopKeeper==2&&shopRevision!=ShopRevision) return;
+                    if (IsShop&&ShopKeeper==ShopRules.Corrupted&&shopRevision!=ShopRevision) return;
                     int option = -100 - tile;
                     if (IsShop)
                     {
@@ -693,8 +693,8 @@ namespace EntertainmentPack
                         // applied.
                         RefreshOffer();var progress=ArcadeProgress.State(this);
                         if(option<0||option>=OfferEnabled.Length||!OfferEnabled[option])return;
-                        if(ShopKeeper==0){if(option==0&&progress.TradeForPaperClip()){Body.inventory.GiveItemPermanent(Plugin.PaperClip.itemIndex,1);MaxIntegrity=progress.Maximum;Integrity=Mathf.Min(Integrity,MaxIntegrity);SyncFiling(progress);FinishOffer();}}
-                        else if(ShopKeeper==2){if(option==0&&progress.IncreaseTotal(ShopGain)){PayShop(ShopUpgradeCost);MaxIntegrity=progress.Maximum;Integrity=Mathf.Min(MaxIntegrity,Integrity+ShopGain);RollCorruptStock();RefreshOffer();}else if(option==1){ShopCredit(ShopPayout);Integrity=Mathf.Max(0,Integrity-1);progress.LoseIntegrity(-1);if(Integrity<=0){FinishOffer();Eliminate();}else{RollCorruptStock();RefreshOffer();}}}
+                        if(ShopKeeper==ShopRules.Clippy){if(option==0&&progress.TradeForPaperClip()){Body.inventory.GiveItemPermanent(Plugin.PaperClip.itemIndex,1);MaxIntegrity=progress.Maximum;Integrity=Mathf.Min(Integrity,MaxIntegrity);SyncFiling(progress);FinishOffer();}}
+                        else if(ShopKeeper==ShopRules.Corrupted){if(option==0&&progress.IncreaseTotal(ShopGain)){PayShop(ShopUpgradeCost);MaxIntegrity=progress.Maximum;Integrity=Mathf.Min(MaxIntegrity,Integrity+ShopGain);RollCorruptStock();RefreshOffer();}else if(option==1){ShopCredit(ShopPayout);Integrity=Mathf.Max(0,Integrity-1);progress.LoseIntegrity(-1);if(Integrity<=0){FinishOffer();Eliminate();}else{RollCorruptStock();RefreshOffer();}}}
                         else{if(option==0){PayShop(ShopCost);Integrity=Mathf.Min(MaxIntegrity,Integrity+1);FinishOffer();}else if(option==1&&progress.BuyNormalUpgrade()){PayShop(ShopUpgradeCost);MaxIntegrity=progress.Maximum;Integrity=Mathf.Min(MaxIntegrity,Integrity+1);FinishOffer();}}
                     }
                     else if (IsAlly)
@@ -903,8 +903,8 @@ namespace EntertainmentPack
             var bank=ArcadeBank.For(this);
             // Operation 200 is the one-time off-shore load reply. A failed load means Offshore
             // starts at 0.
-            if(input.Operation==200&&!bank.Initialized){bank.Initialized=true;bank.OffshoreReady=input.Success;bank.Offshore=(uint)(input.Success?input.Amount:0U);bank.Generation=input.Generation;bank.Revision++;if(!input.Success)bank.Error="OFF-SHORE SAVE UNAVAILABLE";}
-            else if(input.Operation==202||input.Operation==203)bank.Acknowledge(this,input);
+            if(input.Operation==200&&!bank.Initialized){bank.Initialized=true;bank.OffshoreReady=input.Success;bank.Offshore=input.Success?input.Amount:0U;bank.Generation=input.Generation;bank.Revision++;if(!input.Success)bank.Error="OFF-SHORE SAVE UNAVAILABLE";}
+            else if(input.Operation==(byte)FinanceResponse.OffshoreCommitted||input.Operation==203)bank.Acknowledge(this,input);
             RefreshBank();Money=Body.master.money;SetDirtyBit(1);
         }
         void WriteBank(NetworkWriter writer)

@@ -350,7 +350,7 @@ internal static class LocalBankClient
         try {
             if (Store.Apply(Owner(actor), request.Before, request.Amount,
                     request.Transaction, request.Generation))
-                response.Operation = 202;
+                response.Operation = (byte)FinanceResponse.OffshoreCommitted;
         } catch (Exception exception) {
             Debug.LogError("MICRO-GAMER local bank write: " + exception.Message);
         }

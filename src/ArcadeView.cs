@@ -369,13 +369,13 @@ namespace EntertainmentPack
             // Textures are cached by colour and kept until Uninstall, so each tint is built only
             // once.
             if (cursorVariants.TryGetValue(face, out Texture2D variant)) return variant;
-            var texture = new Texture2D(24, 30, TextureFormat.RGBA32, false)
+            var texture = new Texture2D(DesktopCursor.Width, DesktopCursor.Height, TextureFormat.RGBA32, false)
             { filterMode = FilterMode.Point };
             // The pixel map runs top-down while texture rows run bottom-up, so rows are flipped;
             // value 1 draws black, 0 is clear and any other value takes the face colour.
-            for (int y = 0; y < 30; y++)
-                for (int x = 0; x < 24; x++)
-                    texture.SetPixel(x, 29 - y, DesktopCursor.Pixel(x, y) switch { 1 => Color.black, 0 => Color.clear, _ => face });
+            for (int y = 0; y < DesktopCursor.Height; y++)
+                for (int x = 0; x < DesktopCursor.Width; x++)
+                    texture.SetPixel(x, DesktopCursor.Height - 1 - y, DesktopCursor.Pixel(x, y) switch { 1 => Color.black, 0 => Color.clear, _ => face });
             texture.Apply();
             cursorVariants.Add(face, texture);
             return texture;
@@ -510,7 +510,7 @@ namespace EntertainmentPack
                 DrawClippyNotice(actor, pointer);
                 Vector3 desktop = Input.mousePosition;
                 if (actor.Phase != ArcadePhase.Deployed && screen.Contains(desktop))
-                    GUI.DrawTexture(new Rect((desktop.x - left) / scale, (Screen.height - desktop.y - top) / scale, 24, 30), cursor);
+                    GUI.DrawTexture(new Rect((desktop.x - left) / scale, (Screen.height - desktop.y - top) / scale, DesktopCursor.Width, DesktopCursor.Height), cursor);
             }
             finally { GUI.matrix = oldMatrix; GUI.color = oldColor; }
         }
@@ -705,8 +705,8 @@ namespace EntertainmentPack
 
         static void DrawKeeperShop(ArcadeActor actor, Vector2 pointer)
         {
-            string message = actor.ShopKeeper == 0 ? "Looks like you're trying to sacrifice your integrity. Want some help with that?"
-                : actor.ShopKeeper == 2 ? ShopRules.Garble((int)actor.Round * 2213 + Mathf.FloorToInt(Time.unscaledTime * 8f))
+            string message = actor.ShopKeeper == ShopRules.Clippy ? "Looks like you're trying to sacrifice your integrity. Want some help with that?"
+                : actor.ShopKeeper == ShopRules.Corrupted ? ShopRules.Garble((int)actor.Round * 2213 + Mathf.FloorToInt(Time.unscaledTime * 8f))
                 : bonziVoice ? bonziVoice.Message : BonziLines.At(0).Text;
             float textHeight = Mathf.Max(66, MenuFont.Height(message, 340f, 14));
             float top = 44 + textHeight;
@@ -717,8 +717,8 @@ namespace EntertainmentPack
             Label(new Rect(180f, winTop + 6, 600f, 30), actor.TargetName.ToUpperInvariant() + (actor.ShopFromBrowser ? " - DEBIT $" + actor.Debit : ""));
             // An eight-frame animation at five frames per second.
             int animation = Mathf.FloorToInt(Time.unscaledTime * 5f) % 8;
-            if (actor.ShopKeeper == 0) ClippyPortrait.Draw(new Rect(200, winTop + 44, 200, 108));
-            else if (actor.ShopKeeper == 2)
+            if (actor.ShopKeeper == ShopRules.Clippy) ClippyPortrait.Draw(new Rect(200, winTop + 44, 200, 108));
+            else if (actor.ShopKeeper == ShopRules.Corrupted)
             {
                 // The glitch keeper is drawn as eight 18.75-pixel strips, each shifted sideways by
                 // up to 15 and tinted in turn; the seed changes twelve times a second.
@@ -740,7 +740,7 @@ namespace EntertainmentPack
             GUIStyle speech = new GUIStyle(text) { fontSize = 14, wordWrap = true };
             speech.normal.textColor = Color.black;
             Label(new Rect(415, winTop + 38, 340, textHeight), message, speech);
-            if (actor.ShopKeeper == 0) GameText(new Rect(200, winTop + height - 64, 200, 20), actor.OfferContext, 12);
+            if (actor.ShopKeeper == ShopRules.Clippy) GameText(new Rect(200, winTop + height - 64, 200, 20), actor.OfferContext, 12);
             for (int i = 0; i < actor.OfferLabels.Length; i++)
                 if (Button(new Rect(420, winTop + top + i * 50, 335, 44), pointer,
                            actor.OfferLabels[i], actor.OfferEnabled[i]))
@@ -794,7 +794,7 @@ namespace EntertainmentPack
                     DiskArt.Draw(rect, "tp_" + ((column + row * 11 + actor.GameSeed % 17 + 42) % 42 + 1)); GUI.color = old;
                 }
             }
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < actor.Tiles.Length; i++)
             {
                 // After a win the matched pair is hidden so the board shows them removed.
                 if (actor.GameResolved && actor.Won && (i == actor.Selected || i == actor.CommittedChoice)) continue;
@@ -886,8 +886,8 @@ namespace EntertainmentPack
             Fill(new Rect(140, 130, 680, 344), Gray);
             Rect board = new Rect(410, 151, 140, 280);
             Bevel(new Rect(board.x - 4, board.y - 4, board.width + 8, board.height + 8), Color.black, true);
-            for (int x = 0; x < 10; x++)
-                for (int y = 0; y < 20; y++)
+            for (int x = 0; x < BlockBoard.Width; x++)
+                for (int y = 0; y < BlockBoard.Height; y++)
                     if (actor.Blocks.Filled[x, y]) BlockSprite(new Rect(board.x + x * 14, board.y + y * 14, 14, 14), (x + y) % 7);
             FallingBlock piece = actor.Falling;
             foreach (BlockCell cell in actor.Blocks.Piece(piece.Rotation))
@@ -956,15 +956,15 @@ namespace EntertainmentPack
             Fill(new Rect(140, 130, 680, 344), new Color(.5f, 0f, .5f));
             Bevel(new Rect(208, 147, 267, 267), Gray, true);
             PipeBoard board = actor.Pipes;
-            for (int y = 0; y < 7; y++)
-                for (int x = 0; x < 7; x++)
-                    PipeTile(new Rect(212 + x * 37, 151 + y * 37, 37, 37), board.Cells[x + y * 7]);
-            Rect missing = new Rect(212 + board.Missing % 7 * 37, 151 + board.Missing / 7 * 37, 37, 37);
+            for (int y = 0; y < PipeBoard.Height; y++)
+                for (int x = 0; x < PipeBoard.Width; x++)
+                    PipeTile(new Rect(212 + x * 37, 151 + y * 37, 37, 37), board.Cells[x + y * PipeBoard.Width]);
+            Rect missing = new Rect(212 + board.Missing % PipeBoard.Width * 37, 151 + board.Missing / PipeBoard.Width * 37, 37, 37);
             if (actor.GameResolved && actor.CommittedChoice >= 0 && actor.CommittedChoice < PipeBoard.Pieces.Length) PipeTile(missing, PipeBoard.Pieces[actor.CommittedChoice]);
             else { Bevel(missing, Gray, true); GameText(missing, "?", 28); }
             Bevel(new Rect(525, 147, 225, 267), Gray);
             GameText(new Rect(530, 153, 215, 27), "Next Pieces", 16);
-            for (int choice = 0; choice < 6; choice++)
+            for (int choice = 0; choice < PipeBoard.Pieces.Length; choice++)
             {
                 Rect rect = new Rect(546 + choice % 2 * 96, 190 + choice / 2 * 67, 55, 55);
                 PipeTile(rect, PipeBoard.Pieces[choice]);
@@ -995,8 +995,8 @@ namespace EntertainmentPack
                 desktop.x + x * scaleX, top + y * scaleY, width * scaleX, height * scaleY);
             if (board.Open)
             {
-                ArtRegion(MenuRect(0, 0, 189, 444), "startbuttonnormal", new Rect(0, 0, 189, 444));
-                for (int i = 0; i < 6; i++)
+                ArtRegion(MenuRect(0, 0, StartMenuLayout.MenuWidth, StartMenuLayout.MenuHeight), "startbuttonnormal", new Rect(0, 0, 189, 444));
+                for (int i = 0; i < StartMenuBoard.Slots; i++)
                 {
                     Rect row = MenuRect(25, StartMenuLayout.SlotY(i), 162, 35);
                     if (i == board.Target)
@@ -1014,7 +1014,7 @@ namespace EntertainmentPack
             }
             // The start button's area is the bottom 16 of 480 rows and the left 36 of 640 columns
             // of the desktop picture.
-            if (Clicked(new Rect(desktop.x, desktop.y + 464 * desktop.height / 480, 36 * desktop.width / 640f, 16 * desktop.height / 480f), pointer))
+            if (Clicked(new Rect(desktop.x, desktop.y + 464 * desktop.height / StartMenuLayout.DesktopHeight, 36 * desktop.width / StartMenuLayout.DesktopWidth, 16 * desktop.height / StartMenuLayout.DesktopHeight), pointer))
                 ArcadeNetwork.Send(actor, 0);
             if (actor.GameResolved && actor.Won)
             {
@@ -1120,10 +1120,10 @@ namespace EntertainmentPack
             MineCounter(new Rect(550, 155, 45, 32), Mathf.FloorToInt(actor.Duration - actor.Remaining));
             DiskArt.Draw(new Rect(464, 155, 32, 32), actor.GameResolved ? actor.Won ? "mine_face_1" : "mine_face_2" : "mine_face_0");
             Bevel(new Rect(board.x - 3, board.y - 3, board.width + 6, board.height + 6), Gray, true);
-            for (int y = 0; y < 8; y++)
-                for (int x = 0; x < 8; x++)
+            for (int y = 0; y < MineBoard.Height; y++)
+                for (int x = 0; x < MineBoard.Width; x++)
                 {
-                    int cell = x + y * 8;
+                    int cell = x + y * MineBoard.Width;
                     Rect rect = new Rect(board.x + x * 30, board.y + y * 30, 30, 30);
                     // Tile art 15 - n shows clue n and 15 is an empty revealed cell; once resolved
                     // every mine is shown, with the committed cell marked only on a loss.
@@ -1140,8 +1140,8 @@ namespace EntertainmentPack
             if (board == null) return;
             Fill(new Rect(140, 130, 680, 344), Gray);
             DiskArt.Draw(new Rect(165, 150, 257, 282), "chips_333");
-            for (int y = 0; y < 7; y++)
-                for (int x = 0; x < 7; x++)
+            for (int y = 0; y < ChipsBoard.Size; y++)
+                for (int x = 0; x < ChipsBoard.Size; x++)
                 {
                     Rect rect = new Rect(340 + x * 38, 155 + y * 38, 38, 38);
                     int art = board.Walls[x, y] ? 1 : 0;
@@ -1663,7 +1663,7 @@ namespace EntertainmentPack
             {
                 Rect rect = new Rect(16 + index % 2 * (routeWidth + 12), top + 207 + index / 2 * 40, routeWidth, 32);
                 if ((int)bankRoute == index) Fill(new Rect(rect.x - 2, rect.y - 2, rect.width + 4, rect.height + 4), DepotTeal);
-                if (EbayButton(rect, pointer, bankRoutes[index])) { bankRoute = (BankTransfer)(byte)index; bankEditing = false; }
+                if (EbayButton(rect, pointer, bankRoutes[index])) { bankRoute = (BankTransfer)index; bankEditing = false; }
             }
             // NumberStyles.None rejects signs, spaces and separators; an empty string or a value
             // over uint.MaxValue fails to parse.

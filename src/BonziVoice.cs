@@ -40,13 +40,13 @@ namespace EntertainmentPack
                 // be spoken again.
                 if (visit != actor || round != actor.Round) {
                     Stop(); visit = actor; round = actor.Round; spoken = false;
-                    if (actor.ShopKeeper == 1) selected = dialogue.Next();
+                    if (actor.ShopKeeper == ShopRules.Bonzi) selected = dialogue.Next();
                     // The three glitch tracks start 0.065 s apart so they do not all cut in on the
                     // same frame.
                     for (int i = 0; i < nextCut.Length; i++) nextCut[i] = Time.unscaledTime + i * 0.065f;
                 }
-                if (actor.ShopKeeper == 0) { Stop(); return; }
-                if (actor.ShopKeeper == 2) {
+                if (actor.ShopKeeper == ShopRules.Clippy) { Stop(); return; }
+                if (actor.ShopKeeper == ShopRules.Corrupted) {
                     bool block = blocked || actor.Phase != ArcadePhase.Offer;
                     for (int i = 0; i < corrupt.Length; i++) {
                         corrupt[i].Pause(block);

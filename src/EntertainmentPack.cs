@@ -166,7 +166,7 @@ static class ArcadeNetwork {
         FinanceMessage finance = message.ReadMessage<FinanceMessage>();
         // Only operation 201 is a save instruction from the server. Any other finance message
         // arriving on a client is ignored here.
-        if (finance.Operation != 201) return;
+        if (finance.Operation != (byte)FinanceResponse.SaveOffshore) return;
         GameObject owner = Util.FindNetworkObject(finance.BodyId);
         ArcadeActor actor = owner ? owner.GetComponent<ArcadeActor>() : null;
         // Only the client with authority over the actor stores the bank data.

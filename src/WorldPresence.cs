@@ -56,7 +56,7 @@ static class WorldPresence
         var actor = activator ? activator.GetComponent<ArcadeActor>() : null;
         // Only an idle teleporter is blocked, so an arcade actor can still interact once it has
         // started; fewer than ten stage fights means the call is swallowed.
-        if (actor && teleporter.isIdle && ArcadeProgress.StageFights(actor) < 10)
+        if (actor && teleporter.isIdle && ArcadeProgress.StageFights(actor) < FightProgress.Required)
             return;
         orig(teleporter, activator);
     }

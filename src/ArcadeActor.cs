@@ -866,7 +866,7 @@ namespace EntertainmentPack
         {
             var bank=ArcadeBank.For(this);
             Debit = bank.Debit;Offshore=bank.Offshore;FinanceRevision=bank.Revision;OffshoreReady=bank.OffshoreReady;
-            BankInitialized=bank.Initialized;BankPending=bank.Pending!=null;BankStatus=bank.Error;DroneStock=bank.Drones;DronePrices=new uint[DroneStock.Length];
+            BankInitialized=bank.Initialized;BankPending=bank.Pending!=null;BankStatus=bank.Status;DroneStock=bank.Drones;DronePrices=new uint[DroneStock.Length];
             for(int i=0;i<DroneStock.Length;i++)DronePrices[i]=DroneStore.Price(DroneStock[i]);
         }
         void TickBank()
@@ -888,11 +888,11 @@ namespace EntertainmentPack
                 int drone=operation-10;
                 if(drone>=bank.Drones.Length)return;
                 int item=bank.Drones[drone];uint price=DroneStore.Price(item);
-                if(bank.Debit<price){bank.Error="INSUFFICIENT DEBIT FUNDS";RefreshBank();SetDirtyBit(1);return;}
+                if(bank.Debit<price){bank.Status="INSUFFICIENT DEBIT FUNDS";RefreshBank();SetDirtyBit(1);return;}
                 // Debit is charged only after delivery succeeds. A thrown exception also leaves
                 // the balance unchanged.
-                try{if(!DroneStore.Deliver(this,item))bank.Error="DRONE DELIVERY UNAVAILABLE";else{bank.Debit-=price;bank.Revision++;bank.Error="DRONE DELIVERED";}}
-                catch(Exception e){bank.Error="DRONE DELIVERY UNAVAILABLE";UnityEngine.Debug.LogError("MICRO-GAMER drones: "+e.Message);}
+                try{if(!DroneStore.Deliver(this,item))bank.Status="DRONE DELIVERY UNAVAILABLE";else{bank.Debit-=price;bank.Revision++;bank.Status="DRONE DELIVERED";}}
+                catch(Exception e){bank.Status="DRONE DELIVERY UNAVAILABLE";UnityEngine.Debug.LogError("MICRO-GAMER drones: "+e.Message);}
             }
             else return;
             bank.Tick(this);Money=Body.master.money;RefreshBank();SetDirtyBit(1);
@@ -903,7 +903,7 @@ namespace EntertainmentPack
             var bank=ArcadeBank.For(this);
             // Operation 200 is the one-time off-shore load reply. A failed load means Offshore
             // starts at 0.
-            if(input.Operation==200&&!bank.Initialized){bank.Initialized=true;bank.OffshoreReady=input.Success;bank.Offshore=input.Success?input.Amount:0U;bank.Generation=input.Generation;bank.Revision++;if(!input.Success)bank.Error="OFF-SHORE SAVE UNAVAILABLE";}
+            if(input.Operation==200&&!bank.Initialized){bank.Initialized=true;bank.OffshoreReady=input.Success;bank.Offshore=input.Success?input.Amount:0U;bank.Generation=input.Generation;bank.Revision++;if(!input.Success)bank.Status="OFF-SHORE SAVE UNAVAILABLE";}
             else if(input.Operation==(byte)FinanceResponse.OffshoreCommitted||input.Operation==203)bank.Acknowledge(this,input);
             RefreshBank();Money=Body.master.money;SetDirtyBit(1);
         }

@@ -46,7 +46,7 @@ namespace EntertainmentPack
                             // Prefixes element image references with the pack ID so they match the
                             // "pack/asset" keys in Assets; it only runs after validation has
                             // confirmed each image names an asset in this pack.
-                            System.Action<AuthorElement[]> images = elements =>
+                            System.Action<AuthorElement[]> prefixImages = elements =>
                             {
                                 foreach (AuthorElement element in elements)
                                 {
@@ -88,13 +88,13 @@ namespace EntertainmentPack
                             }
                             foreach (AuthorGame game in pack.games)
                             {
-                                images(game.elements);
+                                prefixImages(game.elements);
                                 AuthoredCatalog.Register(game);
                                 loadedGames.Add((MicrogameKind)(byte)game.slot);
                             }
                             foreach (AuthorPage page in pack.pages)
                             {
-                                images(page.elements);
+                                prefixImages(page.elements);
                                 WebAction service;
                                 // An unparsable service leaves the default WebAction value;
                                 // validation already limits service to four names.

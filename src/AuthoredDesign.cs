@@ -75,7 +75,7 @@ namespace EntertainmentPack
             HashSet<string> assets = new HashSet<string>();
             // Shared check for page and game scenes: the canvas is 800 wide and height tall, and
             // games always use 360.
-            System.Func<AuthorElement[], int, bool, string> elements = delegate (AuthorElement[] rows, int height, bool game)
+            System.Func<AuthorElement[], int, bool, string> validateElements = delegate (AuthorElement[] rows, int height, bool game)
             {
                 if (rows == null || rows.Length > 48) { return "Each scene supports at most 48 elements."; }
                 HashSet<string> ids = new HashSet<string>();
@@ -119,7 +119,7 @@ namespace EntertainmentPack
                 string address = BrowserPages.Normalize(page.address);
                 if (address.Length == 0 || !pageAddresses.Add(address) || (page.service != "None" && page.service != "EShop" && page.service != "MarketBuying" && page.service != "MarketSelling"))
                 { return "Pages require unique addresses and a supported service."; }
-                string invalid = elements(page.elements, page.height, false);
+                string invalid = validateElements(page.elements, page.height, false);
                 if (invalid.Length > 0) { return invalid; }
             }
             foreach (AuthorGame game in pack.games)
@@ -128,7 +128,7 @@ namespace EntertainmentPack
                 if (game == null || game.slot < 128 || game.slot > 223 || !slots.Add(game.slot) || string.IsNullOrWhiteSpace(game.title) || game.title.Length > 80 || string.IsNullOrWhiteSpace(game.command) || game.command.Length > 20 || !Hex(game.background) || !Finite(game.seconds) || game.seconds < 2 || game.seconds > 30 || !Finite(game.speed) || game.speed < 20 || game.speed > 400)
                 { return "Games require a unique slot 128–223, title, short cue, duration 2–30 and speed 20–400."; }
                 if (game.mode != "click" && game.mode != "sequence" && game.mode != "move" && game.mode != "survive") { return "Unsupported microgame template."; }
-                string invalid = elements(game.elements, 360, true);
+                string invalid = validateElements(game.elements, 360, true);
                 if (invalid.Length > 0) { return invalid; }
                 int targets = 0, players = 0, goals = 0, hazards = 0;
                 foreach (AuthorElement e in game.elements)

@@ -49,12 +49,12 @@ namespace EntertainmentPack
         {
             if (Outcome != 0 || index < 0 || index >= Game.elements.Length) { return 0; }
             AuthorElement element = Game.elements[index];
-            bool sequence = Game.mode == "click" || Game.mode == "sequence";
-            if (!sequence) { return 0; }
+            bool clickable = Game.mode == "click" || Game.mode == "sequence";
+            if (!clickable) { return 0; }
             // Hazards and out-of-order clicks only count as losses after 0.6 s, a grace period at
             // the start.
             if (element.kind == "hazard" && Elapsed >= 0.6f) { return Outcome = -1; }
-            if (!sequence || element.kind != "target" || (Mask & (1UL << index)) != 0) { return 0; }
+            if (!clickable || element.kind != "target" || (Mask & (1UL << index)) != 0) { return 0; }
             if (Game.mode == "sequence")
             {
                 for (int earlier = 0; earlier < index; earlier++)

@@ -74,7 +74,7 @@ namespace EntertainmentPack
         {
             ulong result = 100;
             // Each round, (r*11+9)/10 is the ceiling of r*1.1.
-            for (uint i = balance / 100, step = 0; step < i; step++)
+            for (uint hundreds = balance / 100, step = 0; step < hundreds; step++)
             {
                 if (result > uint.MaxValue)
                 {
@@ -202,7 +202,7 @@ namespace EntertainmentPack
         internal uint Debit, Offshore, Revision = 1;
         internal ulong Generation;
         internal bool OffshoreReady;
-        internal string Error = "";
+        internal string Status = "";
         internal int[] Drones = Array.Empty<int>();
         internal bool Initialized;
         private int scene = -1;
@@ -241,13 +241,13 @@ namespace EntertainmentPack
                 direction == BankTransfer.WalletToOffshore || direction == BankTransfer.DebitToOffshore;
             if (offshore && !OffshoreReady)
             {
-                Error = "OFF-SHORE SAVE UNAVAILABLE";
+                Status = "OFF-SHORE SAVE UNAVAILABLE";
                 return false;
             }
             BankBalances before = new BankBalances(actor.Body.master.money, Debit, Offshore), after;
             if (!BankRules.Transfer(before, direction, amount, out after))
             {
-                Error = "TRANSFER COULD NOT BE COMPLETED"; Revision++; return false;
+                Status = "TRANSFER COULD NOT BE COMPLETED"; Revision++; return false;
             }
             // Wallet and debit moves apply at once; off-shore moves wait for the server to confirm
             // the save.
@@ -256,11 +256,11 @@ namespace EntertainmentPack
                 actor.Body.master.money = after.Wallet;
                 Debit = after.Debit;
                 Revision++;
-                Error = "TRANSFER COMPLETE";
+                Status = "TRANSFER COMPLETE";
                 return true;
             }
-            ulong ulongCost = direction == BankTransfer.OffshoreToDebit ? 0 : BankRules.Quote(Offshore, amount);
-            uint cost = ulongCost > uint.MaxValue ? 0 : (uint)ulongCost;
+            ulong quote = direction == BankTransfer.OffshoreToDebit ? 0 : BankRules.Quote(Offshore, amount);
+            uint cost = quote > uint.MaxValue ? 0 : (uint)quote;
             Pending = new BankPending
             {
                 Direction = direction,
@@ -274,7 +274,7 @@ namespace EntertainmentPack
             if (direction == BankTransfer.WalletToOffshore) { actor.Body.master.money -= cost; }
             if (direction == BankTransfer.DebitToOffshore) { Debit -= cost; }
             Revision++;
-            Error = "SAVING OFF-SHORE TRANSFER...";
+            Status = "SAVING OFF-SHORE TRANSFER...";
             return true;
         }
         internal void Tick(ArcadeActor actor)
@@ -305,14 +305,14 @@ namespace EntertainmentPack
                 // The new generation is one past the generation the save was based on.
                 Generation = pending.Generation + 1;
                 if (pending.Direction == BankTransfer.OffshoreToDebit) { Debit += pending.Amount; }
-                Error = "TRANSFER COMPLETE";
+                Status = "TRANSFER COMPLETE";
             }
             else
             {
                 if (pending.Direction == BankTransfer.WalletToOffshore)
                 { actor.Body.master.money = (uint)Math.Min(uint.MaxValue, (ulong)actor.Body.master.money + pending.Cost); }
                 if (pending.Direction == BankTransfer.DebitToOffshore) { Debit += pending.Cost; }
-                Error = "OFF-SHORE SAVE FAILED; TRANSFER CANCELLED";
+                Status = "OFF-SHORE SAVE FAILED; TRANSFER CANCELLED";
                 // After a failed save, off-shore transfers stay disabled until OffshoreReady is
                 // set again.
                 OffshoreReady = false;
@@ -328,9 +328,9 @@ namespace EntertainmentPack
         public static int[] Stock(int[] available, System.Random random)
         {
             List<int> candidates = new List<int>();
-            foreach (int door in available)
+            foreach (int product in available)
             {
-                if (door != 0 && !candidates.Contains(door)) { candidates.Add(door); }
+                if (product != 0 && !candidates.Contains(product)) { candidates.Add(product); }
             }
             // A stock needs entry 0 and at least three distinct other entries, otherwise the shop
             // is empty. Entry 0 always comes first.

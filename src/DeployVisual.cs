@@ -82,11 +82,11 @@ namespace EntertainmentPack
 
                 // Overrides the copied root transform with the plugin's deploy offset, rotation
                 // and scale, then forces it active whatever the source state.
-                Transform root2 = Copy(source.transform, root.transform);
-                root2.localPosition = Plugin.DeployOffset;
-                root2.localRotation = Plugin.DeployRotation;
-                root2.localScale = Plugin.DeployScale;
-                root2.gameObject.SetActive(true);
+                Transform modelRoot = Copy(source.transform, root.transform);
+                modelRoot.localPosition = Plugin.DeployOffset;
+                modelRoot.localRotation = Plugin.DeployRotation;
+                modelRoot.localScale = Plugin.DeployScale;
+                modelRoot.gameObject.SetActive(true);
 
                 // When the character has CharacterModel renderer infos, only renderers listed
                 // there are copied; with none, every mesh renderer is copied.
@@ -123,9 +123,9 @@ namespace EntertainmentPack
                         Transform[] sourceBones = skin.bones;
                         Transform[] copyBones = new Transform[sourceBones.Length];
                         for (int i = 0; i < sourceBones.Length; i++)
-                            copyBones[i] = sourceBones[i] && transforms.TryGetValue(sourceBones[i], out Transform bone) ? bone : root2;
+                            copyBones[i] = sourceBones[i] && transforms.TryGetValue(sourceBones[i], out Transform bone) ? bone : modelRoot;
                         copy.bones = copyBones;
-                        copy.rootBone = skin.rootBone && transforms.TryGetValue(skin.rootBone, out Transform rootBone) ? rootBone : root2;
+                        copy.rootBone = skin.rootBone && transforms.TryGetValue(skin.rootBone, out Transform rootBone) ? rootBone : modelRoot;
                         copy.localBounds = skin.localBounds;
                         // Bounds come from the source and may not cover the animated pose; always
                         // updating avoids the mesh being culled.
@@ -238,10 +238,10 @@ namespace EntertainmentPack
             // projection uses the visual's own yaw.
             bool moving = owner.Phase == ArcadePhase.Deployed;
             // Velocity is zeroed outside the Deployed phase, so the walk parameters fall to zero.
-            Vector3 local = (moving ? owner.DeployVelocity : Vector3.zero);
-            Vector3 walkVelocity = Quaternion.Inverse(transform.rotation) * local;
-            float horizontalSpeed = new Vector2(local.x, local.z).magnitude;
-            var walk = WalkerPose.Project(local.x, local.z,
+            Vector3 velocity = (moving ? owner.DeployVelocity : Vector3.zero);
+            Vector3 walkVelocity = Quaternion.Inverse(transform.rotation) * velocity;
+            float horizontalSpeed = new Vector2(velocity.x, velocity.z).magnitude;
+            var walk = WalkerPose.Project(velocity.x, velocity.z,
                 transform.eulerAngles.y, owner.Body.moveSpeed);
 
             // Aim is measured in the visual's own frame; for example, a direction straight ahead

@@ -34,13 +34,13 @@ namespace EntertainmentPack
                 while (!handle.IsDone) yield return null;
                 if (handle.Status == UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationStatus.Succeeded && handle.Result)
                 {
-                    PurchaseInteraction cost = handle.Result.GetComponent<PurchaseInteraction>();
+                    PurchaseInteraction purchase = handle.Result.GetComponent<PurchaseInteraction>();
                     SummonMasterBehavior summon = handle.Result.GetComponent<SummonMasterBehavior>();
                     // Only drones bought with money are priced; a failed load or another cost type
                     // leaves BaseCost and Master unset, and Deliver then refuses that product.
-                    if (cost && summon && summon.masterPrefab && cost.costType == CostTypeIndex.Money)
+                    if (purchase && summon && summon.masterPrefab && purchase.costType == CostTypeIndex.Money)
                     {
-                        product.BaseCost = cost.cost;
+                        product.BaseCost = purchase.cost;
                         product.Master = summon.masterPrefab;
                     }
                 }

@@ -217,13 +217,13 @@ sealed class ArcadeContent : IContentPackProvider {
         // This reads the base cost the game gives the large chest prefab, so prices that depend on
         // it follow the game's own value.
         Plugin.LargeChestBaseCost = chestLoad.Result.GetComponent<PurchaseInteraction>().cost;
-        AsyncOperationHandle<GameObject> syncLoad = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Toolbot/ToolbotBody.prefab");
-        while (!syncLoad.IsDone) { args.ReportProgress(0.95f); yield return null; }
-        if (syncLoad.Status != AsyncOperationStatus.Succeeded || !syncLoad.Result) throw new InvalidOperationException("Unable to load the native MUL-T deployment model.", syncLoad.OperationException);
-        Transform deployParent = syncLoad.Result.transform;
-        Transform deployModel = syncLoad.Result.GetComponent<ModelLocator>().modelTransform;
+        AsyncOperationHandle<GameObject> toolbotLoad = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Toolbot/ToolbotBody.prefab");
+        while (!toolbotLoad.IsDone) { args.ReportProgress(0.95f); yield return null; }
+        if (toolbotLoad.Status != AsyncOperationStatus.Succeeded || !toolbotLoad.Result) throw new InvalidOperationException("Unable to load the native MUL-T deployment model.", toolbotLoad.OperationException);
+        Transform deployParent = toolbotLoad.Result.transform;
+        Transform deployModel = toolbotLoad.Result.GetComponent<ModelLocator>().modelTransform;
         Plugin.DeployModel = deployModel.gameObject;
-        CharacterBody deployBody = syncLoad.Result.GetComponent<CharacterBody>();
+        CharacterBody deployBody = toolbotLoad.Result.GetComponent<CharacterBody>();
         Plugin.DeployMoveSpeed = deployBody.baseMoveSpeed; Plugin.DeployJumpPower = deployBody.baseJumpPower;
         Plugin.DeployRootSpeed = deployBody.mainRootSpeed;
         // The offset, rotation and scale are stored relative to the body root, so they can be
@@ -255,7 +255,7 @@ sealed class ArcadeProgress : MonoBehaviour {
     readonly FightProgress fights = new FightProgress();
     readonly AttackProgress attacks = new AttackProgress();
     EncounterSchedule schedule = new EncounterSchedule(CycleArea.Stage, null);
-    IntegrityProgress progress;
+    IntegrityProgress integrity;
     /// <summary>
     /// Per-player progress is stored on the CharacterMaster, not the body, so it persists when the
     /// body respawns.
@@ -264,15 +264,15 @@ sealed class ArcadeProgress : MonoBehaviour {
     internal static void WonFight(ArcadeActor actor) { ArcadeProgress p = Get(actor); p.CheckStage(); p.attacks.Succeed(); p.fights.Succeed(); actor.StageFights = p.fights.Successes; }
     internal static AttackProgress Attacks(ArcadeActor actor) => Get(actor).attacks;
     void CheckStage() {
-        if (progress == null) progress = new IntegrityProgress(Plugin.StartingIntegrity);
+        if (integrity == null) integrity = new IntegrityProgress(Plugin.StartingIntegrity);
         int current = SceneManager.GetActiveScene().handle;
         // A new active scene handle means a new stage. Fights and the encounter schedule reset,
         // while attack successes carry over. Integrity progress is created once and only starts a
         // new stage here.
-        if (scene != current) { scene = current; fights.Reset(); schedule = new EncounterSchedule(WorldInteraction.Area, null); progress.BeginStage(); }
+        if (scene != current) { scene = current; fights.Reset(); schedule = new EncounterSchedule(WorldInteraction.Area, null); integrity.BeginStage(); }
     }
     internal EncounterSchedule Schedule { get { CheckStage(); return schedule; } }
-    internal IntegrityProgress Integrity { get { CheckStage(); return progress; } }
+    internal IntegrityProgress Integrity { get { CheckStage(); return integrity; } }
     /// <summary>
     /// The component is added on first use, so every call has a side effect the first time.
     /// </summary>

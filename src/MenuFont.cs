@@ -108,16 +108,16 @@ internal static class MenuFont
             var origin = GUIUtility.GUIToScreenPoint(Vector2.zero);
             float SnapX(float x) => (Mathf.Round(origin.x + x * physicalScale) - origin.x) / physicalScale;
             float SnapY(float y) => (Mathf.Round(origin.y + y * physicalScale) - origin.y) / physicalScale;
-            int mode = (int)style.alignment;
-            float text = lines.Count * lineHeight;
-            // Alignment enum values run row by row in threes: mode / 3 gives the vertical band,
-            // mode % 3 the horizontal one. Text taller than the rect is pinned to the top.
-            float y = mode / 3 == 0 ? 0 : mode / 3 == 1 ? Mathf.Max(0, (rect.height - text) / 2) : Mathf.Max(0, rect.height - text);
+            int alignment = (int)style.alignment;
+            float textHeight = lines.Count * lineHeight;
+            // Alignment enum values run row by row in threes: alignment / 3 gives the vertical band,
+            // alignment % 3 the horizontal one. Text taller than the rect is pinned to the top.
+            float y = alignment / 3 == 0 ? 0 : alignment / 3 == 1 ? Mathf.Max(0, (rect.height - textHeight) / 2) : Mathf.Max(0, rect.height - textHeight);
             foreach (var line in lines)
             {
                 float width = 0;
                 foreach (char character in line) width += face.Find(character).Advance * scale;
-                float x = mode % 3 == 0 ? 0 : mode % 3 == 1 ? Mathf.Max(0, (rect.width - width) / 2) : Mathf.Max(0, rect.width - width);
+                float x = alignment % 3 == 0 ? 0 : alignment % 3 == 1 ? Mathf.Max(0, (rect.width - width) / 2) : Mathf.Max(0, rect.width - width);
                 foreach (char character in line)
                 {
                     var glyph = face.Find(character);

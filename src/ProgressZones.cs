@@ -180,12 +180,12 @@ namespace EntertainmentPack
             foreach (MonoBehaviour behaviour in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
                 if (IsSource(behaviour) && Ready(behaviour) && !ArcadeProgress.For(actor).Progress.Accepted(behaviour.GetInstanceID()))
                     sources[behaviour.GetInstanceID()] = behaviour;
-            var progress = ArcadeProgress.For(actor);
+            var schedule = ArcadeProgress.For(actor);
             // Candidate IDs come from dictionary order; the visit stream and the actor's random
             // source make the pick, so order may vary between calls.
             int[] ids = new int[sources.Count];
             sources.Keys.CopyTo(ids, 0);
-            int pick = progress.ProgressVisits.Pick(ids, progress.Random, true);
+            int pick = schedule.ProgressVisits.Pick(ids, schedule.Random, true);
             // An empty set or a pick not in the set gives null.
             if (!sources.TryGetValue(pick, out MonoBehaviour source))
                 return null;

@@ -71,7 +71,7 @@ namespace EntertainmentPack
             // Saved and restored so nested or reentrant boss drops keep the outer rotation.
             CharacterMaster[] previousRecipients = bossRecipients;
             int previousIndex = bossDropIndex;
-            ReadOnlyCollection_CharacterMaster();
+            SnapshotBossRecipients();
             bossDropIndex = 0;
             // Scope is null during boss drops so a purchase owner in effect does not take them;
             // rotation decides instead.
@@ -86,7 +86,7 @@ namespace EntertainmentPack
         /// <summary>
         /// Snapshot of player masters at drop time; order follows the instance list.
         /// </summary>
-        static void ReadOnlyCollection_CharacterMaster()
+        static void SnapshotBossRecipients()
         {
             var masters = PlayerCharacterMasterController.instances;
             bossRecipients = new CharacterMaster[masters.Count];

@@ -803,11 +803,11 @@ namespace EntertainmentPack
         /// </summary>
         void Start()
         {
-            var motor = GetComponent<CharacterMotor>();
-            if (motor) { motor.velocity = Vector3.zero; motor.enabled = false; }
+            var characterMotor = GetComponent<CharacterMotor>();
+            if (characterMotor) { characterMotor.velocity = Vector3.zero; characterMotor.enabled = false; }
             // The motor is also removed from the kinematic system's list, so the system stops
             // simulating it.
-            if (this.motor) { this.motor.enabled = false; KinematicCharacterSystem.CharacterMotors.Remove(this.motor); }
+            if (motor) { motor.enabled = false; KinematicCharacterSystem.CharacterMotors.Remove(motor); }
             var network = GetComponent<CharacterNetworkTransform>();
             if (network) network.enabled = false;
             var interactor = GetComponent<InteractionDriver>();
@@ -885,13 +885,13 @@ namespace EntertainmentPack
                 bank.Transfer(this,(BankTransfer)operation,amount);
             else if(operation>=10&&operation<14)
             {
-                int drone=operation-10;
-                if(drone>=bank.Drones.Length)return;
-                int item=bank.Drones[drone];uint price=DroneStore.Price(item);
+                int slot=operation-10;
+                if(slot>=bank.Drones.Length)return;
+                int product=bank.Drones[slot];uint price=DroneStore.Price(product);
                 if(bank.Debit<price){bank.Status="INSUFFICIENT DEBIT FUNDS";RefreshBank();SetDirtyBit(1);return;}
                 // Debit is charged only after delivery succeeds. A thrown exception also leaves
                 // the balance unchanged.
-                try{if(!DroneStore.Deliver(this,item))bank.Status="DRONE DELIVERY UNAVAILABLE";else{bank.Debit-=price;bank.Revision++;bank.Status="DRONE DELIVERED";}}
+                try{if(!DroneStore.Deliver(this,product))bank.Status="DRONE DELIVERY UNAVAILABLE";else{bank.Debit-=price;bank.Revision++;bank.Status="DRONE DELIVERED";}}
                 catch(Exception e){bank.Status="DRONE DELIVERY UNAVAILABLE";UnityEngine.Debug.LogError("MICRO-GAMER drones: "+e.Message);}
             }
             else return;

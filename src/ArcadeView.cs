@@ -190,7 +190,7 @@ namespace EntertainmentPack
             }
             // While waiting, exploring or getting ready the camera follows the body itself; in the
             // other phases it frames the actor's current focus.
-            Vector3 approximateFocus = exploring || actor.Phase == ArcadePhase.Waiting || actor.Phase == ArcadePhase.Ready ? actor.transform.position : actor.Focus;
+            Vector3 lookTarget = exploring || actor.Phase == ArcadePhase.Waiting || actor.Phase == ArcadePhase.Ready ? actor.transform.position : actor.Focus;
             // On each new round outside explore mode the orbit resets and the yaw turns to face
             // from the body toward the focus; offsets under 1 unit keep the old yaw, since
             // LookRotation of a near-zero vector has no useful direction.
@@ -198,17 +198,17 @@ namespace EntertainmentPack
             {
                 orbitRound = actor.Round;
                 orbitAngle = 0f;
-                Vector3 spawnOffset = approximateFocus - actor.transform.position;
-                spawnOffset.y = 0f;
-                if (spawnOffset.sqrMagnitude > 1f) yaw = Quaternion.LookRotation(spawnOffset).eulerAngles.y;
+                Vector3 toFocus = lookTarget - actor.transform.position;
+                toFocus.y = 0f;
+                if (toFocus.sqrMagnitude > 1f) yaw = Quaternion.LookRotation(toFocus).eulerAngles.y;
             }
             Quaternion angle = exploring ? Quaternion.Euler(pitch, yaw, 0f)
                 : Quaternion.Euler(actor.Phase == ArcadePhase.Roulette ? 65 : 15, yaw + orbitAngle, 0f);
             float distance = exploring ? zoom : actor.Phase == ArcadePhase.Roulette ? 9 : 12;
-            Vector3 desired = approximateFocus - angle * Vector3.forward * distance;
-            if (Physics.SphereCast(approximateFocus, .3f, (desired - approximateFocus).normalized, out RaycastHit hitBehind, Vector3.Distance(desired, approximateFocus), LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
-                desired = approximateFocus + (desired - approximateFocus).normalized * Mathf.Max(1f, hitBehind.distance - .2f);
-            Quaternion frame = Quaternion.LookRotation((approximateFocus - desired).normalized);
+            Vector3 desired = lookTarget - angle * Vector3.forward * distance;
+            if (Physics.SphereCast(lookTarget, .3f, (desired - lookTarget).normalized, out RaycastHit hitBehind, Vector3.Distance(desired, lookTarget), LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                desired = lookTarget + (desired - lookTarget).normalized * Mathf.Max(1f, hitBehind.distance - .2f);
+            Quaternion frame = Quaternion.LookRotation((lookTarget - desired).normalized);
             // The first frame after a reset takes the game's pose as its start so the blend does
             // not sweep in from the origin.
             if (!poseReady) { position = state.position; rotation = state.rotation; poseReady = true; }
@@ -448,8 +448,8 @@ namespace EntertainmentPack
                         break;
                     case ArcadePhase.Playing:
                         {
-                            Vector3 human = Input.mousePosition;
-                            DrawGame(actor, new Vector2((human.x - left) / scale, (Screen.height - human.y - top) / scale));
+                            Vector3 mousePosition = Input.mousePosition;
+                            DrawGame(actor, new Vector2((mousePosition.x - left) / scale, (Screen.height - mousePosition.y - top) / scale));
                             break;
                         }
                     case ArcadePhase.Pan:
@@ -1364,7 +1364,7 @@ namespace EntertainmentPack
                 var position = round.Position(i, elapsed, actor.GameSpeed);
                 // Authored coordinates are scaled by 0.8375, i.e. 670/800: an 800-wide design fits
                 // the 670-wide port.
-                Rect rect = new Rect(port.x + position.Item1 * .8375f, port.y + position.Item2 * .8375f, element.w * .8375f, element.h * .8375f);
+                Rect rect = new Rect(port.x + position.x * .8375f, port.y + position.y * .8375f, element.w * .8375f, element.h * .8375f);
                 // Mask bit i marks element i as filled; a long allows up to 64 elements.
                 bool filled = (round.Mask & 1UL << i) != 0;
                 Color previous = GUI.color;
@@ -1378,7 +1378,7 @@ namespace EntertainmentPack
                     AuthorElement element = round.Game.elements[i];
                     if (element.kind != "target" && element.kind != "hazard") continue;
                     var position = round.Position(i, elapsed, actor.GameSpeed);
-                    Rect rect = new Rect(port.x + position.Item1 * .8375f, port.y + position.Item2 * .8375f, element.w * .8375f, element.h * .8375f);
+                    Rect rect = new Rect(port.x + position.x * .8375f, port.y + position.y * .8375f, element.w * .8375f, element.h * .8375f);
                     if (Clicked(rect, pointer)) { ArcadeNetwork.Send(actor, i); return; }
                 }
         }
@@ -1403,10 +1403,10 @@ namespace EntertainmentPack
                 // Links are active only when their target page exists.
                 if (element.kind == "link" && BrowserPages.Find(element.target) != null && Clicked(rect, pointer)) navigate(element.target);
             }
-            float action = layout.height * scale - scroll;
-            if (page.Action == WebAction.EShop && Button(new Rect(20, action + 10, 260, 36), pointer, "VISIT E-SHOP", actor.BrowserShopReady)) ArcadeNetwork.Send(actor, -50);
+            float actionTop = layout.height * scale - scroll;
+            if (page.Action == WebAction.EShop && Button(new Rect(20, actionTop + 10, 260, 36), pointer, "VISIT E-SHOP", actor.BrowserShopReady)) ArcadeNetwork.Send(actor, -50);
             if (page.Action == WebAction.MarketBuying || page.Action == WebAction.MarketSelling)
-                DrawEbayRows(actor, page.Action == WebAction.MarketBuying, pointer, 20, width - 40, action + 12, false);
+                DrawEbayRows(actor, page.Action == WebAction.MarketBuying, pointer, 20, width - 40, actionTop + 12, false);
         }
 
         static void DrawBrowser(ArcadeActor actor, Vector2 pointer)
@@ -1706,9 +1706,9 @@ namespace EntertainmentPack
                 uint price = actor.DronePrices[slot];
                 float x = 16 + slot % 2 * (cardWidth + 12), y = top + 132 + slot / 2 * 172;
                 Bevel(new Rect(x, y, cardWidth, 158), Color.white);
-                var body = product.Master ? product.Master.GetComponent<CharacterMaster>() : null;
-                var bodyPrefab = body && body.bodyPrefab ? body.bodyPrefab.GetComponent<CharacterBody>() : null;
-                if (bodyPrefab && bodyPrefab.portraitIcon) GUI.DrawTexture(new Rect(x + 10, y + 12, 48, 48), bodyPrefab.portraitIcon, ScaleMode.ScaleToFit);
+                var master = product.Master ? product.Master.GetComponent<CharacterMaster>() : null;
+                var droneBody = master && master.bodyPrefab ? master.bodyPrefab.GetComponent<CharacterBody>() : null;
+                if (droneBody && droneBody.portraitIcon) GUI.DrawTexture(new Rect(x + 10, y + 12, 48, 48), droneBody.portraitIcon, ScaleMode.ScaleToFit);
                 else
                 {
                     Fill(new Rect(x + 18, y + 25, 32, 16), DepotTeal);
@@ -1851,10 +1851,10 @@ namespace EntertainmentPack
                 var offers = actor.MarketSelling;
                 // The landing page shows at most the first three selling offers, spread evenly
                 // across the width.
-                for (int i = Mathf.Min(3, offers.Length), column = 0; column < i; column++)
+                for (int shown = Mathf.Min(3, offers.Length), column = 0; column < shown; column++)
                 {
                     var def = ItemCatalog.GetItemDef((ItemIndex)offers[column].Item);
-                    float columnWidth = contentWidth / Mathf.Max(1, i), itemX = content + columnWidth * column;
+                    float columnWidth = contentWidth / Mathf.Max(1, shown), itemX = content + columnWidth * column;
                     NativeItemIcons.Draw(new Rect(itemX + columnWidth / 2 - 26, top + 204, 52, 52), def);
                     Label(new Rect(itemX + 8, top + 264, columnWidth - 16, 37), def ? Language.GetString(def.nameToken).ToUpperInvariant() : "ITEM", EbayStyle(11, Color.black));
                     Label(new Rect(itemX + 8, top + 303, columnWidth - 16, 20), "$" + offers[column].Price, EbayStyle(12, EbayBlue, true));

@@ -53,10 +53,10 @@ public sealed class BlockBoard
         // Only rotation & 3 turns apply, so any integer gives 0 to 3 quarter turns.
         for (int turns = 0; turns < (rotation & 3); turns++)
         {
-            int height = 0;
-            foreach (var cell in cells) height = Math.Max(height, cell.Y);
+            int maxY = 0;
+            foreach (var cell in cells) maxY = Math.Max(maxY, cell.Y);
             // A quarter turn maps (x, y) to (maxY - y, x), keeping coordinates non-negative.
-            for (int i = 0; i < cells.Length; i++) cells[i] = new BlockCell(height - cells[i].Y, cells[i].X);
+            for (int i = 0; i < cells.Length; i++) cells[i] = new BlockCell(maxY - cells[i].Y, cells[i].X);
         }
         return cells;
     }

@@ -16,20 +16,20 @@ public sealed class ChipsBoard
         // The two draws come first and in this order, so one seed always yields the same rotation
         // and mirror for every coordinate below.
         int turns = r.Next(4), mirror = r.Next(2);
-        (X, Y) = C(1, 3);
-        (KeyX, KeyY) = C(2, 1);
-        (DoorX, DoorY) = C(3, 3);
-        (ExitX, ExitY) = C(5, 3);
+        (X, Y) = Transform(1, 3);
+        (KeyX, KeyY) = Transform(2, 1);
+        (DoorX, DoorY) = Transform(3, 3);
+        (ExitX, ExitY) = Transform(5, 3);
         for (int y = 0; y < Size; y++)
             for (int x = 0; x < Size; x++)
             {
-                var (tx, ty) = C(x, y);
+                var (tx, ty) = Transform(x, y);
                 // Border plus a centre wall on column three with one gap at row three; the layout
-                // is written in unrotated coordinates and then mapped through C.
+                // is written in unrotated coordinates and then mapped through Transform.
                 Walls[tx, ty] = x == 0 || x == 6 || y == 0 || y == 6 || (x == 3 && y != 3);
             }
 
-        (int X, int Y) C(int x, int y)
+        (int X, int Y) Transform(int x, int y)
         {
             if (mirror == 0) x = Size - 1 - x;
             // Each pass rotates a quarter turn about the centre; for example (1,3) becomes (3,5)

@@ -156,8 +156,8 @@ namespace EntertainmentPack
 
         private static int Direction(int from, int to)
         {
-            int hp = to % Width - from % Width, hq = to / Width - from / Width;
-            return hp < 0 ? 8 : hp > 0 ? 2 : hq > 0 ? 4 : 1;
+            int dx = to % Width - from % Width, dy = to / Width - from / Width;
+            return dx < 0 ? 8 : dx > 0 ? 2 : dy > 0 ? 4 : 1;
         }
         private static int External(int index) => index % Width == 0 ? 8 : index % Width == Width - 1 ? 2 : index / Width == 0 ? 1 : 4;
         public static bool FacesNearbyBoundary(int index, int piece)
@@ -273,10 +273,10 @@ namespace EntertainmentPack
                 BoxX += dx; BoxY += dy;
             }
             X = nextX; Y = nextY;
-            for (int direction2 = 0; direction2 < 4; direction2++)
+            for (int side = 0; side < 4; side++)
             {
-                int catX = CatX + (direction2 == 3 ? -1 : direction2 == 1 ? 1 : 0);
-                int catY = CatY + (direction2 == 2 ? 1 : direction2 == 0 ? -1 : 0);
+                int catX = CatX + (side == 3 ? -1 : side == 1 ? 1 : 0);
+                int catY = CatY + (side == 2 ? 1 : side == 0 ? -1 : 0);
                 // The puzzle is won only once every open side of the cat is blocked, either by a
                 // wall, the board edge or the box.
                 if (Free(catX, catY) && (catX != BoxX || catY != BoxY)) return 0;

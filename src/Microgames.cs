@@ -15,9 +15,9 @@ public static class Microgames
     /// </summary>
     internal static void AddAuthored(MicrogameKind[] kinds)
     {
-        var additions = new System.Collections.Generic.List<MicrogameKind>(Active);
-        additions.AddRange(kinds);
-        Active = additions.ToArray();
+        var combined = new System.Collections.Generic.List<MicrogameKind>(Active);
+        combined.AddRange(kinds);
+        Active = combined.ToArray();
     }
     public static bool UsesMovementKeys(MicrogameKind kind)
     {

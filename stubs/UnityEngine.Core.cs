@@ -322,13 +322,13 @@ namespace UnityEngine
                     else if (value is Array a && typeof(Object).IsAssignableFrom(f.FieldType.GetElementType()))
                     {
                         var copy = (Array)a.Clone();
-                        for (int i = 0; i < copy.Length; i++) if (copy.GetValue(i) is Object e && map.TryGetValue(e, out var to2)) copy.SetValue(to2, i);
+                        for (int i = 0; i < copy.Length; i++) if (copy.GetValue(i) is Object e && map.TryGetValue(e, out var to)) copy.SetValue(to, i);
                         f.SetValue(target, copy);
                     }
                     else if (value is IList list && f.FieldType.IsGenericType && typeof(Object).IsAssignableFrom(f.FieldType.GetGenericArguments()[0]) && !f.IsInitOnly)
                     {
                         var copy = (IList)Activator.CreateInstance(f.FieldType);
-                        foreach (var e in list) copy.Add(e is Object eo && map.TryGetValue(eo, out var to3) ? to3 : e);
+                        foreach (var e in list) copy.Add(e is Object eo && map.TryGetValue(eo, out var to) ? to : e);
                         f.SetValue(target, copy);
                     }
                 }

@@ -8,8 +8,8 @@
 #include <string.h>
 #include <unistd.h>
 
-enum { INVALHANDLE = 5, NOMEM = 7, NOTSUPPORTED = 8, INVALPARAM = 11, BADFORMAT = 32, STILLPLAYING = 33, UNPREPARED = 34,
-       DONE = 1, PREPARED = 2, INQUEUE = 0x10, WAVE_MAPPER = -1, FORMAT_QUERY = 1, CALLBACK_TYPE = 0x70000 };
+enum { MMSYSERR_INVALHANDLE = 5, MMSYSERR_NOMEM = 7, MMSYSERR_NOTSUPPORTED = 8, MMSYSERR_INVALPARAM = 11, WAVERR_BADFORMAT = 32, WAVERR_STILLPLAYING = 33, WAVERR_UNPREPARED = 34,
+       WHDR_DONE = 1, WHDR_PREPARED = 2, WHDR_INQUEUE = 0x10, WAVE_MAPPER = -1, WAVE_FORMAT_QUERY = 1, CALLBACK_TYPEMASK = 0x70000 };
 
 #pragma pack(push, 2) /* WAVEFORMATEX: 18 bytes, as WaveOutput.Format declares it */
 typedef struct { uint16_t tag, channels; uint32_t rate, bytes_per_second; uint16_t block_align, bits, extra; } Format;
@@ -48,25 +48,25 @@ static void play(Device *d, Header *h)
         }
         else fprintf(stderr, "winmm stand-in: could not create %s\n", path);
     }
-    h->flags = (h->flags & ~INQUEUE) | DONE;
+    h->flags = (h->flags & ~WHDR_INQUEUE) | WHDR_DONE;
 }
 
 /* Holds the lock until the calling function returns. */
 static void unlock(int *unused) { (void)unused; pthread_mutex_unlock(&lock); }
 #define LOCK pthread_mutex_lock(&lock); int locked_ __attribute__((cleanup(unlock))) = 0; (void)locked_
-#define CHECK_HEADER if (!valid(d)) return INVALHANDLE; if (!h || size < sizeof *h) return INVALPARAM
+#define CHECK_HEADER if (!valid(d)) return MMSYSERR_INVALHANDLE; if (!h || size < sizeof *h) return MMSYSERR_INVALPARAM
 
 uint32_t waveOutOpen(Device **out, uint32_t id, const Format *f, uintptr_t callback, uintptr_t instance, uint32_t flags)
 {
     (void)callback; (void)instance;
     if (id != (uint32_t)WAVE_MAPPER && id != 0) return 2; /* MMSYSERR_BADDEVICEID */
-    if (!f || (!out && !(flags & FORMAT_QUERY))) return INVALPARAM;
-    if (flags & CALLBACK_TYPE) return NOTSUPPORTED; /* no notifications: WHDR_DONE is the only signal */
+    if (!f || (!out && !(flags & WAVE_FORMAT_QUERY))) return MMSYSERR_INVALPARAM;
+    if (flags & CALLBACK_TYPEMASK) return MMSYSERR_NOTSUPPORTED; /* no notifications: WHDR_DONE is the only signal */
     if (f->tag != 1 || !f->channels || !f->rate || f->bits % 8 || !f->bits || f->bits > 32
-        || f->block_align != f->channels * f->bits / 8 || f->bytes_per_second != f->rate * f->block_align) return BADFORMAT;
-    if (flags & FORMAT_QUERY) return 0;
+        || f->block_align != f->channels * f->bits / 8 || f->bytes_per_second != f->rate * f->block_align) return WAVERR_BADFORMAT;
+    if (flags & WAVE_FORMAT_QUERY) return 0;
     Device *d = calloc(1, sizeof *d);
-    if (!d) return NOMEM;
+    if (!d) return MMSYSERR_NOMEM;
     d->format = *f;
     LOCK;
     d->next = devices; devices = d; *out = d;
@@ -76,15 +76,15 @@ uint32_t waveOutOpen(Device **out, uint32_t id, const Format *f, uintptr_t callb
 uint32_t waveOutPrepareHeader(Device *d, Header *h, uint32_t size)
 {
     LOCK; CHECK_HEADER;
-    h->flags = (h->flags & ~DONE) | PREPARED;
+    h->flags = (h->flags & ~WHDR_DONE) | WHDR_PREPARED;
     return 0;
 }
 
 uint32_t waveOutUnprepareHeader(Device *d, Header *h, uint32_t size)
 {
     LOCK; CHECK_HEADER;
-    if (h->flags & INQUEUE) return STILLPLAYING;
-    h->flags &= ~PREPARED;
+    if (h->flags & WHDR_INQUEUE) return WAVERR_STILLPLAYING;
+    h->flags &= ~WHDR_PREPARED;
     return 0;
 }
 
@@ -92,9 +92,9 @@ uint32_t waveOutUnprepareHeader(Device *d, Header *h, uint32_t size)
 uint32_t waveOutWrite(Device *d, Header *h, uint32_t size)
 {
     LOCK; CHECK_HEADER;
-    if (!(h->flags & PREPARED)) return UNPREPARED;
-    if (h->flags & INQUEUE) return STILLPLAYING;
-    h->flags = (h->flags & ~DONE) | INQUEUE;
+    if (!(h->flags & WHDR_PREPARED)) return WAVERR_UNPREPARED;
+    if (h->flags & WHDR_INQUEUE) return WAVERR_STILLPLAYING;
+    h->flags = (h->flags & ~WHDR_DONE) | WHDR_INQUEUE;
     h->next = NULL;
     if (!d->paused) { play(d, h); return 0; }
     Header **tail = &d->held;
@@ -105,14 +105,14 @@ uint32_t waveOutWrite(Device *d, Header *h, uint32_t size)
 
 uint32_t waveOutPause(Device *d)
 {
-    LOCK; if (!valid(d)) return INVALHANDLE;
+    LOCK; if (!valid(d)) return MMSYSERR_INVALHANDLE;
     d->paused = 1;
     return 0;
 }
 
 uint32_t waveOutRestart(Device *d)
 {
-    LOCK; if (!valid(d)) return INVALHANDLE;
+    LOCK; if (!valid(d)) return MMSYSERR_INVALHANDLE;
     d->paused = 0;
     for (Header *h = d->held, *n; h; h = n) { n = h->next; play(d, h); }
     d->held = NULL;
@@ -122,16 +122,16 @@ uint32_t waveOutRestart(Device *d)
 /* Returns queued buffers unplayed, marked done, and leaves the device unpaused. */
 uint32_t waveOutReset(Device *d)
 {
-    LOCK; if (!valid(d)) return INVALHANDLE;
-    for (Header *h = d->held; h; h = h->next) h->flags = (h->flags & ~INQUEUE) | DONE;
+    LOCK; if (!valid(d)) return MMSYSERR_INVALHANDLE;
+    for (Header *h = d->held; h; h = h->next) h->flags = (h->flags & ~WHDR_INQUEUE) | WHDR_DONE;
     d->held = NULL; d->paused = 0;
     return 0;
 }
 
 uint32_t waveOutClose(Device *d)
 {
-    LOCK; if (!valid(d)) return INVALHANDLE;
-    if (d->held) return STILLPLAYING;
+    LOCK; if (!valid(d)) return MMSYSERR_INVALHANDLE;
+    if (d->held) return WAVERR_STILLPLAYING;
     for (Device **p = &devices; *p; p = &(*p)->next) if (*p == d) { *p = d->next; break; }
     free(d);
     return 0;

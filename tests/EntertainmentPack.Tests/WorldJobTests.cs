@@ -11,7 +11,7 @@ using static EntertainmentPack.ArcadePhase;
 using Items = RoR2.RoR2Content.Items;
 using Object = UnityEngine.Object;
 
-// J8-J11, J21-J23 and WorldInteraction (issue 5) on the host's world, through the actor's tile codes.
+// J8-J11, J21-J23 and WorldInteraction on the host's world, through the actor's tile codes.
 public class WorldJobTests
 {
     static Host.Game G => HostWorld.Game;

@@ -267,8 +267,7 @@ public sealed class Game
                     Ally.GetBody()?.healthComponent.TakeDamage(new DamageInfo { damage = Number(words[2]), attacker = enemy ? enemy.gameObject : null, position = Ally.GetBody().corePosition });
                     Frames(1); break;
                 case "stage":
-                    SceneDef next = RoR2.Run.instance.nextStageScene;
-                    Stage.instance.BeginAdvanceStage(next); Frames(2);
+                    Stage.instance.BeginAdvanceStage(RoR2.Run.instance.nextStageScene); Frames(2);
                     output.WriteLine("Stage: " + SceneCatalog.mostRecentSceneDef.cachedName);
                     break;
                 case "status": output.Write(Status()); break;

@@ -335,7 +335,7 @@ namespace EntertainmentPack
             // Input counts as live for 0.3 s after the last packet, so a dropped client does not
             // keep drifting. The speed is 25 units per second.
             if (Time.fixedTime - inputAt < 0.3f && Exploring && Phase == ArcadePhase.Waiting)
-            { var position=base.transform.position+moveInput*25f*Time.fixedDeltaTime;MoveWorld(position);}
+            MoveWorld(base.transform.position+moveInput*25f*Time.fixedDeltaTime);
             // Browser and menu are refreshed twice a second; offers every 0.3 s. All use the
             // shared offerStatusAt timer, and only one of these phases is active at a time.
             if(Phase==ArcadePhase.Browser&&Time.fixedTime>=offerStatusAt){offerStatusAt=Time.fixedTime+0.5f;RefreshBrowser();}

@@ -13,7 +13,7 @@ public static class DesktopCursor
         // Even-odd ray casting: each polygon edge crossed to the right of the point flips the
         // result.
         for (int point = 0, previous = X.Length - 1; point < X.Length; previous = point++)
-            if ((Y[point] > y) != (Y[previous] > y) && x < (float)((X[previous] - X[point]) * (y - Y[point])) / (float)(Y[previous] - Y[point]) + X[point]) inside = !inside;
+            if ((Y[point] > y) != (Y[previous] > y) && x < (float)((X[previous] - X[point]) * (y - Y[point])) / (Y[previous] - Y[point]) + X[point]) inside = !inside;
         return inside;
     }
 

@@ -37,13 +37,12 @@ internal static class NativeItemIcons
         var sprite = Get(item);
         if (!sprite) return;
         var uv = DataUtility.GetOuterUV(sprite);
-        var texture = sprite.texture;
         var source = sprite.rect.size;
         // Scales to fit inside the rect while keeping the aspect ratio, centred.
         float scale = Mathf.Min(rect.width / source.x, rect.height / source.y);
         GUI.DrawTextureWithTexCoords(
             new Rect(rect.center.x - source.x * scale / 2, rect.center.y - source.y * scale / 2, source.x * scale, source.y * scale),
-            texture, new Rect(uv.x, uv.y, uv.z - uv.x, uv.w - uv.y));
+            sprite.texture, new Rect(uv.x, uv.y, uv.z - uv.x, uv.w - uv.y));
     }
 
     /// <summary>Releases every icon load started here.</summary>

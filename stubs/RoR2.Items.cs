@@ -542,7 +542,7 @@ namespace RoR2
             for (int i = 0; i < count; i++)
             {
                 var pickup = Drops.Roll(Run.instance && Run.instance.availableBossDropList.Count > 0 ? ItemTier.Boss : ItemTier.Tier2);
-                if (pickup.isValid) Drops.Drop(self.dropPosition ? (Component)self.dropPosition : self, pickup);
+                if (pickup.isValid) Drops.Drop(self.dropPosition ? self.dropPosition : self, pickup);
             }
         })(this);
     }

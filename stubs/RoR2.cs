@@ -443,7 +443,7 @@ namespace RoR2
         })(this, cameraState);
     }
 
-    public enum DifficultyIndex { Normal = 0, Hard = 1, Chaos = 2 }
+    public enum DifficultyIndex { Normal = 0 }
 
     /// <summary>A run: its difficulty grows with time and with cleared stages; prices scale with it. It keeps the
     /// drop lists of the catalog's items. The host starts it (new GameObject with Run), adds players and moves

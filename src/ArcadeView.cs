@@ -705,7 +705,7 @@ namespace EntertainmentPack
 
         static void DrawKeeperShop(ArcadeActor actor, Vector2 pointer)
         {
-            string message = actor.ShopKeeper == ShopRules.Clippy ? "Looks like you're trying to sacrifice your integrity. Want some help with that?"
+            string message = actor.ShopKeeper == ShopRules.Clippy ? ShopRules.ClippyDialogue
                 : actor.ShopKeeper == ShopRules.Corrupted ? ShopRules.Garble((int)actor.Round * 2213 + Mathf.FloorToInt(Time.unscaledTime * 8f))
                 : bonziVoice ? bonziVoice.Message : BonziLines.At(0).Text;
             float textHeight = Mathf.Max(66, MenuFont.Height(message, 340f, 14));
